@@ -118,7 +118,7 @@ namespace ValnoTro
                 // AutoPlan must be "H:M". A missing or malformed value throws here.
                 hour = Convert.ToInt32(temp.ToString().Split(':')[0]);
                 minute = Convert.ToInt32(temp.ToString().Split(':')[1]);
-                dtp.Text = temp.ToString();
+                dtp.Value = DateTime.Parse(temp.ToString());
                 temp.Remove(0, temp.Length);
                 i = GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 200, exePath + "\\VsSrv.ini");
                 tbPath.Text = temp.ToString();
