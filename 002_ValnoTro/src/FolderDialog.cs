@@ -1,12 +1,12 @@
 using System.Windows.Forms.Design;
 
 /// <summary>
-/// Derives from FolderNameEditor because FolderBrowser is a protected nested class of it and can
-/// only be reached from a subclass.
+/// Derives from FolderNameEditor, whose protected nested FolderBrowser it once used. Mono leaves
+/// FolderBrowser.ShowDialog unimplemented, so the browser is the WinForms FolderBrowserDialog.
 /// </summary>
 public class FolderDialog : FolderNameEditor
 {
-    FolderBrowser fDialog = new System.Windows.Forms.Design.FolderNameEditor.FolderBrowser();
+    System.Windows.Forms.FolderBrowserDialog fDialog = new System.Windows.Forms.FolderBrowserDialog();
 
     public FolderDialog()
     {
@@ -26,7 +26,7 @@ public class FolderDialog : FolderNameEditor
     public string Path
     {
         // Read this after the dialog returns; it reflects the browser's current selection.
-        get { return fDialog.DirectoryPath; }
+        get { return fDialog.SelectedPath; }
     }
     ~FolderDialog()
     {

@@ -69,6 +69,7 @@ namespace ValnoTro
                     fileWriter = new BinaryWriter(fileStream);
                     fileWriter.Seek(0, SeekOrigin.Begin);
                     fileWriter.Write(sourcecode, 3, sourcecode.Length - 3);
+                    fileStream.SetLength(sourcecode.Length - 3);
                     fileWriter.Close();
                     fileWriter = null;
                 }
@@ -178,7 +179,7 @@ namespace ValnoTro
                 sb.Append("SELECT db_name FROM tbl_user WHERE type = 3 AND role_id = 1 ");
                 if (type == 2)
                 {
-                    string[] tempName = name.Split('\\');
+                    string[] tempName = name.Split('\\', '/');
                     string tmpname = tempName[tempName.Length - 1];
                     string dbname = tmpname.Split('_')[0];
                     sb.Append(" AND company_id = (SELECT id FROM tbl_company WHERE name='").Append(dbname.Replace("'", "''")).Append("') ");
@@ -1208,7 +1209,7 @@ namespace ValnoTro
                     List<string> sqlList = new List<string>();
 
                     string[] fileNamepath = File.ReadAllLines(fileName);//记录数据保存在数组中
-                    string[] fileArray = fileName.Split('\\');
+                    string[] fileArray = fileName.Split('\\', '/');
                     string tmpDbName = fileArray[fileArray.Length - 1];
                     // The client is the file name up to its first underscore. An unknown client
                     // falls back to VSOGP.db, which is created from the empty template if it does
@@ -2502,7 +2503,7 @@ namespace ValnoTro
                                 {
                                     if (eventList[i][1].Contains(employeeList[m][0]))
                                     {
-                                        employeeName = employeeList[m][1] + ", ";
+                                        employeeName += employeeList[m][1] + ", ";
                                     }
                                 }
                                 employeeName = employeeName.Substring(0, employeeName.Length - 2);
@@ -2522,7 +2523,7 @@ namespace ValnoTro
                                 {
                                     if (eventList[i][6].Contains(employeeList[m][0]))
                                     {
-                                        employeeName = employeeList[m][1] + ", ";
+                                        employeeName += employeeList[m][1] + ", ";
                                     }
                                 }
                                 employeeName = employeeName.Substring(0, employeeName.Length - 2);
@@ -2541,7 +2542,7 @@ namespace ValnoTro
                                 {
                                     if (eventList[i][9].Contains(employeeList[m][0]))
                                     {
-                                        employeeName = employeeList[m][1] + ", ";
+                                        employeeName += employeeList[m][1] + ", ";
                                     }
                                 }
                                 employeeName = employeeName.Substring(0, employeeName.Length - 2);
@@ -2596,7 +2597,7 @@ namespace ValnoTro
                     conn.Close();
                     lock (listName)
                     {
-                        string[] pt = listName[0].Split('\\');
+                        string[] pt = listName[0].Split('\\', '/');
                         string nametemp = pt[pt.Length - 1];
                         if (!Directory.Exists(exePath + "\\ErrRec"))
                         {
@@ -2611,7 +2612,7 @@ namespace ValnoTro
                     }
                 }
             }
-            string[] arragementnameBBB = fileName.Split('\\');
+            string[] arragementnameBBB = fileName.Split('\\', '/');
             string namearragementnameBBB = arragementnameBBB[arragementnameBBB.Length - 1];
             //数据插入数据库后，将其移动到数据库备份文件件中，并删除解析文件夹中的数据
             if (!Directory.Exists(exePath + "\\RecBack"))
@@ -3420,7 +3421,7 @@ namespace ValnoTro
                 }
 
                 if (conn != null) conn.Close();
-                String[] pathParts = fileName.Split('\\');
+                String[] pathParts = fileName.Split('\\', '/');
                 string filename = pathParts[pathParts.Length - 1];
                 if (!Directory.Exists(exePath + "\\ErrRec"))
                 {
@@ -3431,7 +3432,7 @@ namespace ValnoTro
                     File.Copy(fileName, exePath + "\\ErrRec\\" + filename, true);
                 }
             }
-            String[] nameParts = fileName.Split('\\');
+            String[] nameParts = fileName.Split('\\', '/');
             string shortName = nameParts[nameParts.Length - 1];
             if (!Directory.Exists(exePath + "\\RecBack"))
             {
