@@ -24,6 +24,7 @@ namespace ProgramTests
 
         public AnalyzerTests()
         {
+            Programs.KillAll("WELLARENAnalyzer");
             foreach (string dir in new[] { "TextRec", "BackBIN" })
                 Directory.CreateDirectory(Path.Combine(Programs.BinDir, dir));
             WriteIni("23:30");

@@ -27,11 +27,18 @@ namespace ProgramTests
             return Process.Start(info);
         }
 
+        /// <summary>Kills each process running name.exe: seen from another process, Mono names them all
+        /// "mono-sgen", so the exe is looked for in the command line.</summary>
         public static void KillAll(string name)
         {
-            foreach (Process p in Process.GetProcessesByName(name))
+            foreach (string dir in Directory.GetDirectories("/proc"))
             {
-                try { p.Kill(); p.WaitForExit(5000); } catch (Exception) { }
+                try
+                {
+                    if (Array.Exists(File.ReadAllText(dir + "/cmdline").Split('\0'), a => Path.GetFileName(a) == name + ".exe"))
+                        using (Process p = Process.GetProcessById(int.Parse(Path.GetFileName(dir)))) { p.Kill(); p.WaitForExit(5000); }
+                }
+                catch (Exception) { }
             }
         }
 
