@@ -130,7 +130,7 @@ namespace ProgramTests
         public void PlansTheWindowsAtStartAndAgainDailyAtAutoPlan()
         {
             // The table timer fires 53 s after the start; it must fall in the AutoPlan hour, past its minute.
-            while (DateTime.Now.Minute == 0 || DateTime.Now.Minute >= 58) Thread.Sleep(1000);
+            while (DateTime.Now.Minute == 0 || DateTime.Now.Minute == 59) Thread.Sleep(1000);
             WriteIni(DateTime.Now.Hour + ":" + (DateTime.Now.Minute - 1));
             StartAnalyzer();
             Assert.Equal(D + " 08:00:00|1\n" + DateTime.Now.AddDays(1).ToString("yyyy-MM-dd") + " 08:00:00|1",
