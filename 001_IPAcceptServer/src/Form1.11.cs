@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using NetFwTypeLib;
 using System.Text.RegularExpressions;
 
 namespace IP_AcceptServer

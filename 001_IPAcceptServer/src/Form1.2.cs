@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.IO.Ports;
 using System.Timers;
-using NetFwTypeLib;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 

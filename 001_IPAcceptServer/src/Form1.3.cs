@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using NetFwTypeLib;
 
 namespace IP_AcceptServer
 {

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Net;
 using System.Net.NetworkInformation;
-using NetFwTypeLib;
 using Newtonsoft.Json;
 
 namespace IP_AcceptServer

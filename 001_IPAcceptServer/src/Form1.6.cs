@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
-using NetFwTypeLib;
 
 namespace IP_AcceptServer
 {

@@ -14,7 +14,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices;
-using NetFwTypeLib;
 
 namespace IP_AcceptServer
 {

@@ -6,11 +6,8 @@ using System.Data;
 using System.Net.Sockets;
 using System.Threading;
 using System.IO;
-using NetFwTypeLib;
 using Newtonsoft;
-using ReaderReadingDecode.BaseData;
 
-using PelviVo;
 
 namespace IP_AcceptServer
 {

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using NetFwTypeLib;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Net.NetworkInformation;
