@@ -80,6 +80,10 @@ namespace IP_AcceptServer
                 tmpLang = XMLClass.Read(pathTM, "Parameter", "Lang");
             }
             SetString(tmpLang);
+            // Stop writes the list to the log folder, and the first start (no parameter.xml) runs
+            // Stop before Start has set the folders.
+            logPath = xmlPath + "\\log\\";
+            Directory.CreateDirectory(logPath);
         }
 
         private void Form1_Load(object sender, EventArgs e)

@@ -619,7 +619,7 @@ namespace IP_AcceptServer
                 {
                     // The language code is the file name up to its first underscore. For example,
                     // "en-US_TextDisplay.xml" gives "en-US".
-                    string[] fileArray = strFile.Split('\\');
+                    string[] fileArray = strFile.Split('\\', '/');
                     string fileName = fileArray[fileArray.Length - 1];
                     string[] fileArray1 = fileName.Split('_');
                     langList.Add(fileArray1[0]);

@@ -34,7 +34,7 @@ namespace IP_AcceptServer
             this.MinimizeBox = false;
             this.Name = "VersionForm";
             this.StartPosition = FormStartPosition.CenterParent;
-            this.Text = td.MenuVer;
+            this.Text = td.FormName;
             this.ResumeLayout(false);
         }
     }
