@@ -697,7 +697,7 @@ namespace IP_AcceptServer
             }
             // The file counter is saved before the listeners stop, so numbering continues after a
             // restart.
-            XMLClass.Update(xmlPath + "\\parameter.Xml", "Parameter", "FileNumber", BinFileNumber.ToString());
+            XMLClass.Update(xmlPath + "\\parameter.xml", "Parameter", "FileNumber", BinFileNumber.ToString());
             if (listenIP != null)
             {
                 for (int i = 0; i < listenIP.Length; i++)
@@ -795,7 +795,7 @@ namespace IP_AcceptServer
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
             //保存下一个BIN文件的编号
-            XMLClass.Update(xmlPath + "\\parameter.Xml", "Parameter", "FileNumber", BinFileNumber.ToString());
+            XMLClass.Update(xmlPath + "\\parameter.xml", "Parameter", "FileNumber", BinFileNumber.ToString());
         }
         #endregion
 

@@ -200,7 +200,7 @@ namespace IP_AcceptServer
 
                 // Get Bin MAX UPLOAD FILE NUMBER
                 string tmpBinFolder;
-                tmpBinFolder = XMLClass.Read(xmlPath + "\\parameter.Xml", "Parameter", "FileNumber");
+                tmpBinFolder = XMLClass.Read(xmlPath + "\\parameter.xml", "Parameter", "FileNumber");
                 // FileNumber in parameter.xml must be an integer, otherwise Int32.Parse throws
                 // before the server state is switched on.
                 BinFileNumber = Int32.Parse(tmpBinFolder);
