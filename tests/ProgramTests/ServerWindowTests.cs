@@ -90,6 +90,8 @@ namespace ProgramTests
             File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\n");
             StartServer();
             Programs.WaitFor(() => Listening(ServerPort) && Listening(HttpPort), 30, "the listeners");
+            Assert.StartsWith("####,ERROR_CODE=1,", Programs.Get("http://127.0.0.1:" + HttpPort + "/UPLOAD/"));
+            Assert.StartsWith("$$$$,ERROR_CODE=1", Programs.Get("http://127.0.0.1:" + HttpPort + "/UPDATE/"));
             Assert.Equal("Web_WELLAREN_Port,80 Web_WELLAREN_Port,50001 Web_WELLAREN_Port,51712 IP_AcceptServer_WELLAREN_0,51710",
                 string.Join(" ", File.ReadAllLines(Path.Combine(dir, "NetFwOpenPorts.txt")).Select(l => l.Substring(0, l.LastIndexOf(',')))));
             Assert.Contains("ClientVersion=1.3.0.0", File.ReadAllText(Path.Combine(dir, "VsSrv.ini")));
