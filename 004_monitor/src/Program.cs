@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 
 namespace monitor
@@ -53,13 +55,39 @@ namespace monitor
             
         }
 
+        /// <summary>
+        /// The processes that run the named program. Under Mono every other Mono process is named
+        /// after the runtime (mono-sgen), so there the program is also found by the exe in its
+        /// command line.
+        /// </summary>
+        static Process[] GetProcessesByName(string name)
+        {
+            List<Process> processes = new List<Process>(Process.GetProcessesByName(name));
+            if (Directory.Exists("/proc"))
+            {
+                foreach (string dir in Directory.GetDirectories("/proc"))
+                {
+                    try
+                    {
+                        if (Array.Exists(File.ReadAllText(dir + "/cmdline").Split('\0'), a => Path.GetFileName(a.Replace('\\', '/')) == name + ".exe"))
+                        {
+                            processes.Add(Process.GetProcessById(int.Parse(Path.GetFileName(dir))));
+                        }
+                    }
+                    catch (Exception)
+                    { }
+                }
+            }
+            return processes.ToArray();
+        }
+
         static void CheckAndRunMonitor()
         {
             while (true)
             {
                 // GetProcessesByName matches the process name without the ".exe" extension, from
                 // any folder.
-                Process[] myProcesses = Process.GetProcessesByName(@"IP_DataReceiver");
+                Process[] myProcesses = GetProcessesByName(@"IP_DataReceiver");
                 //检查IP_DataReceiver例程是否运行
                 if (myProcesses.Length <= 0)
                 {
@@ -77,7 +105,7 @@ namespace monitor
                     { }
                 }
                 //检查OGPAnalyzer例程是否运行
-                myProcesses = Process.GetProcessesByName(@"WELLARENAnalyzer");
+                myProcesses = GetProcessesByName(@"WELLARENAnalyzer");
                 if (myProcesses.Length <= 0)
                 {
                     //创建process对象启动OGPAnalyzer
