@@ -163,7 +163,8 @@ namespace IP_AcceptServer
         /// <summary>
         /// Lists the firmware files for HTTP devices. Each is named like CheckVersion's .Rom files:
         /// &lt;DeviceName&gt;_H&lt;hardware&gt;_F&lt;firmware&gt;_U&lt;usertype&gt;_M&lt;module&gt;.Rom, the versions in hex,
-        /// e.g. V9_H01_F13_U00_MEC20.Rom. The file ends in the 16-byte MD5 of the rest.
+        /// e.g. V9_H01_F13_U00_MEC20.Rom for module EC20. DeviceName is the name the upload gives the
+        /// model (IPDL-II-GPRS, V9, ...). The file ends in the 16-byte MD5 of the rest.
         /// </summary>
         private void GetFirmware(string path)
         {

@@ -43,7 +43,7 @@ namespace IP_AcceptServer
                 return;
             }
             string orgrec;
-            string[] filename = binFile.Split('\\');
+            string[] filename = binFile.Split('\\', '/');
             // Only the part before the first dot is kept. For "a.b.bin" this gives "a".
             string[] p_name = filename[filename.Length - 1].ToString().Split('.');
             orgrec = p_name[0].ToString();
@@ -173,7 +173,7 @@ namespace IP_AcceptServer
                     basemode = 10;
                     b_IPET = true;
                     break;
-                case ("IP3G"):
+                case ("IP23G"):
                     reader_ID = "IPDL_II_3G";
                     basemode = 11;
                     b_IPET = true;

@@ -29,7 +29,7 @@ namespace IP_AcceptServer
             FileStream savefs = new FileStream(MergerPath + "\\" + selFile, FileMode.Create, FileAccess.Write);
             for (int i = 0; i < oldFiles.Length; i++)
             {
-                string[] s = oldFiles[i].Split('\\');
+                string[] s = oldFiles[i].Split('\\', '/');
                 string name = s[s.Length - 1];
                 string[] ss = name.Split('_');
                 no = Convert.ToInt32(ss[2]);
@@ -72,7 +72,7 @@ namespace IP_AcceptServer
             {
                 for (int i = 0; i < oldFiles.Length; i++)
                 {
-                    string[] s = (oldFiles[i].Split('\\'));
+                    string[] s = (oldFiles[i].Split('\\', '/'));
                     string name = s[s.Length - 1];
                     string[] dName = name.Split('.');
                     File.Copy(oldFiles[i], HttpErrFiles + "\\" + dName[0] + "_" + Guid.NewGuid().ToString() + ".Tmp", true);
@@ -124,7 +124,7 @@ namespace IP_AcceptServer
                         case "IP2ETH":
                         case "IP2WIFI":
                         case "IP2GPRS":
-                        case "IP3G":
+                        case "IP23G":
                         case "IPGPRS":
                         case "IPETH":
                         case "IPWIFI":

@@ -41,7 +41,7 @@ namespace IP_AcceptServer
             if (File.Exists(binFile.ToString()))
             {
                 string baseName = "";
-                string[] pathParts = binFile.Split(new char[] { '\\' });
+                string[] pathParts = binFile.Split(new char[] { '\\', '/' });
                 string[] nameParts = pathParts[pathParts.Length - 1].ToString().Split(new char[] { '.' });
                 baseName = nameParts[0].ToString();
                 FileStream inStream = new FileStream(binFile.ToString(), FileMode.Open, FileAccess.Read);

@@ -40,7 +40,7 @@ namespace IP_AcceptServer
             bool exMark = false;
             #region ===-[ 轉換檔名的格式 ]-
 
-            string[] AnalysisFinishFilePath = binFile.Split('\\');//分割Local路徑,組出Server路徑
+            string[] AnalysisFinishFilePath = binFile.Split('\\', '/');//分割Local路徑,組出Server路徑
 
             #endregion
             int Records_Total = 0;
