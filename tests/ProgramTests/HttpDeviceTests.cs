@@ -1,0 +1,294 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+namespace ProgramTests
+{
+    /// <summary>
+    /// The server (IP_DataReceiver) run from a fresh copy of build/bin, with a device played by an
+    /// HTTP client posting 128-byte-header frames to /UPLOAD/ and /UPDATE/ on 127.0.0.1.
+    /// </summary>
+    public class HttpDeviceTests : IDisposable
+    {
+        const int HttpPort = 51912, WebPort = 51913;
+        readonly string dir = Path.Combine(Path.GetTempPath(), "httpdevice-" + Guid.NewGuid().ToString("N"));
+        Process server;
+
+        // A V31 group (marker slot, reader id 1234-00042 in the next) and one record; and a second frame's record.
+        static readonly byte[] Group = Hex("FFFFFB0B06010106000000001234002A123456789ABC24050607080900000000");
+        static readonly byte[] MoreRecords = Hex("ABCDEF012345240506070810" + new string('0', 40));
+        const string GroupRec = "Type=V31\nReaderID=1234-00042\nDeadline={0}\nTagIDLen=12\nIPDL_ID=0102-00042\nIPDL_MODEL={1}\n" +
+            "FromIP=127.0.0.1\nRecords={2}\nDownload_Time=2024-05-06 07:08:09\nLockstate=0\n123456789ABC 2024-05-06 07:08:09\n";
+
+        public HttpDeviceTests()
+        {
+            foreach (string sub in new[] { "", "language", "www" })
+            {
+                Directory.CreateDirectory(Path.Combine(dir, sub));
+                foreach (string f in Directory.GetFiles(Path.Combine(Programs.BinDir, sub)).Where(f => !f.EndsWith(".ini") && !f.EndsWith(".xml") || sub == "language"))
+                    File.Copy(f, Path.Combine(dir, sub, Path.GetFileName(f)));
+            }
+            File.WriteAllText(Path.Combine(dir, "parameter.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><Parameter><ServerPort>127.0.0.1:51910</ServerPort>" +
+                "<ServerConnCount>8</ServerConnCount><MaxNoDataTime>120</MaxNoDataTime><MaxAcceptTime>10</MaxAcceptTime><Count>5</Count>" +
+                "<Lang>en-US(English)</Lang><FileNumber>0</FileNumber></Parameter>");
+        }
+
+        public void Dispose()
+        {
+            try { server.Kill(); server.WaitForExit(); } catch (Exception) { }
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void OneFrameIsMergedAndDecoded()
+        {
+            Start();
+            string reply = Upload(Frame("IP2GPRS", 1, 1, 0x10, Group));
+            Assert.Matches("^####,ERROR_CODE=0,DESCRIPTION=Receive Data successfully!,RECEIVED=160,UTC=[0-9-]{10} [0-9:]{8}," +
+                "HARDWARE=0,FIRMWARE=00,USERTYPE=00,MODULE=,ROMFILE=0,ALARM:FFFF,$", reply);
+            Assert.Equal(string.Format(GroupRec, DateTime.Today.ToString("yyyy-M-d"), "IPDL_II_2G", 1), Rec());
+            byte[] merged = File.ReadAllBytes(Single("HttpRecieved", "IPDL-II-GPRS_860000000000001_*.BIN"));
+            Assert.Equal("127.0.0.1", Encoding.ASCII.GetString(merged, 0, 9));
+            Assert.Equal(Frame("IP2GPRS", 1, 1, 0x10, Group), merged.Skip(16));
+            Assert.Empty(Files("HTTP_Data").Concat(Files("HttpRecieving")).Concat(Files("MergerPath")));
+        }
+
+        [Fact]
+        public void FramesAreMergedWhenTheLastArrives()
+        {
+            Start();
+            Upload(Frame("IP23G", 1, 2, 0x10, Group));
+            Assert.Single(Files("HttpRecieving"));
+            Assert.Empty(Files("HttpRecieved"));
+            Upload(Frame("IP23G", 2, 2, 0x10, MoreRecords));
+            Assert.Equal(string.Format(GroupRec, DateTime.Today.ToString("yyyy-M-d"), "IPDL_II_3G", 2) + "ABCDEF012345 2024-05-06 07:08:10\n", Rec());
+            Assert.Equal(16 + 160 + 32, new FileInfo(Single("HttpRecieved", "IPDL-II-3G_*.BIN")).Length);
+            Assert.Empty(Files("HttpErrFiles"));
+        }
+
+        [Fact]
+        public void V9IsDecodedThroughTheTimer()
+        {
+            Start();
+            string reply = Upload(V9(Hex("01112233445566240506070809000000"), 0));
+            Assert.Matches("^####,ERROR_CODE=0,UTC=[0-9-]{10} [0-9:]{8},ALARM=FFFF,$", reply);
+            string rec = Rec();
+            Assert.StartsWith("Type=V9\nReaderID=0102-00042\nFirmware=12\nHardware=01\n", rec);
+            Assert.Contains("\nIMEI=860000000000001\nModel=EC20\nFromIP=127.0.0.1\nRecords=1\n", rec);
+            Assert.EndsWith("\n01,112233445566,2024-05-06 07:08:09\n", rec);
+            Assert.Single(Files("HttpRecieved"));
+            Assert.Empty(Files("V9_Data"));
+        }
+
+        [Fact]
+        public void AnalyseBinZeroLeavesTheLegacyBinAndSetsNewBin()
+        {
+            Start("ANALYSE_BIN=0\r\nNewBIN=0\r\n");
+            Upload(Frame("IP2GPRS", 1, 1, 0x10, Group));
+            byte[] bin = File.ReadAllBytes(Single("BIN", "IPDL-II-GPRS_*.BIN"));
+            Assert.Equal(Hex("0A7F000001000000490A10010102002A41434D45"), bin.Skip(16).Take(20));
+            Assert.Equal(Group, bin.Skip(64));
+            Programs.WaitFor(() => File.ReadAllText(Path.Combine(dir, "VsSrv.ini")).Contains("NewBIN=1"), 10, "NewBIN=1");
+            Assert.Empty(Files("textRec"));
+        }
+
+        [Fact]
+        public void AlarmIsSentDeletedAndConfirmed()
+        {
+            string alarm = Path.Combine(dir, "ALARM", "ACME", "0102-00042_1");
+            Directory.CreateDirectory(Path.GetDirectoryName(alarm));
+            File.WriteAllBytes(alarm, new byte[] { 0x0A, 0x1B });
+            try
+            {
+                Start();
+                Assert.True(Programs.Start("StartService.exe", dir).WaitForExit(20000));
+                Assert.Contains(",ALARM:0A1B,", Upload(Frame("IP2GPRS", 1, 1, 0x10, Group)));
+                Programs.WaitFor(() => !File.Exists(alarm), 10, "the alarm file to go");
+                string confirmed = Path.Combine(dir, "www", "alarms.txt");
+                Programs.WaitFor(() => File.Exists(confirmed), 30, "the confirmation");
+                Assert.Equal("{\"company\":\"ACME\",\"ipdl_mode\":\"IPDL-II-GPRS\",\"ipdl_id\":\"0102-00042\",\"state\":\"OK\"}\n", File.ReadAllText(confirmed));
+            }
+            finally
+            {
+                Programs.StopWebServer();
+            }
+        }
+
+        [Fact]
+        public void UpdateSendsTheNewerImageUnshuffled()
+        {
+            byte[] image = Image(0x49, 0x0A);
+            File.WriteAllBytes(Rom("H01_F11_U02_MEC20"), Shuffled(image, true));
+            Start();
+            Assert.Contains(",HARDWARE=1,FIRMWARE=11,USERTYPE=02,MODULE=EC20,ROMFILE=2000,", Upload(Frame("IP2GPRS", 1, 1, 0x10, Group)));
+            Assert.Equal(Encoding.ASCII.GetBytes("####").Concat(image), Post("UPDATE", Frame("IP2GPRS", 1, 1, 0x10, new byte[0])));
+        }
+
+        [Fact]
+        public void UpdateWithoutANewerImageAnswersDollars()
+        {
+            File.WriteAllBytes(Rom("H01_F10_U00_MEC20"), Shuffled(Image(0x49, 0x0A), true));
+            Start();
+            Assert.Contains(",HARDWARE=0,FIRMWARE=00,USERTYPE=00,MODULE=,ROMFILE=0,", Upload(Frame("IP2GPRS", 1, 1, 0x10, Group)));
+            Assert.Equal("$$$$", Encoding.ASCII.GetString(Post("UPDATE", Frame("IP2GPRS", 1, 1, 0x10, new byte[0]))));
+        }
+
+        [Fact]
+        public void UpdateRefusesAnImageWithABadMD5OrModel()
+        {
+            File.WriteAllBytes(Rom("H02_F11_U00_MEC20"), Shuffled(Image(0x49, 0x0A), false));
+            File.WriteAllBytes(Rom("H03_F11_U00_MEC20"), Shuffled(Image(0x56, 0x39), true));
+            Start();
+            foreach (byte hardware in new byte[] { 2, 3 })
+            {
+                byte[] request = Frame("IP2GPRS", 1, 1, 0x10, new byte[0]);
+                request[16] = hardware;
+                Assert.Equal("$$$$", Encoding.ASCII.GetString(Post("UPDATE", request)));
+            }
+        }
+
+        [Fact]
+        public void BadUploadsGetErrorCodes()
+        {
+            Start();
+            Assert.Equal("####,ERROR_CODE=1,", Upload(new byte[0]));
+            Assert.Equal("####,ERROR_CODE=2,", Upload(new byte[100]));
+            Assert.Equal("####,ERROR_CODE=2,", Upload(V9(Hex("01112233445566240506070809000000"), 1)));
+            Assert.Empty(Files("HttpRecieving"));
+        }
+
+        [Fact]
+        public void TheConnectionLogCarriesTheLocation()
+        {
+            // qqwry.dat: first and last index at 8; one index (from 0.0.0.0) to the record at 15: end IP, country, area.
+            File.WriteAllBytes(Path.Combine(dir, "qqwry.dat"), Hex("0800000008000000000000000F0000FFFFFFFF")
+                .Concat(Encoding.ASCII.GetBytes("Loopback\0Lab\0")).ToArray());
+            Start();
+            Upload(Frame("IP2GPRS", 1, 1, 0x10, Group));
+            Run("timeout", "30 xdotool search --sync --onlyvisible --name \"^IP Data Receiver$\" windowfocus --sync key alt+t");
+            string log = Path.Combine(dir, "log", "Log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+            Programs.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Service stopped"), 30, "the log");
+            Assert.Matches(",Client connected UPLOAD,127\\.0\\.0\\.1:[0-9]+,Loopback Lab,\r\n", File.ReadAllText(log));
+        }
+
+        void Start(string options = "")
+        {
+            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\nNginxPort=" + WebPort +
+                "\r\nServer=http://127.0.0.1:" + WebPort + "\r\n" + options);
+            server = Programs.Start(Path.Combine(dir, "IP_DataReceiver.exe"), dir);
+            Programs.WaitFor(Listening, 30, "the HTTP listener");
+        }
+
+        static bool Listening()
+        {
+            return File.ReadAllLines("/proc/net/tcp").Any(l => l.Contains(":" + HttpPort.ToString("X4") + " 00000000:0000 0A"));
+        }
+
+        /// <summary>Posts to /UPLOAD/ and returns the reply without its checksum, once the checksum is checked.</summary>
+        string Upload(byte[] body)
+        {
+            string reply = Encoding.ASCII.GetString(Post("UPLOAD", body));
+            int end = reply.LastIndexOf(',') + 1;
+            Assert.Equal((Encoding.ASCII.GetBytes(reply.Substring(0, end)).Sum(b => b) % 256).ToString("X2"), reply.Substring(end));
+            return reply.Substring(0, end);
+        }
+
+        static byte[] Post(string path, byte[] body)
+        {
+            using (var web = new WebClient())
+                return web.UploadData("http://127.0.0.1:" + HttpPort + "/" + path + "/", body);
+        }
+
+        /// <summary>A frame of IMEI 860000000000001, hardware 1, user type 0, module EC20, serial 0102-00042, company ACME.</summary>
+        static byte[] Frame(string model, int number, int count, byte firmware, byte[] data)
+        {
+            byte[] f = new byte[128 + data.Length];
+            Encoding.ASCII.GetBytes("860000000000001").CopyTo(f, 0);
+            f[16] = 1;
+            f[17] = firmware;
+            Encoding.ASCII.GetBytes(model).CopyTo(f, 24);
+            Encoding.ASCII.GetBytes("EC20").CopyTo(f, 32);
+            Encoding.ASCII.GetBytes("0102-00042").CopyTo(f, 48);
+            f[65] = (byte)number;
+            f[67] = (byte)count;
+            f[71] = (byte)data.Length;
+            Encoding.ASCII.GetBytes("ACME").CopyTo(f, 80);
+            data.CopyTo(f, 128);
+            return f;
+        }
+
+        /// <summary>A V9 frame of firmware 0x12, whose bytes 62 and 63 are the XOR and the sum of the data (the sum plus skew).</summary>
+        static byte[] V9(byte[] data, int skew)
+        {
+            byte[] f = Frame("V9", 1, 1, 0x12, data);
+            f[62] = data.Skip(1).Aggregate(data[0], (x, b) => (byte)(x ^ b));
+            f[63] = (byte)(data.Sum(b => b) + skew);
+            return f;
+        }
+
+        /// <summary>A 2000-byte image with the model signature at bytes 4 and 5.</summary>
+        static byte[] Image(byte model1, byte model2)
+        {
+            byte[] image = Enumerable.Range(0, 2000).Select(i => (byte)(i * 7)).ToArray();
+            image[4] = model1;
+            image[5] = model2;
+            return image;
+        }
+
+        /// <summary>The image with its MD5 (or a wrong one) behind it, 256-byte blocks 0 and 256, 512 and 1280 swapped.</summary>
+        static byte[] Shuffled(byte[] image, bool goodMD5)
+        {
+            byte[] md5 = MD5.Create().ComputeHash(goodMD5 ? image : new byte[1]);
+            byte[] rom = image.Concat(md5).ToArray();
+            foreach (int[] swap in new[] { new[] { 0, 256 }, new[] { 512, 1280 } })
+            {
+                byte[] block = rom.Skip(swap[0]).Take(256).ToArray();
+                Array.Copy(rom, swap[1], rom, swap[0], 256);
+                block.CopyTo(rom, swap[1]);
+            }
+            return rom;
+        }
+
+        string Rom(string versions)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "HttpFirmware"));
+            return Path.Combine(dir, "HttpFirmware", "IPDL-II-GPRS_" + versions + ".Rom");
+        }
+
+        /// <summary>The one decoded record file, once it is written.</summary>
+        string Rec()
+        {
+            string file = Single("textRec", "ACME_*.Rec"), text = null;
+            Programs.WaitFor(() => (text = File.ReadAllText(file)).EndsWith("\n\n"), 10, "the records");
+            return text.Substring(0, text.Length - 1);
+        }
+
+        string Single(string folder, string pattern)
+        {
+            string[] found = null;
+            Programs.WaitFor(() => (found = Directory.GetFiles(Path.Combine(dir, folder), pattern)).Length > 0, 30, pattern + " in " + folder);
+            return found.Single();
+        }
+
+        string[] Files(string folder)
+        {
+            return Directory.GetFiles(Path.Combine(dir, folder));
+        }
+
+        static byte[] Hex(string hex)
+        {
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+        }
+
+        static void Run(string file, string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+                p.WaitForExit();
+        }
+    }
+}
