@@ -92,7 +92,7 @@ namespace ProgramTests
             }
         }
 
-        static string Sql(string db, string sql) => Run("sqlite3", "-cmd \".timeout 5000\" \"" + db + "\"", sql);
+        internal static string Sql(string db, string sql) => Run("sqlite3", "-cmd \".timeout 5000\" \"" + db + "\"", sql);
 
         static string Window(string name) => Run("xdotool", "search --onlyvisible --name \"" + name + "\"").Split('\n')[0];
 

@@ -20,7 +20,7 @@ namespace ProgramTests
         Process server;
 
         // A V31 group (marker slot, reader id 1234-00042 in the next) and one record; and a second frame's record.
-        static readonly byte[] Group = Hex("FFFFFB0B06010106000000001234002A123456789ABC24050607080900000000");
+        internal static readonly byte[] Group = Hex("FFFFFB0B06010106000000001234002A123456789ABC24050607080900000000");
         static readonly byte[] MoreRecords = Hex("ABCDEF012345240506070810" + new string('0', 40));
         const string GroupRec = "Type=V31\nReaderID=1234-00042\nDeadline={0}\nTagIDLen=12\nIPDL_ID=0102-00042\nIPDL_MODEL={1}\n" +
             "FromIP=127.0.0.1\nRecords={2}\nDownload_Time=2024-05-06 07:08:09\nLockstate=0\n123456789ABC 2024-05-06 07:08:09\n";
@@ -205,7 +205,7 @@ namespace ProgramTests
         }
 
         /// <summary>A frame of IMEI 860000000000001, hardware 1, user type 0, module EC20, serial 0102-00042, company ACME.</summary>
-        static byte[] Frame(string model, int number, int count, byte firmware, byte[] data)
+        internal static byte[] Frame(string model, int number, int count, byte firmware, byte[] data)
         {
             byte[] f = new byte[128 + data.Length];
             Encoding.ASCII.GetBytes("860000000000001").CopyTo(f, 0);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -27,17 +28,28 @@ namespace ProgramTests
             return Process.Start(info);
         }
 
-        /// <summary>Kills each process running name.exe: seen from another process, Mono names them all
+        /// <summary>The ids of the processes running name.exe: seen from another process, Mono names them all
         /// "mono-sgen", so the exe is looked for in the command line.</summary>
-        public static void KillAll(string name)
+        public static int[] Pids(string name)
         {
+            var pids = new List<int>();
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
                 try
                 {
-                    if (Array.Exists(File.ReadAllText(dir + "/cmdline").Split('\0'), a => Path.GetFileName(a) == name + ".exe"))
-                        using (Process p = Process.GetProcessById(int.Parse(Path.GetFileName(dir)))) { p.Kill(); p.WaitForExit(5000); }
+                    if (Array.Exists(File.ReadAllText(dir + "/cmdline").Split('\0'), a => Path.GetFileName(a.Replace('\\', '/')) == name + ".exe"))
+                        pids.Add(int.Parse(Path.GetFileName(dir)));
                 }
+                catch (Exception) { }
+            }
+            return pids.ToArray();
+        }
+
+        public static void KillAll(string name)
+        {
+            foreach (int pid in Pids(name))
+            {
+                try { using (Process p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } }
                 catch (Exception) { }
             }
         }
