@@ -324,8 +324,6 @@ namespace IP_AcceptServer
             bool Finished = false;  //接收数据包是否完整
             bool HaveData = false;
             byte[] tmpReceiveData = null;
-            byte[] nbr = BitConverter.GetBytes(0);
-            client.Client.IOControl(IOControlCode.DataToRead, null, nbr);
             Client clientConn = new Client();
             clientConn = getInitClient(clientConn, msg, false);
             Array.Resize(ref clientConn.ReceiveBuffer, 1024);

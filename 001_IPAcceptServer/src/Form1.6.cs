@@ -297,9 +297,9 @@ namespace IP_AcceptServer
                 {
                     #region
                     #region // 1111
-                    // In the wrapped case, the first pass reads FlashSize - StartPoint bytes,
+                    // In the wrapped case, the first pass reads FlashSize - NowPoint bytes,
                     // frame by frame, from the current NowPoint.
-                    DataLen = clientConn.FlashSize - clientConn.StartPoint;
+                    DataLen = clientConn.FlashSize - clientConn.NowPoint;
                     // Same ceiling division as the unwrapped case. Example: 5000 bytes at 1024 per
                     // frame gives 5 frames, the last of 904 bytes.
                     clientConn.Count = (DataLen + clientConn.UpLoadNum - 1) / clientConn.UpLoadNum;
@@ -466,13 +466,13 @@ namespace IP_AcceptServer
                     {
                     #region ///////   3333333333333333333333333333333333333333333333       /////////////
 
-                        // The second pass reads 393216 - EndPoint bytes, with NowPoint restarted
-                        // at 393216. Example: EndPoint 390000 gives 3216 bytes, which is 4 frames
-                        // of 1024 with a last frame of 144.
-                        DataLen = 393216u - clientConn.EndPoint;
+                        // The second pass reads EndPoint - FlashStart bytes, with NowPoint
+                        // restarted at FlashStart. Example: FlashStart 393216 and EndPoint 396432
+                        // give 3216 bytes, which is 4 frames of 1024 with a last frame of 144.
+                        DataLen = clientConn.EndPoint - clientConn.FlashStart;
 
                         clientConn.Count = (DataLen + clientConn.UpLoadNum - 1) / clientConn.UpLoadNum;
-                        clientConn.NowPoint = 393216u;
+                        clientConn.NowPoint = clientConn.FlashStart;
 
                         for (uint i = 0; i < clientConn.Count; i++)
                         {

@@ -940,7 +940,7 @@ namespace IP_AcceptServer
             foreach (string strfile in filelist)
             {
                 filePath = strfile;
-                string[] strArray = filePath.Split('\\');
+                string[] strArray = filePath.Split('\\', '/');
                 string fileName = strArray[strArray.Length - 1];
                 // Name fields split on '_' are: [0] family, [1] device code, [2] version, [3]
                 // scanner, [4] model, [5] UType plus ".Rom". The first character of fields 1..5 is
