@@ -440,8 +440,9 @@ namespace IP_AcceptServer
 
                             HaveData = true;
 
+                            // The first pass ends at the top of flash, so a resume goes on from FlashStart.
                             if (i == (clientConn.Count - 1))
-                                clientConn.NowPoint = clientConn.EndPoint;
+                                clientConn.NowPoint = clientConn.FlashSize;
                             else
                                 clientConn.NowPoint += clientConn.UpLoadNum;
 

@@ -65,7 +65,7 @@ namespace ProgramTests
             using (var server = new TcpServer(analyse: 0))
             {
                 server.Start();
-                byte[] temp = BreakAtSecondRead(server, Start, End, mem);
+                byte[] temp = BreakAtRead(2, server, Start, End, mem);
                 Assert.Equal(BE(Start).Concat(BE(End)).Concat(BE(Start + UpLoad)), temp.Take(12));
                 Assert.Equal(data.Take(UpLoad), temp.Skip(64));
 
@@ -86,11 +86,12 @@ namespace ProgramTests
             using (var server = new TcpServer(analyse: 0))
             {
                 server.Start();
-                BreakAtSecondRead(server, from, to, mem);
+                // Hung up at the first read from FlashStart, then resumed.
+                BreakAtRead(3, server, from, to, mem);
                 List<byte[]> got;
                 using (var d = new TcpDevice(server.Port))
                     got = d.Run(f => Answer(f, from, to, mem));
-                Assert.Equal(new[] { from + UpLoad, 0x60000u }, got.Where(f => f[0] == 0xAA).Select(Addr));
+                Assert.Equal(new[] { 0x60000u }, got.Where(f => f[0] == 0xAA).Select(Addr));
                 var expected = Enumerable.Range(0, 2 * UpLoad).Select(i => from + (uint)i)
                     .Concat(Enumerable.Range(0, UpLoad).Select(i => 0x60000u + (uint)i)).Select(mem);
                 Assert.Equal(expected, File.ReadAllBytes(server.WaitFile("BIN")).Skip(64));
@@ -262,13 +263,13 @@ namespace ProgramTests
             return d;
         }
 
-        /// <summary>Plays a session that hangs up at the second flash read; returns the temp file it leaves.</summary>
-        static byte[] BreakAtSecondRead(TcpServer server, uint start, uint end, Func<uint, byte> mem)
+        /// <summary>Plays a session that hangs up at the n-th flash read; returns the temp file it leaves.</summary>
+        static byte[] BreakAtRead(int n, TcpServer server, uint start, uint end, Func<uint, byte> mem)
         {
             int reads = 0;
             using (var d = new TcpDevice(server.Port))
-                d.Run(f => f[0] == 0xAA && ++reads == 2 ? null : Answer(f, start, end, mem));
-            return WaitTemp(server, 64 + UpLoad);
+                d.Run(f => f[0] == 0xAA && ++reads == n ? null : Answer(f, start, end, mem));
+            return WaitTemp(server, 64 + (n - 1) * UpLoad);
         }
 
         static byte[] WaitTemp(TcpServer server, int length)
