@@ -232,7 +232,7 @@ namespace IP_AcceptServer
 
 
                 tempPath = xmlPath + "\\TEMPBIN\\";
-                textFilePath = xmlPath + "\\textRec\\";  // 
+                textFilePath = xmlPath + "\\TextRec\\";  // 
 
                 //Set backup file path
                 backBinPath = xmlPath + "\\BackBIN\\";

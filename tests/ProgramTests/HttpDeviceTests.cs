@@ -94,7 +94,7 @@ namespace ProgramTests
             Assert.Equal(Hex("0A7F000001000000490A10010102002A41434D45"), bin.Skip(16).Take(20));
             Assert.Equal(Group, bin.Skip(64));
             Programs.WaitFor(() => File.ReadAllText(Path.Combine(dir, "VsSrv.ini")).Contains("NewBIN=1"), 10, "NewBIN=1");
-            Assert.Empty(Files("textRec"));
+            Assert.Empty(Files("TextRec"));
         }
 
         [Fact]
@@ -263,7 +263,7 @@ namespace ProgramTests
         /// <summary>The one decoded record file, once it is written.</summary>
         string Rec()
         {
-            string file = Single("textRec", "ACME_*.Rec"), text = null;
+            string file = Single("TextRec", "ACME_*.Rec"), text = null;
             Programs.WaitFor(() => (text = File.ReadAllText(file)).EndsWith("\n\n"), 10, "the records");
             return text.Substring(0, text.Length - 1);
         }

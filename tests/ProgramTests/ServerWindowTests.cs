@@ -95,7 +95,7 @@ namespace ProgramTests
             Assert.Equal("Web_WELLAREN_Port,80 Web_WELLAREN_Port,50001 Web_WELLAREN_Port,51712 IP_AcceptServer_WELLAREN_0,51710",
                 string.Join(" ", File.ReadAllLines(Path.Combine(dir, "NetFwOpenPorts.txt")).Select(l => l.Substring(0, l.LastIndexOf(',')))));
             Assert.Contains("ClientVersion=1.3.0.0", File.ReadAllText(Path.Combine(dir, "VsSrv.ini")));
-            foreach (string folder in new[] { "BIN", "ErrRec", "ALARM", "TEMPBIN", "textRec", "BackBIN", "log", "MergerPath", "HttpRecieving",
+            foreach (string folder in new[] { "BIN", "ErrRec", "ALARM", "TEMPBIN", "TextRec", "BackBIN", "log", "MergerPath", "HttpRecieving",
                 "HttpErrFiles", "HttpRecieved", "V9_Data", "HTTP_Data", "HttpFirmware", "firmware" })
                 Assert.True(Directory.Exists(Path.Combine(dir, folder)), folder);
         }

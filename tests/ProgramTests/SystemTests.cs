@@ -78,7 +78,7 @@ namespace ProgramTests
             }, 30, "the upload");
             Programs.WaitFor(() => AnalyzerTests.Sql(companyDb, "SELECT count(*) FROM tbl_record WHERE button_id='123456789ABC'") == "1", 60, "the record in acme.db");
             Assert.Single(Directory.GetFiles(Path.Combine(bin, "RecBack"), "ACME_*.Rec"));
-            Assert.Empty(Directory.GetFiles(Path.Combine(bin, "textRec")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(bin, "TextRec")));
         }
     }
 }

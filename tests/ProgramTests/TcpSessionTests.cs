@@ -46,7 +46,7 @@ namespace ProgramTests
                 Assert.Equal("ACME".PadRight(32) + "".PadRight(16), System.Text.Encoding.ASCII.GetString(bin, 32, 32) + System.Text.Encoding.ASCII.GetString(bin, 0, 16));
                 Assert.Equal(data, bin.Skip(64));
 
-                string rec = server.WaitFile("textRec");
+                string rec = server.WaitFile("TextRec");
                 Assert.Matches(@"^ACME_\d{14}_[0-9a-f-]{36}-ACME_\d{14}_[0-9a-f-]{36}\.Rec$", Path.GetFileName(rec));
                 string text = File.ReadAllText(rec);
                 foreach (string line in new[] { "Type=V8GPRS", "ReaderID=0A0B-00003", "IPDL_ID=" + Probe, "FromIP=127.0.0.1", "Records=3",
