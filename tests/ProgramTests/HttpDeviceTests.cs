@@ -27,15 +27,8 @@ namespace ProgramTests
 
         public HttpDeviceTests()
         {
-            foreach (string sub in new[] { "", "language", "www" })
-            {
-                Directory.CreateDirectory(Path.Combine(dir, sub));
-                foreach (string f in Directory.GetFiles(Path.Combine(Programs.BinDir, sub)).Where(f => !f.EndsWith(".ini") && !f.EndsWith(".xml") || sub == "language"))
-                    File.Copy(f, Path.Combine(dir, sub, Path.GetFileName(f)));
-            }
-            File.WriteAllText(Path.Combine(dir, "parameter.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><Parameter><ServerPort>127.0.0.1:51910</ServerPort>" +
-                "<ServerConnCount>8</ServerConnCount><MaxNoDataTime>120</MaxNoDataTime><MaxAcceptTime>10</MaxAcceptTime><Count>5</Count>" +
-                "<Lang>en-US(English)</Lang><FileNumber>0</FileNumber></Parameter>");
+            Programs.CopyBin(dir, "language", "www");
+            Programs.WriteParameter(dir, 51910);
         }
 
         public void Dispose()

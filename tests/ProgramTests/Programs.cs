@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using Xunit;
@@ -26,6 +27,25 @@ namespace ProgramTests
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(info);
+        }
+
+        /// <summary>Copies build/bin's files, without its settings, and the given sub folders into dir.</summary>
+        public static void CopyBin(string dir, params string[] subFolders)
+        {
+            foreach (string sub in new[] { "" }.Concat(subFolders))
+            {
+                Directory.CreateDirectory(Path.Combine(dir, sub));
+                foreach (string f in Directory.GetFiles(Path.Combine(BinDir, sub)).Where(f => !f.EndsWith(".ini") && !f.EndsWith("parameter.xml")))
+                    File.Copy(f, Path.Combine(dir, sub, Path.GetFileName(f)));
+            }
+        }
+
+        /// <summary>Writes the server's parameter.xml in dir, listening on 127.0.0.1:port.</summary>
+        public static void WriteParameter(string dir, int port, int connCount = 8, int noDataTime = 120, int fileNumber = 0)
+        {
+            File.WriteAllText(Path.Combine(dir, "parameter.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><Parameter><ServerPort>127.0.0.1:" + port
+                + "</ServerPort><ServerConnCount>" + connCount + "</ServerConnCount><MaxNoDataTime>" + noDataTime + "</MaxNoDataTime>"
+                + "<MaxAcceptTime>10</MaxAcceptTime><Count>5</Count><Lang>en-US(English)</Lang><FileNumber>" + fileNumber + "</FileNumber></Parameter>");
         }
 
         /// <summary>The ids of the processes running name.exe: seen from another process, Mono names them all

@@ -24,11 +24,7 @@ namespace ProgramTests
         public ServerWindowTests()
         {
             Programs.KillAll("IP_DataReceiver");
-            Directory.CreateDirectory(Path.Combine(dir, "language"));
-            foreach (string f in Directory.GetFiles(Programs.BinDir).Where(f => f.Contains("IP_DataReceiver") || f.EndsWith(".dll") || f.EndsWith(".so")))
-                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-            foreach (string f in Directory.GetFiles(Path.Combine(Programs.BinDir, "language")))
-                File.Copy(f, Path.Combine(dir, "language", Path.GetFileName(f)));
+            Programs.CopyBin(dir, "language");
         }
 
         public void Dispose()
@@ -86,7 +82,7 @@ namespace ProgramTests
         [Fact]
         public void StartListensOnEveryPortAndCreatesTheFolders()
         {
-            WriteParameter(7);
+            Programs.WriteParameter(dir, ServerPort, fileNumber: 7);
             File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\n");
             StartServer();
             Programs.WaitFor(() => Listening(ServerPort) && Listening(HttpPort), 30, "the listeners");
@@ -128,7 +124,7 @@ namespace ProgramTests
             string main = StartConfigured();
             Menu(main, "t");
             Programs.WaitFor(() => !Listening(ServerPort), 30, "the stop");
-            WriteParameter(3);
+            Programs.WriteParameter(dir, ServerPort, fileNumber: 3);
             Menu(main, "x");
             Assert.True(server.WaitForExit(30000));
             Assert.Equal("7", Regex.Match(File.ReadAllText(Path.Combine(dir, "parameter.xml")), "<FileNumber>(.*)</FileNumber>").Groups[1].Value);
@@ -141,7 +137,7 @@ namespace ProgramTests
 
         string StartConfigured()
         {
-            WriteParameter(7);
+            Programs.WriteParameter(dir, ServerPort, fileNumber: 7);
             File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\n");
             StartServer();
             Programs.WaitFor(() => Listening(ServerPort), 30, "the start");
@@ -153,13 +149,6 @@ namespace ProgramTests
             StartServer();
             Xdo("key --window " + Window("prompt") + " Return");
             return Window("Parameter");
-        }
-
-        void WriteParameter(int fileNumber)
-        {
-            File.WriteAllText(Path.Combine(dir, "parameter.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><Parameter><ServerPort>127.0.0.1:" + ServerPort +
-                "</ServerPort><ServerConnCount>8</ServerConnCount><MaxNoDataTime>120</MaxNoDataTime><MaxAcceptTime>10</MaxAcceptTime>" +
-                "<Count>5</Count><Lang>en-US(English)</Lang><FileNumber>" + fileNumber + "</FileNumber></Parameter>");
         }
 
         string Log()

@@ -22,12 +22,7 @@ namespace ProgramTests
         {
             bin = Path.Combine(root, "bin");
             string build = Path.GetDirectoryName(Programs.BinDir.TrimEnd('/'));
-            foreach (string dir in new[] { "", "language", "AppLang", "www" })
-            {
-                Directory.CreateDirectory(Path.Combine(bin, dir));
-                foreach (string f in Directory.GetFiles(Path.Combine(Programs.BinDir, dir)).Where(f => !f.EndsWith(".ini") && !f.EndsWith("parameter.xml")))
-                    File.Copy(f, Path.Combine(bin, dir, Path.GetFileName(f)));
-            }
+            Programs.CopyBin(bin, "language", "AppLang", "www");
             string data = Path.Combine(root, "nginx-1.2.4", "yii"), mainDb = Path.Combine(data, "DB", "VSOGP_Main.db");
             string companies = Path.Combine(data, "vgt", "protected", "data");
             Directory.CreateDirectory(Path.GetDirectoryName(mainDb));
@@ -39,9 +34,7 @@ namespace ProgramTests
                 + "INSERT INTO tbl_user(company_id,type,role_id,db_name) VALUES(902,3,1,'acme');");
             File.WriteAllText(Path.Combine(bin, "VsSrv.ini"), "[Options]\r\nAutoPlan=23:30\r\nWELLARENBackup=" + root + "/back\r\n"
                 + "NginxPort=51923\r\nHttpPort2=51922\r\nServer=http://127.0.0.1:51923\r\n");
-            File.WriteAllText(Path.Combine(bin, "parameter.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><Parameter><ServerPort>127.0.0.1:51920</ServerPort>" +
-                "<ServerConnCount>8</ServerConnCount><MaxNoDataTime>120</MaxNoDataTime><MaxAcceptTime>10</MaxAcceptTime><Count>5</Count>" +
-                "<Lang>en-US(English)</Lang><FileNumber>0</FileNumber></Parameter>");
+            Programs.WriteParameter(bin, 51920);
         }
 
         public void Dispose()

@@ -22,18 +22,8 @@ namespace ProgramTests
 
         public TcpServer(int connCount = 8, int analyse = 1)
         {
-            Directory.CreateDirectory(Dir);
-            foreach (string f in Directory.GetFiles(Programs.BinDir))
-                File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
-            foreach (string sub in new[] { "language", "www" })
-            {
-                Directory.CreateDirectory(Path.Combine(Dir, sub));
-                foreach (string f in Directory.GetFiles(Path.Combine(Programs.BinDir, sub)))
-                    File.Copy(f, Path.Combine(Dir, sub, Path.GetFileName(f)));
-            }
-            File.WriteAllText(At("parameter.xml"), "<Parameter><ServerPort>127.0.0.1:" + Port + "</ServerPort><ServerConnCount>" + connCount
-                + "</ServerConnCount><MaxNoDataTime>5</MaxNoDataTime><MaxAcceptTime>10</MaxAcceptTime><Count>5</Count>"
-                + "<Lang>en-US(English)</Lang><FileNumber>0</FileNumber></Parameter>");
+            Programs.CopyBin(Dir, "language", "www");
+            Programs.WriteParameter(Dir, Port, connCount, 5);
             File.WriteAllText(At("VsSrv.ini"), "[Options]\r\nNginxPort=" + WebPort + "\r\nHttpPort2=" + FreePort() + "\r\nANALYSE_BIN=" + analyse
                 + "\r\nNewBIN=0\r\nServer=http://127.0.0.1:" + WebPort + "\r\n");
         }
