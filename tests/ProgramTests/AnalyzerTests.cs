@@ -74,30 +74,12 @@ namespace ProgramTests
 
         static bool In(string dir, string name) => File.Exists(Path.Combine(Programs.BinDir, dir, name));
 
-        static string Run(string exe, string args, string input = null)
-        {
-            var info = new ProcessStartInfo(exe, args)
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-                StandardOutputEncoding = Encoding.UTF8,
-            };
-            using (Process p = Process.Start(info))
-            {
-                var stdin = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false));
-                stdin.Write(input ?? "");
-                stdin.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output.Trim();
-            }
-        }
+        internal static string Sql(string db, string sql) => Programs.Run("sqlite3", "-cmd \".timeout 5000\" \"" + db + "\"", sql);
 
-        internal static string Sql(string db, string sql) => Run("sqlite3", "-cmd \".timeout 5000\" \"" + db + "\"", sql);
-
-        static string Window(string name) => Run("xdotool", "search --onlyvisible --name \"" + name + "\"").Split('\n')[0];
+        static string Window(string name) => Programs.Run("xdotool", "search --onlyvisible --name \"" + name + "\"").Split('\n')[0];
 
         static void Click(string name, int x, int y) =>
-            Run("xdotool", "mousemove --window " + Window(name) + " " + x + " " + y + " click 1");
+            Programs.Run("xdotool", "mousemove --window " + Window(name) + " " + x + " " + y + " click 1");
 
         /// <summary>Starts the exe and waits for its window and for the plan that the start on load makes.</summary>
         void StartAnalyzer()
@@ -208,7 +190,7 @@ namespace ProgramTests
             wm = Process.Start(new ProcessStartInfo("icewm") { UseShellExecute = false });
             Thread.Sleep(2000);
             StartAnalyzer();
-            Run("xdotool", "windowminimize " + Window("Analyzer.Stand"));
+            Programs.Run("xdotool", "windowminimize " + Window("Analyzer.Stand"));
             Programs.WaitFor(() => Window("Analyzer.Stand") == "", 10, "the window to hide");
             Click("^SystemTray$", 12, 12);
             Programs.WaitFor(() => Window("Analyzer.Stand") != "", 10, "the window back");

@@ -163,7 +163,7 @@ namespace ProgramTests
                 .Concat(Encoding.ASCII.GetBytes("Loopback\0Lab\0")).ToArray());
             Start();
             Upload(Frame("IP2GPRS", 1, 1, 0x10, Group));
-            Run("timeout", "30 xdotool search --sync --onlyvisible --name \"^IP Data Receiver$\" windowfocus --sync key alt+t");
+            Programs.Run("timeout", "30 xdotool search --sync --onlyvisible --name \"^IP Data Receiver$\" windowfocus --sync key alt+t");
             string log = Path.Combine(dir, "log", "Log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
             Programs.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Service stopped"), 30, "the log");
             Assert.Matches(",Client connected UPLOAD,127\\.0\\.0\\.1:[0-9]+,Loopback Lab,\r\n", File.ReadAllText(log));
@@ -276,12 +276,6 @@ namespace ProgramTests
         static byte[] Hex(string hex)
         {
             return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
-        }
-
-        static void Run(string file, string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
-                p.WaitForExit();
         }
     }
 }

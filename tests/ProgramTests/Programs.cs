@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -74,11 +75,30 @@ namespace ProgramTests
             }
         }
 
+        /// <summary>Runs a command to its end, with the input on its stdin; returns its output, trimmed.</summary>
+        public static string Run(string exe, string args, string input = null)
+        {
+            var info = new ProcessStartInfo(exe, args)
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8,
+            };
+            using (Process p = Process.Start(info))
+            {
+                var stdin = new StreamWriter(p.StandardInput.BaseStream, new UTF8Encoding(false));
+                stdin.Write(input ?? "");
+                stdin.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output.Trim();
+            }
+        }
+
         /// <summary>Stops the web server stand-in that Start-LightTPD.bat started, with its php-cgi.</summary>
         public static void StopWebServer()
         {
             foreach (string name in new[] { "lighttpd", "php-cgi" })
-                Process.Start(new ProcessStartInfo("pkill", "-x " + name) { UseShellExecute = false }).WaitForExit();
+                Run("pkill", "-x " + name);
         }
 
         /// <summary>Polls until the condition holds, or fails after the given seconds.</summary>

@@ -165,7 +165,7 @@ namespace ProgramTests
             Programs.WaitFor(() => Xdo("search --onlyvisible --name \"^OK$\"") == "", 30, "the message to close");
             Thread.Sleep(500);
             string[] g = Geometry(p);
-            string pixel = Run("import", "-window root -crop 1x1+" + (int.Parse(g[0]) + Scaled(p, x)) + "+" + (int.Parse(g[1]) + Scaled(p, y)) + " -depth 8 txt:-");
+            string pixel = Programs.Run("import", "-window root -crop 1x1+" + (int.Parse(g[0]) + Scaled(p, x)) + "+" + (int.Parse(g[1]) + Scaled(p, y)) + " -depth 8 txt:-");
             Assert.Contains("#FFC0CB", pixel);
         }
 
@@ -220,18 +220,8 @@ namespace ProgramTests
 
         static string Xdo(string args)
         {
-            return Run("xdotool", args);
+            return Programs.Run("xdotool", args);
         }
 
-        static string Run(string file, string args)
-        {
-            var info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
-            using (Process p = Process.Start(info))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output.Trim();
-            }
-        }
     }
 }
