@@ -108,7 +108,7 @@ namespace ProgramTests
             }
             finally
             {
-                Programs.StopWebServer();
+                Programs.StopWebServer(dir);
             }
         }
 

@@ -49,26 +49,33 @@ namespace ProgramTests
                 + "<MaxAcceptTime>10</MaxAcceptTime><Count>5</Count><Lang>en-US(English)</Lang><FileNumber>" + fileNumber + "</FileNumber></Parameter>");
         }
 
-        /// <summary>The ids of the processes running name.exe: seen from another process, Mono names them all
-        /// "mono-sgen", so the exe is looked for in the command line.</summary>
-        public static int[] Pids(string name)
+        /// <summary>The ids of the processes running name.exe from dir: seen from another process, Mono names
+        /// them all "mono-sgen", so the exe is looked for in the command line, taken from the process's folder.</summary>
+        public static int[] Pids(string name, string dir)
         {
+            string exe = Path.GetFullPath(Path.Combine(dir, name + ".exe"));
             var pids = new List<int>();
-            foreach (string dir in Directory.GetDirectories("/proc"))
+            foreach (string proc in Directory.GetDirectories("/proc"))
             {
                 try
                 {
-                    if (Array.Exists(File.ReadAllText(dir + "/cmdline").Split('\0'), a => Path.GetFileName(a.Replace('\\', '/')) == name + ".exe"))
-                        pids.Add(int.Parse(Path.GetFileName(dir)));
+                    if (Array.Exists(File.ReadAllText(proc + "/cmdline").Split('\0'), a => Path.GetFileName(a.Replace('\\', '/')) == name + ".exe"
+                        && Path.GetFullPath(Path.Combine(Run("readlink", proc + "/cwd"), a.Replace('\\', '/'))) == exe))
+                        pids.Add(int.Parse(Path.GetFileName(proc)));
                 }
                 catch (Exception) { }
             }
             return pids.ToArray();
         }
 
-        public static void KillAll(string name)
+        public static void KillAll(string name, string dir)
         {
-            foreach (int pid in Pids(name))
+            Kill(Pids(name, dir));
+        }
+
+        static void Kill(IEnumerable<int> pids)
+        {
+            foreach (int pid in pids)
             {
                 try { using (Process p = Process.GetProcessById(pid)) { p.Kill(); p.WaitForExit(5000); } }
                 catch (Exception) { }
@@ -94,11 +101,23 @@ namespace ProgramTests
             }
         }
 
-        /// <summary>Stops the web server stand-in that Start-LightTPD.bat started, with its php-cgi.</summary>
-        public static void StopWebServer()
+        /// <summary>Stops the web server stand-in that Start-LightTPD.bat started in dir, by the pid in its
+        /// lighttpd folder, with its php-cgi and their children.</summary>
+        public static void StopWebServer(string dir)
         {
-            foreach (string name in new[] { "lighttpd", "php-cgi" })
-                Run("pkill", "-x " + name);
+            string pidFile = Path.Combine(dir, "lighttpd", "lighttpd.pid");
+            if (!File.Exists(pidFile))
+                return;
+            var pids = new List<int> { int.Parse(File.ReadAllText(pidFile).Trim()) };
+            // Each process with its parent, the fourth field of /proc/<pid>/stat, after the name in brackets.
+            var parents = Directory.GetDirectories("/proc").Select(proc =>
+            {
+                try { return Tuple.Create(int.Parse(Path.GetFileName(proc)), int.Parse(File.ReadAllText(proc + "/stat").Split(')').Last().Split(' ')[2])); }
+                catch (Exception) { return null; }
+            }).Where(t => t != null).ToList();
+            for (int i = 0; i < pids.Count; i++)
+                pids.AddRange(parents.Where(t => t.Item2 == pids[i]).Select(t => t.Item1));
+            Kill(pids);
         }
 
         /// <summary>Polls until the condition holds, or fails after the given seconds.</summary>

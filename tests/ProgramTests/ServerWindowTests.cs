@@ -23,7 +23,7 @@ namespace ProgramTests
 
         public ServerWindowTests()
         {
-            Programs.KillAll("IP_DataReceiver");
+            Programs.KillAll("IP_DataReceiver", dir);
             Programs.CopyBin(dir, "language");
         }
 
@@ -34,7 +34,7 @@ namespace ProgramTests
                 server.Kill();
                 server.WaitForExit(5000);
             }
-            Programs.KillAll("IP_DataReceiver");
+            Programs.KillAll("IP_DataReceiver", dir);
             Directory.Delete(dir, true);
         }
 

@@ -32,7 +32,7 @@ namespace ProgramTests
             }
             finally
             {
-                Programs.StopWebServer();
+                Programs.StopWebServer(Programs.BinDir);
                 if (saved == null) File.Delete(ini); else File.WriteAllText(ini, saved);
             }
         }

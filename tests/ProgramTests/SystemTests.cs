@@ -40,7 +40,7 @@ namespace ProgramTests
         public void Dispose()
         {
             foreach (string name in new[] { "monitor", "IP_DataReceiver", "WELLARENAnalyzer" })
-                Programs.KillAll(name);
+                Programs.KillAll(name, bin);
             Directory.Delete(root, true);
         }
 
@@ -48,14 +48,14 @@ namespace ProgramTests
         public void TheWatchdogStartsBothProgramsAndRestartsAKilledOne()
         {
             Programs.Start("monitor.exe", bin);
-            Programs.WaitFor(() => Programs.Pids("IP_DataReceiver").Length == 1 && Programs.Pids("WELLARENAnalyzer").Length == 1, 20, "both programs");
-            int server = Programs.Pids("IP_DataReceiver")[0], analyzer = Programs.Pids("WELLARENAnalyzer")[0];
+            Programs.WaitFor(() => Programs.Pids("IP_DataReceiver", bin).Length == 1 && Programs.Pids("WELLARENAnalyzer", bin).Length == 1, 20, "both programs");
+            int server = Programs.Pids("IP_DataReceiver", bin)[0], analyzer = Programs.Pids("WELLARENAnalyzer", bin)[0];
             Process.GetProcessById(server).Kill();
-            Programs.WaitFor(() => Programs.Pids("IP_DataReceiver").Any(pid => pid != server), 15, "the server's restart");
+            Programs.WaitFor(() => Programs.Pids("IP_DataReceiver", bin).Any(pid => pid != server), 15, "the server's restart");
             // A further pass of the loop starts nothing while both run.
             Thread.Sleep(11000);
-            Assert.Single(Programs.Pids("IP_DataReceiver"));
-            Assert.Equal(new[] { analyzer }, Programs.Pids("WELLARENAnalyzer"));
+            Assert.Single(Programs.Pids("IP_DataReceiver", bin));
+            Assert.Equal(new[] { analyzer }, Programs.Pids("WELLARENAnalyzer", bin));
         }
 
         [Fact]

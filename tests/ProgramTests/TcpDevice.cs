@@ -32,7 +32,7 @@ namespace ProgramTests
 
         public void Start()
         {
-            Programs.KillAll("IP_DataReceiver");
+            Programs.KillAll("IP_DataReceiver", Dir);
             server = Programs.Start("IP_DataReceiver.exe", Dir);
             Programs.WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == Port), 30, "the TCP listener");
         }

@@ -163,7 +163,7 @@ namespace ProgramTests
                 }
                 finally
                 {
-                    Programs.StopWebServer();
+                    Programs.StopWebServer(server.Dir);
                 }
             }
         }
