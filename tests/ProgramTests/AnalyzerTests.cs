@@ -20,11 +20,11 @@ namespace ProgramTests
         readonly string savedIni = File.Exists(Ini) ? File.ReadAllText(Ini) : null;
         readonly byte[] savedMain = File.ReadAllBytes(MainDb);
         readonly string back = Path.Combine(Path.GetTempPath(), "analyzer-back-" + Guid.NewGuid().ToString("N"));
-        Process app, wm;
+        Process app, wm, tray;
 
         public AnalyzerTests()
         {
-            Programs.KillAll("WELLARENAnalyzer");
+            Programs.KillAll("WELLARENAnalyzer", Programs.BinDir);
             foreach (string dir in new[] { "TextRec", "BackBIN" })
                 Directory.CreateDirectory(Path.Combine(Programs.BinDir, dir));
             WriteIni("23:30");
@@ -41,6 +41,7 @@ namespace ProgramTests
         {
             Stop(app);
             Stop(wm);
+            Stop(tray);
             File.WriteAllBytes(MainDb, savedMain);
             if (savedIni == null) File.Delete(Ini); else File.WriteAllText(Ini, savedIni);
             File.Delete(CoDb);
@@ -186,25 +187,49 @@ namespace ProgramTests
         [Fact]
         public void TheTrayIconRestoresTheMinimizedWindow()
         {
-            // A window manager with a system tray, as the desktop has.
-            wm = Process.Start(new ProcessStartInfo("icewm") { UseShellExecute = false });
+            // A desktop with a system tray: icewm without its task bar, whose tray drops an icon that is
+            // shown a second time, and trayer as the tray.
+            string config = Path.Combine(back, "icewm");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "preferences"), "ShowTaskBar=0\n");
+            var icewm = new ProcessStartInfo("icewm") { UseShellExecute = false };
+            icewm.EnvironmentVariables["ICEWM_PRIVCFG"] = config;
+            wm = Process.Start(icewm);
+            tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left --widthtype pixel --width 24 --height 24") { UseShellExecute = false });
             Thread.Sleep(2000);
             StartAnalyzer();
-            Programs.Run("xdotool", "windowminimize " + Window("Analyzer.Stand"));
-            Programs.WaitFor(() => Window("Analyzer.Stand") == "", 10, "the window to hide");
-            Click("^SystemTray$", 12, 12);
-            Programs.WaitFor(() => Window("Analyzer.Stand") != "", 10, "the window back");
+            for (int round = 0; round < 2; round++)
+            {
+                Programs.Run("xdotool", "windowminimize " + Window("Analyzer.Stand"));
+                Programs.WaitFor(() => Window("Analyzer.Stand") == "", 10, "the window to hide");
+                Thread.Sleep(1000); // the icon's docking in the tray
+                Click("^panel$", 12, 12);
+                Programs.WaitFor(() => Window("Analyzer.Stand") != "", 10, "the window back");
+                // The service still runs.
+                Drop("TESTCO_" + round + ".Rec", Plain("0000A1B2C3D4 " + D + " 08:30:00"));
+                Programs.WaitFor(() => In("RecBack", "TESTCO_" + round + ".Rec"), 20, "the file in RecBack");
+            }
         }
 
         [Fact]
         public void AFileThatFailsGoesToErrRec()
         {
-            // A download marker in the middle of the data is not a "tag time" line.
-            Drop("TESTCO_1.Rec", Plain("0000A1B2C3D4 " + D + " 08:30:00", "Lockstate=0", "0000A1B2C3D4 " + D + " 08:31:00"));
+            Drop("TESTCO_1.Rec", Plain("0000A1B2C3D4 " + D + " 08:30:00").Replace("TagIDLen=12", "TagIDLen=twelve"));
             StartAnalyzer();
             Programs.WaitFor(() => In("ErrRec", "TESTCO_1.Rec"), 20, "the file in ErrRec");
             Assert.False(In("TextRec", "TESTCO_1.Rec") || In("RecBack", "TESTCO_1.Rec"));
             Assert.Equal("0", Sql(CoDb, "SELECT count(*) FROM tbl_record"));
+        }
+
+        [Fact]
+        public void ADownloadMarkerAmidTheDataIsPassedOver()
+        {
+            // 001 writes a Download_Time and a Lockstate line at each download marker of a device's log.
+            Drop("TESTCO_1.Rec", Plain("0000A1B2C3D4 " + D + " 08:30:00", "Download_Time=" + D + " 08:35:00", "Lockstate=0",
+                "0000A1B2C3D4 " + D + " 08:40:00"));
+            StartAnalyzer();
+            Programs.WaitFor(() => In("RecBack", "TESTCO_1.Rec"), 20, "the file in RecBack");
+            Assert.Equal(D + " 08:30:00\n" + D + " 08:40:00", Sql(CoDb, "SELECT scan_time FROM tbl_record ORDER BY scan_time"));
         }
 
         [Fact]

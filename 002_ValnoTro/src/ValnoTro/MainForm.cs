@@ -51,6 +51,8 @@ namespace ValnoTro
         private void MainForm_Load(object sender, EventArgs e)
         {
             this.Text = "WELLAREN Analyzer(Stand) " + Application.ProductVersion.ToString();
+            // Mono raises Load again whenever ShowInTaskbar re-creates the window; Windows raises it once.
+            this.Load -= new System.EventHandler(this.MainForm_Load);
             this.nicon.Click += new EventHandler(nicon_Click);
             this.SizeChanged += new System.EventHandler(this.Form1_SizeChanged);
 
@@ -1418,7 +1420,8 @@ namespace ValnoTro
                         // 从第11行开始是扫描数据
                         for (int i = 10; i < fileNamepath.Length; i++)
                         {
-                            if (!string.IsNullOrEmpty(fileNamepath[i]))
+                            // A line no longer than a tag, such as a download marker's Lockstate=0, holds no time.
+                            if (!string.IsNullOrEmpty(fileNamepath[i]) && fileNamepath[i].Length > tagLength)
                             {
                                 info = fileNamepath[i].Substring(0, tagLength);
                                 timestamp = fileNamepath[i].Substring(tagLength + 1, fileNamepath[i].Length - tagLength - 1);
@@ -2736,7 +2739,8 @@ namespace ValnoTro
         #region private void nicon_Click(object sender, EventArgs e)
         private void nicon_Click(object sender, EventArgs e)
         {
-            if (this.WindowState == FormWindowState.Minimized)
+            // Hidden from the taskbar means minimized to the tray: Mono reports a window that ShowInTaskbar re-created while minimized as Normal.
+            if (this.WindowState == FormWindowState.Minimized || !ShowInTaskbar)
             {
                 this.WindowState = FormWindowState.Normal;
                 nicon.Visible = false;
