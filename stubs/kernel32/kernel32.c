@@ -10,6 +10,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <unistd.h>
 
 static char *unix_path(const char *path)
 {
@@ -124,7 +125,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
                               const char *filePath)
 {
     size_t fsize = 0, n;
-    char *data = read_all(filePath, &fsize), **lines = NULL, *local;
+    char *data = read_all(filePath, &fsize), **lines = NULL, *local, *tmp;
     int count = 0, i, in_section = 0, section_end = -1, key_line = -1;
     const char *name;
     FILE *f;
@@ -150,10 +151,15 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
             if ((name = section_of(lines[i], &n)) != NULL && same_name(name, n, section))
                 section_end = i;
 
+    /* Written beside the file and renamed over it, so that a reader in another process sees the
+       old file or the new one, never a half-written one. */
     local = unix_path(filePath);
-    f = fopen(local, "wb");
-    free(local);
+    tmp = malloc(strlen(local) + 16);
+    sprintf(tmp, "%s.%d", local, (int)getpid());
+    f = fopen(tmp, "wb");
     if (f == NULL) {
+        free(tmp);
+        free(local);
         free(lines);
         free(data);
         return 0;
@@ -173,6 +179,9 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
         fprintf(f, "[%.*s]\r\n%s=%s\r\n", (int)n, name, key, val);
     }
     fclose(f);
+    rename(tmp, local);
+    free(tmp);
+    free(local);
     free(lines);
     free(data);
     return 1;
