@@ -70,7 +70,8 @@ namespace ProgramTests
                 catch (WebException) { return false; }
             }, 30, "the upload");
             Programs.WaitFor(() => AnalyzerTests.Sql(companyDb, "SELECT count(*) FROM tbl_record WHERE button_id='123456789ABC'") == "1", 60, "the record in acme.db");
-            Assert.Single(Directory.GetFiles(Path.Combine(bin, "RecBack"), "ACME_*.Rec"));
+            // The file moves to RecBack once its records are in.
+            Programs.WaitFor(() => Directory.Exists(Path.Combine(bin, "RecBack")) && Directory.GetFiles(Path.Combine(bin, "RecBack"), "ACME_*.Rec").Length == 1, 10, "the file in RecBack");
             Assert.Empty(Directory.GetFiles(Path.Combine(bin, "TextRec")));
         }
     }
