@@ -121,6 +121,8 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     return (int)n;
 }
 
+static int serial;
+
 int WritePrivateProfileString(const char *section, const char *key, const char *val,
                               const char *filePath)
 {
@@ -151,11 +153,11 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
             if ((name = section_of(lines[i], &n)) != NULL && same_name(name, n, section))
                 section_end = i;
 
-    /* Written beside the file and renamed over it, so that a reader in another process sees the
-       old file or the new one, never a half-written one. */
+    /* Written beside the file, under a name of this call's own, and renamed over it, so that a
+       reader sees the old file or the new one, never a half-written one. */
     local = unix_path(filePath);
-    tmp = malloc(strlen(local) + 16);
-    sprintf(tmp, "%s.%d", local, (int)getpid());
+    tmp = malloc(strlen(local) + 32);
+    sprintf(tmp, "%s.%d.%d", local, (int)getpid(), __sync_fetch_and_add(&serial, 1));
     f = fopen(tmp, "wb");
     if (f == NULL) {
         free(tmp);
