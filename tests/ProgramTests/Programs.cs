@@ -118,6 +118,8 @@ namespace ProgramTests
             for (int i = 0; i < pids.Count; i++)
                 pids.AddRange(parents.Where(t => t.Item2 == pids[i]).Select(t => t.Item1));
             Kill(pids);
+            // Killed, lighttpd leaves its pid file, whose number another process may take later.
+            File.Delete(pidFile);
         }
 
         /// <summary>Polls until the condition holds, or fails after the given seconds.</summary>
