@@ -85,8 +85,7 @@ namespace ProgramTests
         /// <summary>Starts the exe and waits for its window and for the plan that the start on load makes.</summary>
         void StartAnalyzer()
         {
-            app = Programs.Start("WELLARENAnalyzer.exe");
-            Programs.WaitFor(() => Window("Analyzer.Stand") != "" && Sql(CoDb, "SELECT count(*) FROM tbl_sch_chk") != "0", 30, "the start");
+            app = Programs.StartUntil("WELLARENAnalyzer.exe", null, () => Window("Analyzer.Stand") != "" && Sql(CoDb, "SELECT count(*) FROM tbl_sch_chk") != "0", "the start");
             Thread.Sleep(1000);
         }
 

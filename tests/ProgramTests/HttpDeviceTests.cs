@@ -173,8 +173,7 @@ namespace ProgramTests
         {
             File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\nNginxPort=" + WebPort +
                 "\r\nServer=http://127.0.0.1:" + WebPort + "\r\n" + options);
-            server = Programs.Start(Path.Combine(dir, "IP_DataReceiver.exe"), dir);
-            Programs.WaitFor(Listening, 30, "the HTTP listener");
+            server = Programs.StartUntil(Path.Combine(dir, "IP_DataReceiver.exe"), dir, Listening, "the HTTP listener");
         }
 
         static bool Listening()

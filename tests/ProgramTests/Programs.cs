@@ -30,6 +30,27 @@ namespace ProgramTests
             return Process.Start(info);
         }
 
+        /// <summary>Starts exe in workDir and waits until it is up. Under Mono a Windows Forms program now and
+        /// then fails while its first window is shown (an exception in Mono's X11 layout: the process dies, or
+        /// 001's first log line throws and ends its TCP listener; seen here once in some hundreds of starts), so
+        /// a copy that is not up in 30 s is ended and the program started once more.</summary>
+        public static Process StartUntil(string exe, string workDir, Func<bool> up, string what)
+        {
+            for (int start = 0; ; start++)
+            {
+                Process p = Start(exe, workDir);
+                try
+                {
+                    WaitFor(up, 30, what);
+                    return p;
+                }
+                catch (TimeoutException) when (start == 0)
+                {
+                    try { p.Kill(); p.WaitForExit(5000); } catch (Exception) { }
+                }
+            }
+        }
+
         /// <summary>Copies build/bin's files, without its settings, and the given sub folders into dir.</summary>
         public static void CopyBin(string dir, params string[] subFolders)
         {

@@ -139,8 +139,7 @@ namespace ProgramTests
         {
             Programs.WriteParameter(dir, ServerPort, fileNumber: 7);
             File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\n");
-            StartServer();
-            Programs.WaitFor(() => Listening(ServerPort), 30, "the start");
+            server = Programs.StartUntil(Path.Combine(dir, "IP_DataReceiver.exe"), dir, () => Listening(ServerPort), "the start");
             return Window("IP Data Receiver");
         }
 

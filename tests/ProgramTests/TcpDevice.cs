@@ -33,21 +33,7 @@ namespace ProgramTests
         public void Start()
         {
             Programs.KillAll("IP_DataReceiver", Dir);
-            // On the CI machine a start now and then never listens (seen twice, its cause not found
-            // here); that copy is ended and the server started once more.
-            for (int start = 0; ; start++)
-            {
-                server = Programs.Start("IP_DataReceiver.exe", Dir);
-                try
-                {
-                    Programs.WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == Port), 30, "the TCP listener");
-                    return;
-                }
-                catch (TimeoutException) when (start == 0)
-                {
-                    try { server.Kill(); server.WaitForExit(5000); } catch (Exception) { }
-                }
-            }
+            server = Programs.StartUntil("IP_DataReceiver.exe", Dir, () => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == Port), "the TCP listener");
         }
 
         /// <summary>The one file in the folder, once it is there and no longer growing.</summary>
