@@ -23,7 +23,6 @@ namespace ProgramTests
 
         public ServerWindowTests()
         {
-            Programs.KillAll("IP_DataReceiver", dir);
             Programs.CopyBin(dir, "language");
         }
 

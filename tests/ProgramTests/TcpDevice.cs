@@ -32,7 +32,6 @@ namespace ProgramTests
 
         public void Start()
         {
-            Programs.KillAll("IP_DataReceiver", Dir);
             server = Programs.StartUntil("IP_DataReceiver.exe", Dir, () => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == Port), "the TCP listener");
         }
 
