@@ -17,8 +17,8 @@ namespace IP_AcceptServer
         /// Decodes one uploaded bin file and writes .Rec text files. The first 144 bytes are the
         /// device header, then come 8-byte slots. A slot starting FF FF FB opens a new section, and
         /// each section that yields valid reads becomes its own file. The argument must be a
-        /// BINFile. The source file is deleted before decoding, so a failure after that point loses
-        /// it.
+        /// BINFile. The source file is deleted once it is decoded; a decoding that fails leaves a
+        /// copy of it in the error folder.
         /// </summary>
         private void AnalysisFilePath_HTTP(object objbinFile)
         {
@@ -80,8 +80,10 @@ namespace IP_AcceptServer
                 byUpRecord = null;
                 return;
             }
-            // Everything below works on the in-memory bytes, and the source is already gone.
-            File.Delete(binFile);
+            // Everything below works on the in-memory bytes. A failure copies the source to the
+            // error folder, and it is deleted after the decoding.
+            try
+            {
             VersionInfo versionInfo = new VersionInfo();
             versionInfo.Method = "UPLOAD";
             byte[] ip = new byte[16];
@@ -615,9 +617,7 @@ namespace IP_AcceptServer
                         default:
                             {
                                 devStandard.Append("unknowDevice");
-                                // The condition tests two different bytes: byte 7 for the range
-                                // and byte 14 for the non-zero check.
-                                if ((byUpRecord[i * 8 + 144 + 7] <= 6) && (byUpRecord[i * 8 + 144 + 7 + 7] > 0))
+                                if ((byUpRecord[i * 8 + 144 + 7] <= 6) && (byUpRecord[i * 8 + 144 + 7] > 0))
                                     bLen = (byte)(byUpRecord[i * 8 + 144 + 7] * 2);
                                 else
                                     bLen = 12;
@@ -818,11 +818,11 @@ namespace IP_AcceptServer
                                     {
                                         serialnum.Append(s[0]).Append(s[1]).Append(s[2]).Append(s[3]);    //v1 serial
                                     }
-                                    Regex regex = new Regex("^[0-9]");
+                                    Regex regex = new Regex("^[0-9]+$");
 
                                     // The hex text of byte 4 is read as a decimal month. A value
-                                    // whose text starts with a letter, such as "A1", falls back to
-                                    // the current month so the year stays this year.
+                                    // whose text holds a letter, such as "A1" or "1A", falls back
+                                    // to the current month so the year stays this year.
                                     if (regex.IsMatch(s[4].ToString()))
                                     {
                                         iPos = Convert.ToInt32(s[4]);
@@ -1054,14 +1054,12 @@ namespace IP_AcceptServer
                                 break;
                             }
                         default:
-                            // Substring(Length - 4) throws if the serial is shorter than 4
-                            // characters. Unlike the branch above, this one has no length guard.
-                            if ((guid.Substring((guid.Length - 4), 4) == "FFF8") || (strGuid == "FFFFFFFFFFF8") || (strGuid.Substring(0, 8) == "FFFFFFF8") || (!b_Lock))
+                            if (guid.EndsWith("FFF8", StringComparison.Ordinal) || (strGuid == "FFFFFFFFFFF8") || (strGuid.Substring(0, 8) == "FFFFFFF8") || (!b_Lock))
                             {
                                 outText.AppendLine("Download_Time=" + "20" + checktime);  //与上位机通讯的同时记录下载时间
                                 outText.AppendLine("Lockstate=" + "0");  //Open
                                 b_Lock = true;
-                                if ((guid.Substring((guid.Length - 4), 4) != "FFF8") && (strGuid.Substring(0, 4) != "FFF8"))
+                                if (!guid.EndsWith("FFF8", StringComparison.Ordinal) && (strGuid != "FFFFFFFFFFF8") && (strGuid.Substring(0, 8) != "FFFFFFF8"))
                                 {
                                     outText.AppendLine(serialnum + " " + "20" + checktime);
                                     recnums++;
@@ -1105,6 +1103,12 @@ namespace IP_AcceptServer
                 }
                 b_Company = false;
             }
+            }
+            catch (Exception)
+            {
+                File.Copy(binFile, HttpErrFiles + "\\" + filename[filename.Length - 1].ToString(), true);
+            }
+            File.Delete(binFile);
         }
 
     }

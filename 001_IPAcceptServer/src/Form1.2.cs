@@ -343,7 +343,7 @@ namespace IP_AcceptServer
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message);
+                    BeginInvoke(new MethodInvoker(() => MessageBox.Show(ex.Message)));
                     Invoke(new AddListItem(BackGroundLog), "", remote, ex.Message);
                 }
 
@@ -368,6 +368,7 @@ namespace IP_AcceptServer
                 zoneUTC = zone.ToUniversalTime(DateTime.Now);
                 String outputStr = "####,ERROR_CODE=2,DESCRIPTION=Receive data wrong,RECEIVED=0,UTC=" + zoneUTC.ToString("yyyy-MM-dd HH:mm:ss") + "," + ROMFILE + ",ALARM:" + device.ALARM;
                 Invoke(new AddListItem(BackGroundLog), "", remote, exceptionMessage + " Receive data wrong");
+                device.ALARM = "FFFF";
             }
             catch (Exception e)
             {
@@ -399,6 +400,8 @@ namespace IP_AcceptServer
                     Invoke(new AddListItem(BackGroundLog), "", remote, ex.Message);
                 }
                 Invoke(new AddListItem(BackGroundLog), "", remote, exceptionMessage + " Receive data wrong");
+                // A failed upload delivered no alarm, so none is confirmed.
+                device.ALARM = "FFFF";
             }
 
             if (device.ALARM != "FFFF")

@@ -290,6 +290,7 @@ namespace IP_AcceptServer
 							case "V6GPRSMA":
 							case "V6GPRSMB":
 							case "V6GPRS15":
+								break;
 							default:
 								package = Encoding.Default.GetBytes("$$$$");
 								response.ContentLength64 = package.Length;

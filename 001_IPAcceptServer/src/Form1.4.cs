@@ -93,10 +93,14 @@ namespace IP_AcceptServer
                 Array.Copy(sfs, 0, tdata, 0, 16);
                 v.IP = Encoding.ASCII.GetString(tdata).Trim('\0');
                 string[] si = v.IP.Split('.');
-                nfs[17] = Convert.ToByte(si[0]);
-                nfs[18] = Convert.ToByte(si[1]);
-                nfs[19] = Convert.ToByte(si[2]);
-                nfs[20] = Convert.ToByte(si[3]);
+                // An address that is not dotted IPv4 leaves the four bytes 0.
+                if (si.Length == 4)
+                {
+                    nfs[17] = Convert.ToByte(si[0]);
+                    nfs[18] = Convert.ToByte(si[1]);
+                    nfs[19] = Convert.ToByte(si[2]);
+                    nfs[20] = Convert.ToByte(si[3]);
+                }
                 tdata = new byte[16];
                 Array.Copy(sfs, 16, tdata, 0, 16);
                 v.IMEI = Encoding.ASCII.GetString(tdata).Trim('\0');

@@ -398,7 +398,7 @@ namespace IP_AcceptServer
             else
             {
                 //报警文件取得成功，删除
-                if (clientConn.AlarmFile != null)
+                if (clientConn.AlarmFile != null && clientConn.ReceiveBuffer[5] == 0)
                 {
                     string alarmPath = xmlPath + "\\ALARM\\" + clientConn.ClientName;
 
@@ -414,7 +414,8 @@ namespace IP_AcceptServer
                 // waiting for it.
                 Thread myThread = new Thread(NoticeToServerSendAlarmOK);
                 myThread.IsBackground = true;
-                myThread.Start(alarmData);
+                if (clientConn.ReceiveBuffer[5] == 0)
+                    myThread.Start(alarmData);
 
                 myMsg = null;
                 if (Sucess)

@@ -987,9 +987,8 @@ namespace IP_AcceptServer
                                             AddListItem DisplayItem3 = new AddListItem(BackGroundLog);
                                             this.Invoke(DisplayItem3, new object[] { td.SendCommandErr, clientConn.IP, ec.Message });
                                             // A socket error while draining, with one of the
-                                            // listed disconnect codes, ends the session. The loop
-                                            // still goes on to its second attempt with
-                                            // OKAndContinue false.
+                                            // listed disconnect codes, ends the session and the
+                                            // resend loop.
                                             if ((ec.InnerException != null) && (ec.InnerException.GetType().Name == "SocketException"))
                                             {
                                                 SocketException socketException = (SocketException)ec.InnerException;
@@ -1007,6 +1006,10 @@ namespace IP_AcceptServer
                                                         break;
                                                     default:
                                                         break;
+                                                }
+                                                if (OKAndContinue == false)
+                                                {
+                                                    break;
                                                 }
                                             }
                                         }

@@ -275,7 +275,7 @@ namespace IP_AcceptServer
             clientConn.FrameLen = (ushort)(clientConn.ReceiveBuffer[2] * 256 + clientConn.ReceiveBuffer[3]); //数据包数量
             clientConn.FrameNum = clientConn.ReceiveBuffer[4];  //帧编号
 
-            if (clientConn.FrameLen > clientConn.ReceiveBuffer.Length)  //如果数据包数量大于ClientConn.ReceiveBuffer时候
+            if (clientConn.FrameLen + 6 > clientConn.ReceiveBuffer.Length)  //如果数据包数量大于ClientConn.ReceiveBuffer时候
             {
                 try//取走缓冲区数据
                 {
@@ -581,7 +581,7 @@ namespace IP_AcceptServer
             if (sent)
             {
                 int count = 0, totalcount = 0;
-                cmdbuf1 = new byte[50];
+                cmdbuf1 = new byte[56];
                 bool readOk = false;
                 try
                 {
@@ -597,8 +597,8 @@ namespace IP_AcceptServer
                     && cmdbuf1[0] == 0xd2 && (byte)(cmdbuf1[0] + cmdbuf1[1]) == 0xff)
                 {
                     int instrlen = (ushort)(cmdbuf1[2] * 256 + cmdbuf1[3]);
-                    // Only short replies are drained, because cmdbuf1 holds 50 bytes and the
-                    // header already uses 5 of them.
+                    // Only short replies are drained: cmdbuf1 holds the 5-byte header, up to 50
+                    // bytes and the checksum.
                     if (instrlen <= 50)
                     {
                         try
@@ -954,7 +954,7 @@ namespace IP_AcceptServer
                         {
                             if (arr[4].Remove(0, 1) == ModelType)
                             {
-                                if (arr[5].Replace(".Rom", "").Remove(0, 1) == UType)
+                                if (Path.GetFileNameWithoutExtension(arr[5]).Remove(0, 1) == UType)
                                 {
                                     // The device's version byte is written as two hex digits and
                                     // then parsed as decimal. For example, 0x12 becomes 12. A file

@@ -16,8 +16,8 @@ namespace IP_AcceptServer
     {
         /// <summary>
         /// Decodes one uploaded reader file, given as a BINFile, into one or more text .Rec files.
-        /// The file is read whole into memory. It is then deleted, or moved to the error folder
-        /// when it is too short. Each FF FF FB header found in the body starts a new group of
+        /// The file is read whole into memory. It is deleted once decoded, or moved to the error
+        /// folder when it is too short or its decoding fails. Each FF FF FB header found in the body starts a new group of
         /// records. Each group is written to its own .Rec file when the next header arrives, and
         /// the last group is written after the loop.
         /// </summary>
@@ -192,10 +192,10 @@ namespace IP_AcceptServer
                     }
                     else
                     {
-                        // The upload is deleted before decoding starts. From here on the data
-                        // exists only in buffer, so an exception later in this method loses the
-                        // file's contents.
-                        File.Delete(binFile);
+                        // The upload is deleted once it is decoded. An exception while decoding
+                        // closes the open .Rec file and copies the upload to the error folder.
+                        try
+                        {
                         ipBuilder.Remove(0, ipBuilder.Length);
                         // Header bytes 0x11 to 0x14 hold the sender's IPv4 address in dotted
                         // order. It is written to every group header as FromIP.
@@ -1192,7 +1192,7 @@ namespace IP_AcceptServer
                                             msg.AppendLine("Download_Time=20" + timeBuilder.ToString());
                                             msg.AppendLine("Lockstate=0");
                                             downloadTimeWritten = true;
-                                            if (!tagId.EndsWith("FFF8", StringComparison.Ordinal) && (firstHex.Substring(0, 4) != "FFF8"))
+                                            if (!tagId.EndsWith("FFF8", StringComparison.Ordinal) && (firstHex != "FFFFFFFFFFF8") && (firstHex.Substring(0, 8) != "FFFFFFF8"))
                                             {
                                                 msg.AppendLine(tagId + " 20" + timeBuilder.ToString());
                                                 recordCount++;
@@ -1243,6 +1243,16 @@ namespace IP_AcceptServer
                             }
                             hadInvalidChars = false;
                         }
+                        }
+                        catch (Exception)
+                        {
+                            if (writer != null)
+                            {
+                                writer.Dispose();
+                            }
+                            File.Copy(binFile, this.HttpErrFiles + @"\" + pathParts[pathParts.Length - 1].ToString(), true);
+                        }
+                        File.Delete(binFile);
                     }
                 }
             }

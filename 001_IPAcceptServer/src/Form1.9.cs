@@ -66,7 +66,10 @@ namespace IP_AcceptServer
 
                 #region 解析VersionInfo
 
-                File.Delete(binFile);
+                // The upload is deleted once it is decoded; a decoding that fails copies it to the
+                // error folder.
+                try
+                {
                 byte[] tmp = new byte[2];
                 StringBuilder fileName = new StringBuilder();
                 VersionInfo vInfo = new VersionInfo();
@@ -390,6 +393,12 @@ namespace IP_AcceptServer
                                 rt.Remove(0, rt.Length);
                                 string GPSData = System.Text.Encoding.ASCII.GetString(Temp);
                                 string TimeDate = GPSData.Trim('\0');
+                                // A time field shorter than the 14 characters read below is skipped.
+                                if (TimeDate.Length < 14)
+                                {
+                                    i += 10;
+                                    continue;
+                                }
                                 string GPSTime = string.Format("{0}-{1}-{2} {3}:{4}:{5}"
                                     , TimeDate.Substring(00, 2), TimeDate.Substring(02, 2),
                                     TimeDate.Substring(04, 2), TimeDate.Substring(06, 2),
@@ -411,7 +420,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 10;
                                     continue;
@@ -491,6 +500,12 @@ namespace IP_AcceptServer
                                 rt.Remove(0, rt.Length);
                                 string GPSData = System.Text.Encoding.ASCII.GetString(Temp);
                                 string TimeDate = GPSData.Trim('\0');
+                                // A time field shorter than the 14 characters read below is skipped.
+                                if (TimeDate.Length < 14)
+                                {
+                                    i += 6;
+                                    continue;
+                                }
                                 string GPSTime = string.Format("{0}-{1}-{2} {3}:{4}:{5}"
                                     , TimeDate.Substring(00, 2), TimeDate.Substring(02, 2),
                                     TimeDate.Substring(04, 2), TimeDate.Substring(06, 2),
@@ -512,7 +527,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 6;
                                     continue;
@@ -610,7 +625,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 10;
                                     continue;
@@ -722,7 +737,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 6;
                                     continue;
@@ -827,7 +842,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 10;
                                     continue;
@@ -951,7 +966,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 6;
                                     continue;
@@ -1056,7 +1071,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 10;
                                     continue;
@@ -1178,7 +1193,7 @@ namespace IP_AcceptServer
 
                                 string[] aryGprmc = strGprmc.Split(',');
 
-                                if (aryGprmc[2] != "A")
+                                if (aryGprmc.Length < 10 || aryGprmc[2] != "A")
                                 {
                                     i += 6;
                                     continue;
@@ -1286,6 +1301,12 @@ namespace IP_AcceptServer
 
                     #endregion
                 }
+                }
+                catch (Exception)
+                {
+                    File.Copy(binFile, HttpErrFiles + "\\" + AnalysisFinishFilePath[AnalysisFinishFilePath.Length - 1].ToString(), true);
+                }
+                File.Delete(binFile);
             }
         }
         #endregion

@@ -384,7 +384,7 @@ namespace IP_AcceptServer
                 trHttpListener = new Thread(new ParameterizedThreadStart(HttpUploadListening));
                 trHttpListener.Name = "HttpListener upload  ";
                 trHttpListener.IsBackground = true;
-                trHttpListener.Start(tmpUri + "UPLOAD/");
+                trHttpListener.Start("http://" + tmpIP1[0].ToString() + ":" + tmpMsgHTTP + "/UPLOAD/");
 
                 trHttpListener = new Thread(new ParameterizedThreadStart(HttpUpdateListening));
                 trHttpListener.Name = "HttpListener update ";

@@ -417,9 +417,9 @@ namespace IP_AcceptServer
                     // box. The file therefore ends up holding exactly the current list, in list
                     // order.
                     XmlNodeList nodelist2 = xmlNode2.SelectNodes("ServerPort");
-                    foreach (XmlNode xmlNode1 in nodelist2)
+                    for (int i = nodelist2.Count - 1; i >= 0; i--)
                     {
-                        xmlNode2.RemoveChild(xmlNode1);
+                        xmlNode2.RemoveChild(nodelist2[i]);
                     }
                     for (int i = 0; i < tbSelIPPort.Items.Count; i++)
                     {
@@ -507,9 +507,9 @@ namespace IP_AcceptServer
         private bool check()
         {
             // Rules are tested in order and only the first failure is reported and highlighted in
-            // pink. Numeric fields must parse as int and stay within their upper bounds:
-            // connections 100, accept time 120, no-data time 600. For example, "abc" or "101" in
-            // the connection box fails.
+            // pink. Numeric fields must parse as int, be at least 1 and stay within their upper
+            // bounds: connections 100, accept time 120, no-data time 600. For example, "abc", "0"
+            // or "101" in the connection box fails.
             int number;
             if (tbSelIPPort.Items.Count == 0)
             {
@@ -518,21 +518,21 @@ namespace IP_AcceptServer
                 tbSelIPPort.BackColor = System.Drawing.Color.Pink;
                 return false;
             }
-            else if (isNull(tbMaxConnCount.Text) || !int.TryParse(tbMaxConnCount.Text, out number) || number > 100)
+            else if (isNull(tbMaxConnCount.Text) || !int.TryParse(tbMaxConnCount.Text, out number) || number < 1 || number > 100)
             {
                 tbMaxConnCount.BackColor = System.Drawing.Color.Pink;
                 MessageBox.Show(tdTemp.ParamMsgMaxConnCount);
                 tbMaxConnCount.Focus();
                 return false;
             }
-            else if (isNull(tbMaxAcceptTime.Text) || !int.TryParse(tbMaxAcceptTime.Text, out number) || number > 120)
+            else if (isNull(tbMaxAcceptTime.Text) || !int.TryParse(tbMaxAcceptTime.Text, out number) || number < 1 || number > 120)
             {
                 tbMaxAcceptTime.BackColor = System.Drawing.Color.Pink;
                 MessageBox.Show(tdTemp.ParamMsgAcceptTime);
                 tbMaxAcceptTime.Focus();
                 return false;
             }
-            else if (isNull(tbMaxNoDataTime.Text) || !int.TryParse(tbMaxNoDataTime.Text, out number) || number > 600)
+            else if (isNull(tbMaxNoDataTime.Text) || !int.TryParse(tbMaxNoDataTime.Text, out number) || number < 1 || number > 600)
             {
                 tbMaxNoDataTime.BackColor = System.Drawing.Color.Pink;
                 MessageBox.Show(tdTemp.ParamMsgNotDataTime);
@@ -716,8 +716,8 @@ namespace IP_AcceptServer
         /// <param name="e">事件的参数。</param>
         private void btCom_Click(object sender, EventArgs e)
         {
-            // Both an IP and a port are required. Nothing prevents adding the same IP:port pair
-            // twice.
+            // Both an IP and a port up to 65535 are required. Nothing prevents adding the same
+            // IP:port pair twice.
             if (string.IsNullOrEmpty(tbSelServerIP.Text))
             {
                 MessageBox.Show(tdTemp.SelIp);
@@ -725,7 +725,7 @@ namespace IP_AcceptServer
                 tbSelServerIP.BackColor = System.Drawing.Color.Pink;
                 return;
             }
-            if (string.IsNullOrEmpty(tbPort.Text))
+            if (string.IsNullOrEmpty(tbPort.Text) || !ushort.TryParse(tbPort.Text, out ushort port))
             {
                 MessageBox.Show(tdTemp.ParamMsgPort);
                 tbPort.Focus();

@@ -15,7 +15,7 @@ namespace ProgramTests
     /// </summary>
     public class HttpDeviceTests : IDisposable
     {
-        const int HttpPort = 51912, WebPort = 51913;
+        const int HttpPort = 51912, WebPort = 51913, UploadPort = 51914;
         readonly string dir = Path.Combine(Path.GetTempPath(), "httpdevice-" + Guid.NewGuid().ToString("N"));
         Process server;
 
@@ -117,9 +117,12 @@ namespace ProgramTests
         {
             byte[] image = Image(0x49, 0x0A);
             File.WriteAllBytes(Rom("H01_F11_U02_MEC20"), Shuffled(image, true));
+            File.WriteAllBytes(Rom("H01_F11_U00_MEC20", "IPDL-II-3G"), Shuffled(image, true));
             Start();
             Assert.Contains(",HARDWARE=1,FIRMWARE=11,USERTYPE=02,MODULE=EC20,ROMFILE=2000,", Upload(Frame("IP2GPRS", 1, 1, 0x10, Group)));
             Assert.Equal(Encoding.ASCII.GetBytes("####").Concat(image), Post("UPDATE", Frame("IP2GPRS", 1, 1, 0x10, new byte[0])));
+            // A model that the image's signature is not checked for.
+            Assert.Equal(Encoding.ASCII.GetBytes("####").Concat(image), Post("UPDATE", Frame("IP23G", 1, 1, 0x10, new byte[0])));
         }
 
         [Fact]
@@ -156,6 +159,42 @@ namespace ProgramTests
         }
 
         [Fact]
+        public void RecordsThatDoNotDecodeAreSkippedAndTheRestKept()
+        {
+            Start();
+            // A VL2 section (reader RDR00001): a month byte 1A, then month 01; a V31 section of one
+            // antenna (a 2-character tag): a record and a marker record.
+            Upload(Frame("IP2GPRS", 1, 1, 0x10, Hex("FFFFFB0501010100" + "5244523030303031" + "01A1B2C31A060708" + "01A1B2C301060708"
+                + "FFFFFB0B01010106000000001234002A" + "123456789ABC24050607080900000000" + "FFFFFFFFFFF824050607081000000000")));
+            string text = null;
+            Programs.WaitFor(() => Files("TextRec").Length == 2 && (text = string.Concat(Files("TextRec").Select(File.ReadAllText))).Split(new[] { "\n\n" }, 0).Length == 3, 30, "the records");
+            Assert.Contains("\nRecords=1\nDownload_Time=" + DateTime.Now.Year + "-01-06 07:08:01\nLockstate=0\n00A1B2C3 " + DateTime.Now.Year + "-01-06 07:08:01\n", text);
+            Assert.Contains("\nRecords=1\nDownload_Time=2024-05-06 07:08:09\nLockstate=0\nBC 2024-05-06 07:08:09\nDownload_Time=2024-05-06 07:08:10\nLockstate=0\n\n", text);
+            // V9: a GPS record with no time, one with an empty sentence, and a plain record.
+            byte[] gps = new byte[176], noFix = new byte[176];
+            gps[0] = noFix[0] = 0x47;
+            Encoding.ASCII.GetBytes("24050607080900").CopyTo(noFix, 1);
+            Upload(V9(gps.Concat(noFix).Concat(Hex("01112233445566240506070809000000")).ToArray(), 0));
+            Programs.WaitFor(() => Files("TextRec").Length == 3, 30, "the V9 records");
+            Programs.WaitFor(() => (text = File.ReadAllText(Files("TextRec").Single(f => File.ReadAllText(f).StartsWith("Type=V9")))).EndsWith("\n\n"), 10, "the V9 file");
+            Assert.Contains("\nRecords=1\n", text);
+            Assert.EndsWith("\n01,112233445566,2024-05-06 07:08:09\n\n", text);
+        }
+
+        [Fact]
+        public void AFailedDecodingLeavesTheUploadInHttpErrFiles()
+        {
+            Start();
+            Directory.Delete(Path.Combine(dir, "TextRec"));
+            Upload(Frame("IP2GPRS", 1, 1, 0x10, Group));
+            Single("HttpErrFiles", "IPDL-II-GPRS_*.BIN");
+            Upload(V9(Hex("01112233445566240506070809000000"), 0));
+            Single("HttpErrFiles", "V9_*.BIN");
+            Assert.Empty(Files("HTTP_Data").Concat(Files("V9_Data")));
+            Assert.False(server.HasExited);
+        }
+
+        [Fact]
         public void TheConnectionLogCarriesTheLocation()
         {
             // qqwry.dat: first and last index at 8; one index (from 0.0.0.0) to the record at 15: end IP, country, area.
@@ -171,14 +210,14 @@ namespace ProgramTests
 
         void Start(string options = "")
         {
-            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\nNginxPort=" + WebPort +
+            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort=" + UploadPort + "\r\nHttpPort2=" + HttpPort + "\r\nNginxPort=" + WebPort +
                 "\r\nServer=http://127.0.0.1:" + WebPort + "\r\n" + options);
             server = Programs.StartUntil(Path.Combine(dir, "IP_DataReceiver.exe"), dir, Listening, "the HTTP listener");
         }
 
         static bool Listening()
         {
-            return File.ReadAllLines("/proc/net/tcp").Any(l => l.Contains(":" + HttpPort.ToString("X4") + " 00000000:0000 0A"));
+            return new[] { UploadPort, HttpPort }.All(port => File.ReadAllLines("/proc/net/tcp").Any(l => l.Contains(":" + port.ToString("X4") + " 00000000:0000 0A")));
         }
 
         /// <summary>Posts to /UPLOAD/ and returns the reply without its checksum, once the checksum is checked.</summary>
@@ -193,7 +232,7 @@ namespace ProgramTests
         static byte[] Post(string path, byte[] body)
         {
             using (var web = new WebClient())
-                return web.UploadData("http://127.0.0.1:" + HttpPort + "/" + path + "/", body);
+                return web.UploadData("http://127.0.0.1:" + (path == "UPLOAD" ? UploadPort : HttpPort) + "/" + path + "/", body);
         }
 
         /// <summary>A frame of IMEI 860000000000001, hardware 1, user type 0, module EC20, serial 0102-00042, company ACME.</summary>
@@ -208,6 +247,7 @@ namespace ProgramTests
             Encoding.ASCII.GetBytes("0102-00042").CopyTo(f, 48);
             f[65] = (byte)number;
             f[67] = (byte)count;
+            f[70] = (byte)(data.Length >> 8);
             f[71] = (byte)data.Length;
             Encoding.ASCII.GetBytes("ACME").CopyTo(f, 80);
             data.CopyTo(f, 128);
@@ -246,10 +286,10 @@ namespace ProgramTests
             return rom;
         }
 
-        string Rom(string versions)
+        string Rom(string versions, string device = "IPDL-II-GPRS")
         {
             Directory.CreateDirectory(Path.Combine(dir, "HttpFirmware"));
-            return Path.Combine(dir, "HttpFirmware", "IPDL-II-GPRS_" + versions + ".Rom");
+            return Path.Combine(dir, "HttpFirmware", device + "_" + versions + ".Rom");
         }
 
         /// <summary>The one decoded record file, once it is written.</summary>

@@ -17,7 +17,7 @@ namespace ProgramTests
     /// </summary>
     public class ServerWindowTests : IDisposable
     {
-        const int ServerPort = 51710, HttpPort = 51712;
+        const int ServerPort = 51710, HttpPort = 51712, UploadPort = 51713;
         readonly string dir = Path.Combine(Path.GetTempPath(), "serverwindow-" + Guid.NewGuid().ToString("N"));
         Process server;
 
@@ -82,12 +82,12 @@ namespace ProgramTests
         public void StartListensOnEveryPortAndCreatesTheFolders()
         {
             Programs.WriteParameter(dir, ServerPort, fileNumber: 7);
-            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\n");
+            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort=" + UploadPort + "\r\nHttpPort2=" + HttpPort + "\r\n");
             StartServer();
-            Programs.WaitFor(() => Listening(ServerPort) && Listening(HttpPort), 30, "the listeners");
-            Assert.StartsWith("####,ERROR_CODE=1,", Programs.Get("http://127.0.0.1:" + HttpPort + "/UPLOAD/"));
+            Programs.WaitFor(() => Listening(ServerPort) && Listening(UploadPort) && Listening(HttpPort), 30, "the listeners");
+            Assert.StartsWith("####,ERROR_CODE=1,", Programs.Get("http://127.0.0.1:" + UploadPort + "/UPLOAD/"));
             Assert.StartsWith("$$$$,ERROR_CODE=1", Programs.Get("http://127.0.0.1:" + HttpPort + "/UPDATE/"));
-            Assert.Equal("Web_WELLAREN_Port,80 Web_WELLAREN_Port,50001 Web_WELLAREN_Port,51712 IP_AcceptServer_WELLAREN_0,51710",
+            Assert.Equal("Web_WELLAREN_Port,80 Web_WELLAREN_Port,51713 Web_WELLAREN_Port,51712 IP_AcceptServer_WELLAREN_0,51710",
                 string.Join(" ", File.ReadAllLines(Path.Combine(dir, "NetFwOpenPorts.txt")).Select(l => l.Substring(0, l.LastIndexOf(',')))));
             Assert.Contains("ClientVersion=1.3.0.0", File.ReadAllText(Path.Combine(dir, "VsSrv.ini")));
             foreach (string folder in new[] { "BIN", "ErrRec", "ALARM", "TEMPBIN", "TextRec", "BackBIN", "log", "MergerPath", "HttpRecieving",
@@ -107,6 +107,21 @@ namespace ProgramTests
             Menu(main, "t");
             Programs.WaitFor(() => Regex.Matches(Log(), "Service stopped").Count == 2, 30, "the second stop");
             Assert.Equal(2, Regex.Matches(Log(), "Service started").Count);
+        }
+
+        [Fact]
+        public void ParameterSaveKeepsEachServerPortOnce()
+        {
+            string main = StartConfigured();
+            Menu(main, "t");
+            Programs.WaitFor(() => !Listening(ServerPort), 30, "the stop");
+            string xml = Path.Combine(dir, "parameter.xml"), port = "<ServerPort>127.0.0.1:" + ServerPort + "</ServerPort>";
+            File.WriteAllText(xml, File.ReadAllText(xml).Replace(port, port + port.Replace(":" + ServerPort, ":51711")));
+            Menu(main, "p");
+            Click(Window("Parameter"), 427, 341);                               // Save
+            Programs.WaitFor(() => Xdo("search --onlyvisible --name \"^Parameter$\"") == "", 30, "the dialog to close");
+            Assert.Equal(new[] { "127.0.0.1:" + ServerPort, "127.0.0.1:51711" },
+                Regex.Matches(File.ReadAllText(xml), "<ServerPort>(.*?)</ServerPort>").Cast<Match>().Select(m => m.Groups[1].Value));
         }
 
         [Fact]
@@ -137,7 +152,7 @@ namespace ProgramTests
         string StartConfigured()
         {
             Programs.WriteParameter(dir, ServerPort, fileNumber: 7);
-            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort2=" + HttpPort + "\r\n");
+            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort=" + UploadPort + "\r\nHttpPort2=" + HttpPort + "\r\n");
             server = Programs.StartUntil(Path.Combine(dir, "IP_DataReceiver.exe"), dir, () => Listening(ServerPort), "the start");
             return Window("IP Data Receiver");
         }

@@ -33,7 +33,7 @@ namespace ProgramTests
             AnalyzerTests.Sql(mainDb, "INSERT INTO tbl_company(id,name,db_name) VALUES(902,'ACME','acme');"
                 + "INSERT INTO tbl_user(company_id,type,role_id,db_name) VALUES(902,3,1,'acme');");
             File.WriteAllText(Path.Combine(bin, "VsSrv.ini"), "[Options]\r\nAutoPlan=23:30\r\nWELLARENBackup=" + root + "/back\r\n"
-                + "NginxPort=51923\r\nHttpPort2=51922\r\nServer=http://127.0.0.1:51923\r\n");
+                + "NginxPort=51923\r\nHttpPort=51922\r\nHttpPort2=51924\r\nServer=http://127.0.0.1:51923\r\n");
             Programs.WriteParameter(bin, 51920);
         }
 

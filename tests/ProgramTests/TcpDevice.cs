@@ -24,7 +24,7 @@ namespace ProgramTests
         {
             Programs.CopyBin(Dir, "language", "www");
             Programs.WriteParameter(Dir, Port, connCount, 5);
-            File.WriteAllText(At("VsSrv.ini"), "[Options]\r\nNginxPort=" + WebPort + "\r\nHttpPort2=" + FreePort() + "\r\nANALYSE_BIN=" + analyse
+            File.WriteAllText(At("VsSrv.ini"), "[Options]\r\nNginxPort=" + WebPort + "\r\nHttpPort=" + FreePort() + "\r\nHttpPort2=" + FreePort() + "\r\nANALYSE_BIN=" + analyse
                 + "\r\nNewBIN=0\r\nServer=http://127.0.0.1:" + WebPort + "\r\n");
         }
 

@@ -149,6 +149,10 @@ namespace ProgramTests
                     Directory.CreateDirectory(Path.GetDirectoryName(alarm));
                     File.WriteAllBytes(alarm, new byte[] { 1, 2, 3, 4 });
                     server.Start();
+                    // Refused (status 1) first: the file stays.
+                    using (var d = new TcpDevice(server.Port))
+                        d.Run(f => f[0] == 0xE1 ? TcpDevice.Frame(0xE1, f[4], 1) : Answer(f, Start, Start, null));
+                    Assert.True(File.Exists(alarm));
                     List<byte[]> got;
                     using (var d = new TcpDevice(server.Port))
                         got = d.Run(f => Answer(f, Start, Start, null));
@@ -165,6 +169,21 @@ namespace ProgramTests
                 {
                     Programs.StopWebServer(server.Dir);
                 }
+            }
+        }
+
+        [Fact]
+        public void AFailedDecodingLeavesTheDataInHttpErrFiles()
+        {
+            byte[] data = Records();
+            using (var server = new TcpServer())
+            {
+                server.Start();
+                Directory.Delete(server.At("TextRec"));
+                using (var d = new TcpDevice(server.Port))
+                    d.Run(f => Answer(f, Start, End, a => data[a - Start]));
+                Assert.Equal(data, File.ReadAllBytes(server.WaitFile("HttpErrFiles")).Skip(64));
+                Assert.Empty(Directory.GetFiles(server.At("BIN")));
             }
         }
 
@@ -253,13 +272,14 @@ namespace ProgramTests
             }
         }
 
-        /// <summary>A group marker of reader type 13 (reader 0A0B-00003), three records, then erased flash.</summary>
+        /// <summary>A group marker of reader type 13 (reader 0A0B-00003), three records, a download marker, then erased flash.</summary>
         static byte[] Records()
         {
             byte[] d = Enumerable.Repeat((byte)0xFF, 3 * UpLoad).ToArray();
             new byte[] { 0xFF, 0xFF, 0xFB, 13, 4, 0, 0, 0, 0, 0, 0, 0, 0x0A, 0x0B, 0x00, 0x03 }.CopyTo(d, 0);
             for (int r = 0; r < 3; r++)
                 new byte[] { 0, 0x11, 0x22, 0x33, (byte)(0x40 + r), 0x25, 0x01, 0x15, 0x10, (byte)(0x30 + r), 0, 0, 0, 0, 0, 0 }.CopyTo(d, 16 + 16 * r);
+            new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xF8, 0x25, 0x01, 0x15, 0x10, 0x33, 0, 0, 0, 0, 0 }.CopyTo(d, 64);
             return d;
         }
 
