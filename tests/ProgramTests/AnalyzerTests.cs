@@ -152,6 +152,13 @@ namespace ProgramTests
             Assert.Equal("2", Sql(copies[0], "SELECT count(*) FROM tbl_record"));
             Assert.Equal("1|" + D, Sql(CoDb, "SELECT (SELECT count(*) FROM tbl_record), latest_back_date FROM tbl_config"));
             Assert.False(File.Exists(old));
+            // A NULL vacuum_period prunes by its default of 3 months and is set to it; a restart backs up again.
+            ClickPicture();
+            Sql(CoDb, "UPDATE tbl_config SET vacuum_period=NULL, latest_back_date=date('now','-31 days');"
+                + "INSERT INTO tbl_record(scan_time) VALUES(datetime('now','-1 month'));");
+            ClickPicture();
+            Programs.WaitFor(() => Sql(CoDb, "SELECT latest_back_date FROM tbl_config") == D, 10, "the second backup");
+            Assert.Equal("2|3", Sql(CoDb, "SELECT (SELECT count(*) FROM tbl_record), vacuum_period FROM tbl_config"));
         }
 
         [Fact]

@@ -892,18 +892,19 @@ namespace ValnoTro
                             vacuumPeriod = sqlrdd.IsDBNull(2) ? 0 : sqlrdd.GetInt32(2);
                         }
                         sqlrdd.Close();
-                        // Zero defaults are written to the table. This run still uses the zero
-                        // values read above.
+                        // Zero defaults are written to the table. This run still uses a zero
+                        // backup interval, but prunes by the default 3 months.
                         if (backCycle == 0)
                         {
-                            sb1.Append("UPDATE tbl_config SET backCycle = 30;");
+                            backCycle = 3;
+                            sb1.Append("UPDATE tbl_config SET vacuum_period = 3;");
                             cmm.CommandText = sb1.ToString();
                             sb1.Remove(0, sb1.Length);
                             cmm.ExecuteNonQuery();
                         }
                         if (vacuumPeriod == 0)
                         {
-                            sb1.Append("UPDATE tbl_config SET vacuum_period = 3;");
+                            sb1.Append("UPDATE tbl_config SET backCycle = 30;");
                             cmm.CommandText = sb1.ToString();
                             sb1.Remove(0, sb1.Length);
                             cmm.ExecuteNonQuery();
