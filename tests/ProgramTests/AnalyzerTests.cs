@@ -225,6 +225,16 @@ namespace ProgramTests
             Programs.WaitFor(() => In("ErrRec", "TESTCO_1.Rec"), 20, "the file in ErrRec");
             Assert.False(In("TextRec", "TESTCO_1.Rec") || In("RecBack", "TESTCO_1.Rec"));
             Assert.Equal("0", Sql(CoDb, "SELECT count(*) FROM tbl_record"));
+            // So does one whose rows the DB refuses: in the temp table, or in tbl_record for a plain and a V9 file.
+            Sql(CoDb, "CREATE TRIGGER refuse BEFORE INSERT ON tbl_temp_record BEGIN SELECT RAISE(ABORT, 'refused'); END;");
+            Drop("TESTCO_2.Rec", Plain("0000A1B2C3D4 " + D + " 08:30:00"));
+            Programs.WaitFor(() => In("ErrRec", "TESTCO_2.Rec"), 20, "the temp table's refusal in ErrRec");
+            Sql(CoDb, "DROP TRIGGER refuse; CREATE TRIGGER refuse BEFORE INSERT ON tbl_record BEGIN SELECT RAISE(ABORT, 'refused'); END;");
+            Drop("TESTCO_3.Rec", "Type=V9\r\nReaderID=0A1B-00900\r\nFirmware=\r\nHardware=\r\nPurchase=\r\nDeadline=2099-12-31\r\nIMEI=\r\n"
+                + "Model=\r\nFromIP=127.0.0.1\r\nRecords=1\r\nDownload_Time=" + D + " 09:00:00\r\nUserType=0\r\n02,IMPACT," + D + " 08:40:00\r\n");
+            Drop("TESTCO_4.Rec", Plain("0000A1B2C3D4 " + D + " 08:30:00"));
+            Programs.WaitFor(() => In("ErrRec", "TESTCO_3.Rec") && In("ErrRec", "TESTCO_4.Rec"), 20, "tbl_record's refusals in ErrRec");
+            Assert.False(In("RecBack", "TESTCO_2.Rec") || In("RecBack", "TESTCO_3.Rec") || In("RecBack", "TESTCO_4.Rec"));
         }
 
         [Fact]

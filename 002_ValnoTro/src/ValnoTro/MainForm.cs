@@ -1505,6 +1505,7 @@ namespace ValnoTro
                         catch
                         {
                             tran.Rollback();
+                            throw;
                         }
                         finally
                         {
@@ -2234,6 +2235,7 @@ namespace ValnoTro
                                     {
                                         tran.Rollback();
                                         //文件解析失败
+                                        throw;
                                     }
                                     finally
                                     {
@@ -2412,6 +2414,7 @@ namespace ValnoTro
                         catch
                         {
                             tran.Rollback();
+                            throw;
                         }
                         finally
                         {
@@ -2596,7 +2599,8 @@ namespace ValnoTro
                 catch
                 {
                     // Any failure moves the file to ErrRec, overwriting a file of the same name,
-                    // so it is not retried.
+                    // so it is not retried. A V9 file its parser already moved to RecBack is taken
+                    // from there.
                     connMain.Close();
                     conn.Close();
                     lock (listName)
@@ -2611,8 +2615,9 @@ namespace ValnoTro
                         {
                             File.Delete(exePath + "\\ErrRec\\" + nametemp);
                         }
-                        File.Copy(fileName, exePath + "\\ErrRec\\" + nametemp, true);
-                        File.Delete(fileName);
+                        string source = File.Exists(fileName) ? fileName : exePath + "\\RecBack\\" + nametemp;
+                        File.Copy(source, exePath + "\\ErrRec\\" + nametemp, true);
+                        File.Delete(source);
                     }
                 }
             }
@@ -3400,6 +3405,7 @@ namespace ValnoTro
                     catch
                     {
                         tran.Rollback();
+                        throw;
                     }
                     finally
                     {
