@@ -634,11 +634,11 @@ namespace ValnoTro
                                     }
                                 }
 
-                                // Once latest_date has passed end_date, no window is produced, but
-                                // the day still counts.
+                                // Once the planned day has passed end_date, no window is produced,
+                                // but the day still counts.
                                 if (schs[k][19] != null)
                                 {
-                                    if (Convert.ToDateTime(schs[k][12]).Date > Convert.ToDateTime(schs[k][19]).Date)
+                                    if (date1 > Convert.ToDateTime(schs[k][19]).Date)
                                     {
                                         count++;
                                         continue;
@@ -749,6 +749,9 @@ namespace ValnoTro
                             catch
                             {
                                 tran.Rollback();
+                                // The rolled-back rows free their ids, so later ids are predicted anew.
+                                conn.Close();
+                                nextSeq = get_table_seq("tbl_sch_chk") + 1;
                             }
                             finally
                             {
@@ -976,6 +979,7 @@ namespace ValnoTro
                                 catch
                                 {
                                     tran.Rollback();
+                                    throw;
                                 }
                                 finally
                                 {
@@ -984,10 +988,14 @@ namespace ValnoTro
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         conn.Close();
                         // 数据库出现异常
+                        using (StreamWriter sw = File.AppendText(exePath + "\\errLog.txt"))
+                        {
+                            sw.WriteLine(DateTime.Now + "   " + connList[j] + "  备份数据库:" + ex.Message);
+                        }
                     }
                 }
                 // Files in BackBIN and RecBack older than 30 days are removed. If either folder is
