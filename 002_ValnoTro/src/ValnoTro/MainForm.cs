@@ -634,11 +634,11 @@ namespace ValnoTro
                                     }
                                 }
 
-                                // Once latest_date has passed end_date, no window is produced, but
-                                // the day still counts.
+                                // Once the planned day has passed end_date, no window is produced,
+                                // but the day still counts.
                                 if (schs[k][19] != null)
                                 {
-                                    if (Convert.ToDateTime(schs[k][12]).Date > Convert.ToDateTime(schs[k][19]).Date)
+                                    if (date1 > Convert.ToDateTime(schs[k][19]).Date)
                                     {
                                         count++;
                                         continue;
@@ -749,6 +749,9 @@ namespace ValnoTro
                             catch
                             {
                                 tran.Rollback();
+                                // The rolled-back rows free their ids, so later ids are predicted anew.
+                                conn.Close();
+                                nextSeq = get_table_seq("tbl_sch_chk") + 1;
                             }
                             finally
                             {
@@ -892,18 +895,19 @@ namespace ValnoTro
                             vacuumPeriod = sqlrdd.IsDBNull(2) ? 0 : sqlrdd.GetInt32(2);
                         }
                         sqlrdd.Close();
-                        // Zero defaults are written to the table. This run still uses the zero
-                        // values read above.
+                        // Zero defaults are written to the table. This run still uses a zero
+                        // backup interval, but prunes by the default 3 months.
                         if (backCycle == 0)
                         {
-                            sb1.Append("UPDATE tbl_config SET backCycle = 30;");
+                            backCycle = 3;
+                            sb1.Append("UPDATE tbl_config SET vacuum_period = 3;");
                             cmm.CommandText = sb1.ToString();
                             sb1.Remove(0, sb1.Length);
                             cmm.ExecuteNonQuery();
                         }
                         if (vacuumPeriod == 0)
                         {
-                            sb1.Append("UPDATE tbl_config SET vacuum_period = 3;");
+                            sb1.Append("UPDATE tbl_config SET backCycle = 30;");
                             cmm.CommandText = sb1.ToString();
                             sb1.Remove(0, sb1.Length);
                             cmm.ExecuteNonQuery();
@@ -975,6 +979,7 @@ namespace ValnoTro
                                 catch
                                 {
                                     tran.Rollback();
+                                    throw;
                                 }
                                 finally
                                 {
@@ -983,10 +988,14 @@ namespace ValnoTro
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         conn.Close();
                         // 数据库出现异常
+                        using (StreamWriter sw = File.AppendText(exePath + "\\errLog.txt"))
+                        {
+                            sw.WriteLine(DateTime.Now + "   " + connList[j] + "  备份数据库:" + ex.Message);
+                        }
                     }
                 }
                 // Files in BackBIN and RecBack older than 30 days are removed. If either folder is
@@ -1504,6 +1513,7 @@ namespace ValnoTro
                         catch
                         {
                             tran.Rollback();
+                            throw;
                         }
                         finally
                         {
@@ -2233,6 +2243,7 @@ namespace ValnoTro
                                     {
                                         tran.Rollback();
                                         //文件解析失败
+                                        throw;
                                     }
                                     finally
                                     {
@@ -2411,6 +2422,7 @@ namespace ValnoTro
                         catch
                         {
                             tran.Rollback();
+                            throw;
                         }
                         finally
                         {
@@ -2595,7 +2607,8 @@ namespace ValnoTro
                 catch
                 {
                     // Any failure moves the file to ErrRec, overwriting a file of the same name,
-                    // so it is not retried.
+                    // so it is not retried. A V9 file its parser already moved to RecBack is taken
+                    // from there.
                     connMain.Close();
                     conn.Close();
                     lock (listName)
@@ -2610,8 +2623,9 @@ namespace ValnoTro
                         {
                             File.Delete(exePath + "\\ErrRec\\" + nametemp);
                         }
-                        File.Copy(fileName, exePath + "\\ErrRec\\" + nametemp, true);
-                        File.Delete(fileName);
+                        string source = File.Exists(fileName) ? fileName : exePath + "\\RecBack\\" + nametemp;
+                        File.Copy(source, exePath + "\\ErrRec\\" + nametemp, true);
+                        File.Delete(source);
                     }
                 }
             }
@@ -3399,6 +3413,7 @@ namespace ValnoTro
                     catch
                     {
                         tran.Rollback();
+                        throw;
                     }
                     finally
                     {
