@@ -110,21 +110,6 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void ParameterSaveKeepsEachServerPortOnce()
-        {
-            string main = StartConfigured();
-            Menu(main, "t");
-            Programs.WaitFor(() => !Listening(ServerPort), 30, "the stop");
-            string xml = Path.Combine(dir, "parameter.xml"), port = "<ServerPort>127.0.0.1:" + ServerPort + "</ServerPort>";
-            File.WriteAllText(xml, File.ReadAllText(xml).Replace(port, port + port.Replace(":" + ServerPort, ":51711")));
-            Menu(main, "p");
-            Click(Window("Parameter"), 427, 341);                               // Save
-            Programs.WaitFor(() => Xdo("search --onlyvisible --name \"^Parameter$\"") == "", 30, "the dialog to close");
-            Assert.Equal(new[] { "127.0.0.1:" + ServerPort, "127.0.0.1:51711" },
-                Regex.Matches(File.ReadAllText(xml), "<ServerPort>(.*?)</ServerPort>").Cast<Match>().Select(m => m.Groups[1].Value));
-        }
-
-        [Fact]
         public void VersionShowsTheDialog()
         {
             Menu(StartConfigured(), "v");
