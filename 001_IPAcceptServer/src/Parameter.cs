@@ -725,7 +725,7 @@ namespace IP_AcceptServer
                 tbSelServerIP.BackColor = System.Drawing.Color.Pink;
                 return;
             }
-            if (string.IsNullOrEmpty(tbPort.Text) || !ushort.TryParse(tbPort.Text, out ushort port))
+            if (string.IsNullOrEmpty(tbPort.Text) || !ushort.TryParse(tbPort.Text, out _))
             {
                 MessageBox.Show(tdTemp.ParamMsgPort);
                 tbPort.Focus();
