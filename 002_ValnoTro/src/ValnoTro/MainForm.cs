@@ -881,31 +881,29 @@ namespace ValnoTro
                         sb1.Remove(0, sb1.Length);
                         SQLiteDataReader sqlrdd = cmm.ExecuteReader();
                         DateTime nowTime = DateTime.Now;
-                        int backCycle = 0;
-                        string dbBackPath = null;
-                        int vacuumPeriod = -1;
+                        int vacuumPeriod = 0;
+                        string latestBackDate = null;
+                        int backCycle = -1;
                         while (sqlrdd.Read())
                         {
-                            // Column 0 (vacuum_period) is read into backCycle, column 1
-                            // (latest_back_date) into dbBackPath, and column 2 (backCycle) into
-                            // vacuumPeriod. The months used for pruning and the days between
-                            // backups come from these variables.
-                            backCycle = sqlrdd.IsDBNull(0) ? 0 : sqlrdd.GetInt32(0);
-                            dbBackPath = sqlrdd.IsDBNull(1) ? null : sqlrdd.GetDateTime(1).ToString();
-                            vacuumPeriod = sqlrdd.IsDBNull(2) ? 0 : sqlrdd.GetInt32(2);
+                            // vacuum_period is the months kept when pruning, and backCycle the
+                            // days between backups.
+                            vacuumPeriod = sqlrdd.IsDBNull(0) ? 0 : sqlrdd.GetInt32(0);
+                            latestBackDate = sqlrdd.IsDBNull(1) ? null : sqlrdd.GetDateTime(1).ToString();
+                            backCycle = sqlrdd.IsDBNull(2) ? 0 : sqlrdd.GetInt32(2);
                         }
                         sqlrdd.Close();
                         // Zero defaults are written to the table. This run still uses a zero
                         // backup interval, but prunes by the default 3 months.
-                        if (backCycle == 0)
+                        if (vacuumPeriod == 0)
                         {
-                            backCycle = 3;
+                            vacuumPeriod = 3;
                             sb1.Append("UPDATE tbl_config SET vacuum_period = 3;");
                             cmm.CommandText = sb1.ToString();
                             sb1.Remove(0, sb1.Length);
                             cmm.ExecuteNonQuery();
                         }
-                        if (vacuumPeriod == 0)
+                        if (backCycle == 0)
                         {
                             sb1.Append("UPDATE tbl_config SET backCycle = 30;");
                             cmm.CommandText = sb1.ToString();
@@ -915,7 +913,7 @@ namespace ValnoTro
                         conn.Close();
                         // The first time, only the date is stamped; no copy is made until the
                         // interval has elapsed.
-                        if (dbBackPath == null)
+                        if (latestBackDate == null)
                         {
                             sb1.Append("UPDATE tbl_config SET latest_back_date = '").Append(DateTime.Now.ToString("yyyy-MM-dd")).Append("';");
                             conn.Open();
@@ -927,28 +925,28 @@ namespace ValnoTro
                         }
                         else
                         {
-                            DateTime dateT = Convert.ToDateTime(dbBackPath);
-                            DateTime dateTT = dateT.AddDays(vacuumPeriod);
+                            DateTime dateT = Convert.ToDateTime(latestBackDate);
+                            DateTime dateTT = dateT.AddDays(backCycle);
                             if (dateTT <= DateTime.Now)
                             {
                                 string path = connList[j];
                                 string coName = companyList[j];
                                 // The timestamp runs down to 100 ns, so two backups of the same
                                 // client get different file names.
-                                string fileType = "_VSOGP_" + DateTime.Now.ToString("yyyyMMddHHmmfffffff") + ".db";
+                                string fileSuffix = "_VSOGP_" + DateTime.Now.ToString("yyyyMMddHHmmfffffff") + ".db";
                                 if (!Directory.Exists(backPath))
                                 {
                                     Directory.CreateDirectory(backPath);
                                 }
-                                if (File.Exists(backPath + "\\" + coName + fileType))
+                                if (File.Exists(backPath + "\\" + coName + fileSuffix))
                                 {
-                                    File.Delete(backPath + "\\" + coName + fileType);
+                                    File.Delete(backPath + "\\" + coName + fileSuffix);
                                 }
-                                File.Copy(path, backPath + "\\" + coName + fileType);
-                                // The cutoff is backCycle months before today. Example: 2024-05-10
-                                // with backCycle 3 gives 2024-02-10.
+                                File.Copy(path, backPath + "\\" + coName + fileSuffix);
+                                // The cutoff is vacuumPeriod months before today. Example:
+                                // 2024-05-10 with vacuumPeriod 3 gives 2024-02-10.
                                 DateTime time1 = Convert.ToDateTime(currentDate);
-                                time1 = time1.AddMonths(-backCycle);
+                                time1 = time1.AddMonths(-vacuumPeriod);
                                 string time2 = time1.ToString("yyyy-MM-dd");
                                 // Child rows are deleted before their parent rows, because the
                                 // child deletes select through the parent tables.
