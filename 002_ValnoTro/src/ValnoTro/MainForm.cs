@@ -183,8 +183,8 @@ namespace ValnoTro
                 {
                     string[] tempName = name.Split('\\', '/');
                     string tmpname = tempName[tempName.Length - 1];
-                    string dbname = tmpname.Split('_')[0];
-                    sb.Append(" AND company_id = (SELECT id FROM tbl_company WHERE name='").Append(dbname.Replace("'", "''")).Append("') ");
+                    string companyName = tmpname.Split('_')[0];
+                    sb.Append(" AND company_id = (SELECT id FROM tbl_company WHERE name='").Append(companyName.Replace("'", "''")).Append("') ");
                 }
                 sb.Append(" ORDER BY db_name ");
                 sqlcm.CommandText = sb.ToString();
@@ -434,10 +434,10 @@ namespace ValnoTro
                                 int dateday = 0;
                                 if (schs[k][20] == "29")
                                 {
-                                    DateTime dddd = date1.AddDays(1 - date1.Day);
-                                    dddd = dddd.AddMonths(1);
-                                    dddd = dddd.AddDays(-1);
-                                    dateday = dddd.Day;
+                                    DateTime monthEnd = date1.AddDays(1 - date1.Day);
+                                    monthEnd = monthEnd.AddMonths(1);
+                                    monthEnd = monthEnd.AddDays(-1);
+                                    dateday = monthEnd.Day;
                                 }
                                 else
                                 {
@@ -454,8 +454,8 @@ namespace ValnoTro
                             }
                             else if (schs[k][17] == "3")
                             {
-                                DateTime dddd = Convert.ToDateTime(runLDate);
-                                if (dddd.Date == date1.Date)
+                                DateTime latestDate = Convert.ToDateTime(runLDate);
+                                if (latestDate.Date == date1.Date)
                                 {
                                     outDate = "True";
                                 }
@@ -472,17 +472,16 @@ namespace ValnoTro
                                 // Type 0 window: the start time on the planned date up to the end
                                 // time. When the start time is later than the end time, the end
                                 // falls on the next day. Example: 22:00–06:00 planned on the 5th
-                                // runs from the 5th 22:00 to the 6th 06:00. prtEnd holds the start
-                                // column and prtStart holds the end column.
+                                // runs from the 5th 22:00 to the 6th 06:00.
                                 if (schs[k][17] == "0")
                                 {
                                     outStartTime = Convert.ToDateTime(date1.ToString("yyyy-MM-dd") + " " + schs[k][2]);
-                                    DateTime prtEnd = Convert.ToDateTime(schs[k][2]);
-                                    DateTime prtStart = Convert.ToDateTime(schs[k][3]);
-                                    if (prtEnd > prtStart)
+                                    DateTime schStart = Convert.ToDateTime(schs[k][2]);
+                                    DateTime schEnd = Convert.ToDateTime(schs[k][3]);
+                                    if (schStart > schEnd)
                                     {
-                                        DateTime dddd = date1.AddDays(1);
-                                        outEndTime = Convert.ToDateTime(dddd.ToString("yyyy-MM-dd") + " " + schs[k][3]);
+                                        DateTime nextDay = date1.AddDays(1);
+                                        outEndTime = Convert.ToDateTime(nextDay.ToString("yyyy-MM-dd") + " " + schs[k][3]);
                                     }
                                     else
                                     {
@@ -497,8 +496,8 @@ namespace ValnoTro
                                     // of weekday wmEnd, wrapping past Saturday by adding 7.
                                     // Example: wmStart 5 and wmEnd 1 give 1 - 5 = -4, then +7 = 3
                                     // days, so Friday 00:00 to Monday 23:59:59.
-                                    int pddateened = Convert.ToInt32(schs[k][21]);
-                                    int dayadd = pddateened - Convert.ToInt32(schs[k][20]);
+                                    int wmEnd = Convert.ToInt32(schs[k][21]);
+                                    int dayadd = wmEnd - Convert.ToInt32(schs[k][20]);
                                     if (dayadd < 0)
                                     {
                                         dayadd = 7 + dayadd;
@@ -514,29 +513,29 @@ namespace ValnoTro
                                 {
                                     //日程计划表的开始时间
                                     outStartTime = Convert.ToDateTime(date1.ToString("yyyy-MM-dd") + " 00:00:00");
-                                    int w = 0;
+                                    int endDay = 0;
                                     if (schs[k][21] == "29")
                                     {
-                                        DateTime dddd = date1.AddDays(1 - date1.Day);
-                                        dddd = dddd.AddMonths(1);
-                                        dddd = dddd.AddDays(-1);
-                                        w = dddd.Day;
+                                        DateTime monthEnd = date1.AddDays(1 - date1.Day);
+                                        monthEnd = monthEnd.AddMonths(1);
+                                        monthEnd = monthEnd.AddDays(-1);
+                                        endDay = monthEnd.Day;
                                     }
                                     else
                                     {
-                                        w = Convert.ToInt32(schs[k][21]);
+                                        endDay = Convert.ToInt32(schs[k][21]);
                                     }
                                     // Type 2 window end: day wmEnd of the same month, or of the
                                     // next month when wmEnd is before the start day. Example:
                                     // start Jan 25 with wmEnd 5 gives Feb 25, minus 25 days = Jan
                                     // 31, plus 6 days = Feb 6 00:00, minus 1 s = Feb 5 23:59:59.
-                                    int dayadd = w - (date1.Day);
+                                    int dayadd = endDay - (date1.Day);
                                     if (dayadd < 0)
                                     {
-                                        DateTime dddd = outStartTime.AddMonths(1);
-                                        DateTime ddd = dddd.AddDays(-outStartTime.Day);
+                                        DateTime nextMonth = outStartTime.AddMonths(1);
+                                        DateTime monthEnd = nextMonth.AddDays(-outStartTime.Day);
 
-                                        outEndTime = ddd.AddDays(w + 1);
+                                        outEndTime = monthEnd.AddDays(endDay + 1);
                                         outEndTime = outEndTime.AddSeconds(-1);
                                     }
                                     else
@@ -555,12 +554,12 @@ namespace ValnoTro
                                     // 23:59:59 of the last counted day, and the next flagged day
                                     // after it becomes latest_date. At least one weekday flag must
                                     // be True, or these loops do not end.
-                                    DateTime ddd = outStartTime;
-                                    int pddateened1 = 0;
+                                    DateTime day = outStartTime;
+                                    int flaggedDays = 0;
                                     while (true)
                                     {
                                         string outDatepd = "False";//排程表不属于今天输出false
-                                        string dateWeek1 = ddd.DayOfWeek.ToString();
+                                        string dateWeek1 = day.DayOfWeek.ToString();
                                         switch (dateWeek1)
                                         {
                                             case "Monday":
@@ -587,17 +586,17 @@ namespace ValnoTro
                                         }
                                         if (outDatepd == "True")
                                         {
-                                            pddateened1++;
+                                            flaggedDays++;
                                         }
-                                        ddd = ddd.AddDays(1);
+                                        day = day.AddDays(1);
 
-                                        if (pddateened1 >= Convert.ToInt32(schs[k][22]))
+                                        if (flaggedDays >= Convert.ToInt32(schs[k][22]))
                                         {
-                                            outEndTime = ddd.AddSeconds(-1);
+                                            outEndTime = day.AddSeconds(-1);
                                             while (true)
                                             {
                                                 string outDatepd1 = "False";//排程表不属于今天输出false
-                                                string dateWeek2 = ddd.DayOfWeek.ToString();
+                                                string dateWeek2 = day.DayOfWeek.ToString();
                                                 switch (dateWeek2)
                                                 {
                                                     case "Monday":
@@ -626,9 +625,9 @@ namespace ValnoTro
                                                 {
                                                     break;
                                                 }
-                                                ddd = ddd.AddDays(1);
+                                                day = day.AddDays(1);
                                             }
-                                            runLDate = ddd.ToString("yyyy-MM-dd");
+                                            runLDate = day.ToString("yyyy-MM-dd");
                                             break;
                                         }
                                     }
