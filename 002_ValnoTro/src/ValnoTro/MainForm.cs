@@ -102,7 +102,7 @@ namespace ValnoTro
             else
             {
 
-                dateTmMS = DateTime.Now;
+                serviceStartTime = DateTime.Now;
                 DirectoryInfo mydir = new DirectoryInfo(System.Windows.Forms.Application.StartupPath);
                 string connStr = mydir.Parent.FullName;
                 connStr += "\\nginx-1.2.4\\yii\\DB\\VSOGP_Main.db";
@@ -140,7 +140,7 @@ namespace ValnoTro
             }
         }
         #endregion
-        DateTime dateTmMS;
+        DateTime serviceStartTime;
         // 画计划表触发器
         #region private void timer_Table_Tick(object sender, EventArgs e)
         private void timer_Table_Tick(object sender, EventArgs e)
@@ -806,8 +806,8 @@ namespace ValnoTro
                     FileInfo myfile = new FileInfo(fileName);
                     // The size is cut to whole megabytes, so the log is recreated only once it
                     // reaches 6 MB. Example: 5.9 MB gives 5, and the file is kept.
-                    int flsemb = (int)(myfile.Length / 1024 / 1024);
-                    if (flsemb > 5)
+                    int sizeMB = (int)(myfile.Length / 1024 / 1024);
+                    if (sizeMB > 5)
                     {
                         File.Create(fileName).Close();
                     }
@@ -1046,8 +1046,8 @@ namespace ValnoTro
                 else
                 {
                     FileInfo myfile = new FileInfo(fileName);
-                    int flsemb = (int)(myfile.Length / 1024 / 1024);
-                    if (flsemb > 5)
+                    int sizeMB = (int)(myfile.Length / 1024 / 1024);
+                    if (sizeMB > 5)
                     {
                         File.Create(fileName).Close();
                     }
@@ -1448,10 +1448,10 @@ namespace ValnoTro
                                         //记录非最初的年月
                                         if (temp_date != timestamp.Substring(0, 7))
                                         {
-                                            string[] aaa = new string[2];
-                                            aaa[0] = temp_date;
-                                            aaa[1] = dayCount.ToString();
-                                            cntlist.Add(aaa);
+                                            string[] dateC = new string[2];
+                                            dateC[0] = temp_date;
+                                            dateC[1] = dayCount.ToString();
+                                            cntlist.Add(dateC);
                                             dayCount = 1;
                                             temp_date = timestamp.Substring(0, 7);
                                         }
@@ -1475,10 +1475,10 @@ namespace ValnoTro
                         } // end for
                         if (temp_date != null)
                         {
-                            string[] aaa = new string[2];
-                            aaa[0] = temp_date;
-                            aaa[1] = dayCount.ToString();
-                            cntlist.Add(aaa);
+                            string[] dateC = new string[2];
+                            dateC[0] = temp_date;
+                            dateC[1] = dayCount.ToString();
+                            cntlist.Add(dateC);
                         }
 
                         fileNamepath = null;
@@ -1547,7 +1547,7 @@ namespace ValnoTro
                     SQLiteDataReader sqlrdd11 = cm.ExecuteReader();
                     List<string[]> list = new List<string[]>();
                     guardRecordId = 0;
-                    string[] tt = new string[2];
+                    string[] guardGroup = new string[2];
                     // 监控员工上班打卡的时间
                     DateTime employeeTime = DateTime.Now;
                     // 记录点检点的时间
@@ -1563,8 +1563,8 @@ namespace ValnoTro
                         if (guardRecordId == 0)
                         {
                             guardRecordId = tmpRecordId;
-                            tt[0] = tmpRecordId.ToString();
-                            tt[1] = sqlrdd11.GetString(1) + ",";
+                            guardGroup[0] = tmpRecordId.ToString();
+                            guardGroup[1] = sqlrdd11.GetString(1) + ",";
                             employeeTime = sqlrdd11.GetDateTime(2);
                             scanTempTime = employeeTime;
                         }
@@ -1574,23 +1574,23 @@ namespace ValnoTro
                             if (guardRecordId == tmpRecordId - 1 && scanTempTime < employeeTime.AddMinutes(2))
                             {
                                 guardRecordId = tmpRecordId;
-                                tt[1] = tt[1] + sqlrdd11.GetString(1) + ",";
+                                guardGroup[1] = guardGroup[1] + sqlrdd11.GetString(1) + ",";
                                 employeeTime = scanTempTime;
                             }
                             else
                             {
-                                list.Add(tt);
-                                tt = new string[2];
-                                tt[0] = tmpRecordId.ToString();
-                                tt[1] = sqlrdd11.GetString(1) + ",";
+                                list.Add(guardGroup);
+                                guardGroup = new string[2];
+                                guardGroup[0] = tmpRecordId.ToString();
+                                guardGroup[1] = sqlrdd11.GetString(1) + ",";
                                 guardRecordId = tmpRecordId;
                                 employeeTime = scanTempTime;
                             }
                         }
                     }
-                    if (tt[0] != null)
+                    if (guardGroup[0] != null)
                     {
-                        list.Add(tt);
+                        list.Add(guardGroup);
                     }
                     sqlrdd11.Close();
                     conn.Close();
@@ -1684,12 +1684,12 @@ namespace ValnoTro
                     List<string[]> lineTagList = new List<string[]>();
                     while (sqlrd1.Read())
                     {
-                        string[] cat = new string[4];
-                        cat[0] = sqlrd1.GetInt32(0).ToString();
-                        cat[1] = sqlrd1.GetString(1);
-                        cat[2] = sqlrd1.GetString(2);
-                        cat[3] = sqlrd1.GetDateTime(3).ToString("yyyy-MM-dd HH:mm:ss");
-                        lineTagList.Add(cat);
+                        string[] lineTag = new string[4];
+                        lineTag[0] = sqlrd1.GetInt32(0).ToString();
+                        lineTag[1] = sqlrd1.GetString(1);
+                        lineTag[2] = sqlrd1.GetString(2);
+                        lineTag[3] = sqlrd1.GetDateTime(3).ToString("yyyy-MM-dd HH:mm:ss");
+                        lineTagList.Add(lineTag);
                     }
                     sqlrd1.Close();
                     conn.Close();
@@ -2626,8 +2626,8 @@ namespace ValnoTro
                     }
                 }
             }
-            string[] arragementnameBBB = fileName.Split('\\', '/');
-            string namearragementnameBBB = arragementnameBBB[arragementnameBBB.Length - 1];
+            string[] nameParts = fileName.Split('\\', '/');
+            string shortName = nameParts[nameParts.Length - 1];
             //数据插入数据库后，将其移动到数据库备份文件件中，并删除解析文件夹中的数据
             if (!Directory.Exists(exePath + "\\RecBack"))
             {
@@ -2637,7 +2637,7 @@ namespace ValnoTro
             // TextRec.
             if (File.Exists(fileName))
             {
-                File.Copy(fileName, exePath + "\\RecBack\\" + namearragementnameBBB, true);
+                File.Copy(fileName, exePath + "\\RecBack\\" + shortName, true);
                 File.Delete(fileName);
             }
             conn.Close();
@@ -3069,9 +3069,9 @@ namespace ValnoTro
         private void V9RecordToOtherVersion(string client_name, string[] record, string fileName, ref SQLiteConnection conn, ref List<string[]> listCnt, ref string scanner_id, ref int recordCount, ref string scanner_time, ref string deadline, ref int download_log_id, ref string abbreviation)
         {
             StringBuilder sb = new StringBuilder();
-            string scanner_bone = record[0].Split('=')[1];
+            string scanner_model = record[0].Split('=')[1];
             scanner_id = record[1].Split('=')[1];
-            abbreviation = GetMark(scanner_bone.Trim());
+            abbreviation = GetMark(scanner_model.Trim());
             string ip = record[2].Split('=')[1];
             string ssid = record[3].Split('=')[1];
             string p_deadline = record[4].Split('=')[1];
