@@ -50,7 +50,7 @@ namespace ValnoTro
         #region private void MainForm_Load(object sender, EventArgs e)
         private void MainForm_Load(object sender, EventArgs e)
         {
-            this.Text = "WELLAREN Analyzer(Stand) " + Application.ProductVersion.ToString();
+            this.Text = "WELLAREN Analyzer(Stand) " + Application.ProductVersion;
             // Mono raises Load again whenever ShowInTaskbar re-creates the window; Windows raises it once.
             this.Load -= new System.EventHandler(this.MainForm_Load);
             this.nicon.Click += new EventHandler(nicon_Click);
@@ -61,7 +61,7 @@ namespace ValnoTro
             string mainfiles = mydir.Parent.FullName + "\\nginx-1.2.4\\yii\\vgt\\protected\\config\\main.php";
             if (File.Exists(mainfiles))
             {
-                FileStream fileStream = new FileStream(mainfiles.ToString(), FileMode.Open, FileAccess.ReadWrite);
+                FileStream fileStream = new FileStream(mainfiles, FileMode.Open, FileAccess.ReadWrite);
                 byte[] sourcecode = new byte[fileStream.Length];
                 fileStream.Read(sourcecode, 0, (int)fileStream.Length);
                 BinaryWriter fileWriter = null;
@@ -115,15 +115,14 @@ namespace ValnoTro
                 tbPath.Enabled = false;
                 btnSel.Enabled = false;
                 connMain = new SQLiteConnection("Data Source=" + connStr);
-                string exePath = Application.StartupPath;
                 StringBuilder temp = new StringBuilder(200);
-                int i = GetPrivateProfileString("Options ", "AutoPlan", "", temp, 200, exePath + "\\VsSrv.ini");
+                GetPrivateProfileString("Options ", "AutoPlan", "", temp, 200, exePath + "\\VsSrv.ini");
                 // AutoPlan must be "H:M". A missing or malformed value throws here.
                 hour = Convert.ToInt32(temp.ToString().Split(':')[0]);
                 minute = Convert.ToInt32(temp.ToString().Split(':')[1]);
                 dtp.Value = DateTime.Parse(temp.ToString());
                 temp.Remove(0, temp.Length);
-                i = GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 200, exePath + "\\VsSrv.ini");
+                GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 200, exePath + "\\VsSrv.ini");
                 tbPath.Text = temp.ToString();
                 // Starting runs a backup and a full plan at once, before the timers are set.
                 BackUpDB();
@@ -259,8 +258,8 @@ namespace ValnoTro
                             string[] sch = new string[23];
                             sch[0] = table_sqlrd.GetInt32(0).ToString();
                             sch[1] = table_sqlrd.GetInt32(1).ToString();
-                            sch[2] = table_sqlrd.IsDBNull(2) ? null : table_sqlrd.GetString(2).ToString();
-                            sch[3] = table_sqlrd.IsDBNull(3) ? null : table_sqlrd.GetString(3).ToString();
+                            sch[2] = table_sqlrd.IsDBNull(2) ? null : table_sqlrd.GetString(2);
+                            sch[3] = table_sqlrd.IsDBNull(3) ? null : table_sqlrd.GetString(3);
                             sch[4] = table_sqlrd.GetInt32(4).ToString();
                             sch[5] = table_sqlrd.GetBoolean(5).ToString();
                             sch[6] = table_sqlrd.GetBoolean(6).ToString();
@@ -273,11 +272,11 @@ namespace ValnoTro
                             sch[13] = table_sqlrd.GetBoolean(13).ToString();
                             sch[14] = table_sqlrd.GetInt32(14).ToString();
                             sch[15] = table_sqlrd.IsDBNull(15) ? null : table_sqlrd.GetInt32(15).ToString();
-                            sch[16] = table_sqlrd.IsDBNull(16) ? null : table_sqlrd.GetString(16).ToString();
+                            sch[16] = table_sqlrd.IsDBNull(16) ? null : table_sqlrd.GetString(16);
                             // A NULL type is treated as type "0", the weekday-flag schedule.
                             sch[17] = table_sqlrd.IsDBNull(17) ? "0" : table_sqlrd.GetInt32(17).ToString();
-                            sch[18] = table_sqlrd.GetString(18).ToString();
-                            sch[19] = table_sqlrd.IsDBNull(19) ? null : table_sqlrd.GetString(19).ToString();
+                            sch[18] = table_sqlrd.GetString(18);
+                            sch[19] = table_sqlrd.IsDBNull(19) ? null : table_sqlrd.GetString(19);
                             sch[20] = table_sqlrd.IsDBNull(20) ? null : table_sqlrd.GetInt32(20).ToString();
                             sch[21] = table_sqlrd.IsDBNull(21) ? null : table_sqlrd.GetInt32(21).ToString();
                             sch[22] = table_sqlrd.IsDBNull(22) ? null : table_sqlrd.GetInt32(22).ToString();
@@ -285,10 +284,10 @@ namespace ValnoTro
                             schs.Add(sch);
                         }
                         string[] linePoint = new string[4];
-                        linePoint[0] = table_sqlrd.IsDBNull(23) ? null : table_sqlrd.GetString(23).ToString();
-                        linePoint[1] = table_sqlrd.IsDBNull(24) ? null : table_sqlrd.GetString(24).ToString();
-                        linePoint[2] = table_sqlrd.GetString(25).ToString();
-                        linePoint[3] = table_sqlrd.GetString(26).ToString();
+                        linePoint[0] = table_sqlrd.IsDBNull(23) ? null : table_sqlrd.GetString(23);
+                        linePoint[1] = table_sqlrd.IsDBNull(24) ? null : table_sqlrd.GetString(24);
+                        linePoint[2] = table_sqlrd.GetString(25);
+                        linePoint[3] = table_sqlrd.GetString(26);
                         points.Add(linePoint);
                         detailCount++;
                     }
@@ -851,7 +850,7 @@ namespace ValnoTro
                 connMain.Close();
                 string iniPath = exePath + "\\VsSrv.ini";
                 StringBuilder temp = new StringBuilder(500);
-                int i = GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 500, iniPath);
+                GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 500, iniPath);
                 string backPath = temp.ToString();
                 if (backPath == "")
                 {
@@ -1133,7 +1132,7 @@ namespace ValnoTro
                 {
                     lock (listName)
                     {
-                        listName.Add(chiildPath.FullName.ToString());//加入到列表中
+                        listName.Add(chiildPath.FullName);//加入到列表中
                     }
                 }
             }
@@ -2108,8 +2107,7 @@ namespace ValnoTro
                                                 sb.Append("UPDATE tbl_sch_chk_chkp SET scaner_id = '").Append(SqlText(scanner_id)).Append("'");
                                                 if (lineList[j][7] != null)
                                                 {
-                                                    string tmpGuard = lineList[j][7];
-                                                    string grpGuardId = tmpGuard.Split(',')[0];
+                                                    string grpGuardId = lineList[j][7].Split(',')[0];
                                                     sb.Append(", group_id = (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("')");
                                                 }
                                                 sb.Append(", guard_id = '").Append(SqlText(lineList[j][7])).Append("'");
@@ -2131,8 +2129,7 @@ namespace ValnoTro
                                                 sb.Append("' ELSE guard_id END, omision_count = case when omision_count == 0 then 0 else omision_count -1 end ");
                                                 if (lineList[j][7] != null)
                                                 {
-                                                    string tmpGuard = lineList[j][7];
-                                                    string grpGuardId = tmpGuard.Split(',')[0];
+                                                    string grpGuardId = lineList[j][7].Split(',')[0];
                                                     sb.Append(", group_id = CASE WHEN group_id IS NULL THEN (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("') ELSE group_id END ");
                                                 }
                                                 if (state == 0)
@@ -2150,8 +2147,7 @@ namespace ValnoTro
                                                     sb.Append("UPDATE tbl_sch_chk_chkp SET scaner_id = '").Append(SqlText(scanner_id)).Append("'");
                                                     if (lineList[j][7] != null)
                                                     {
-                                                        string tmpGuard = lineList[j][7];
-                                                        string grpGuardId = tmpGuard.Split(',')[0];
+                                                        string grpGuardId = lineList[j][7].Split(',')[0];
                                                         sb.Append(", group_id = (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("')");
                                                     }
                                                     sb.Append(", guard_id = '").Append(SqlText(lineList[j][7])).Append("'");
@@ -2167,8 +2163,7 @@ namespace ValnoTro
                                                 sb.Append("' ELSE guard_id END ");
                                                 if (lineList[j][7] != null)
                                                 {
-                                                    string tmpGuard = lineList[j][7];
-                                                    string grpGuardId = tmpGuard.Split(',')[0];
+                                                    string grpGuardId = lineList[j][7].Split(',')[0];
                                                     sb.Append(", group_id = CASE WHEN group_id IS NULL THEN (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("') ELSE group_id END ");
                                                 }
                                                 if (lineTwoState[1] == "True" && state == 1)
@@ -2770,8 +2765,8 @@ namespace ValnoTro
             var hour = s.Split(':')[0];
             var minute = s.Split(':')[1];
             // Also stamps the chosen backup path into every client's tbl_config.
-            bool flag = WritePrivateProfileString("Options", "AutoPlan", hour + ":" + minute, Application.StartupPath + "\\VsSrv.ini");
-            flag = WritePrivateProfileString("Options", "WELLARENBackup", tbPath.Text.Trim(), Application.StartupPath + "\\VsSrv.ini");
+            WritePrivateProfileString("Options", "AutoPlan", hour + ":" + minute, Application.StartupPath + "\\VsSrv.ini");
+            WritePrivateProfileString("Options", "WELLARENBackup", tbPath.Text.Trim(), Application.StartupPath + "\\VsSrv.ini");
             connMain.Open();
             SQLiteCommand sqlcm = new SQLiteCommand();
             sqlcm.Connection = connMain;
@@ -2785,7 +2780,6 @@ namespace ValnoTro
             dbFilePath += "\\nginx-1.2.4\\yii\\vgt\\protected\\data\\";
             while (sqlrd.Read())
             {
-                string companyName = sqlrd.GetString(1);
                 if (File.Exists(dbFilePath + sqlrd.GetString(1) + ".db"))
                 {
                     connList.Add(dbFilePath + sqlrd.GetString(1) + ".db");
@@ -2828,7 +2822,6 @@ namespace ValnoTro
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(xmlPath);
-                XmlNamespaceManager xsmrg = new XmlNamespaceManager(doc.NameTable);
                 XmlNodeList nodeList1 = doc.SelectNodes("Parameter");
                 foreach (XmlNode node1 in nodeList1)
                 {
@@ -3224,14 +3217,14 @@ namespace ValnoTro
                                 club = appLang.Outgoing;
                                 cellnum2 = rec[3];
                                 cellType2 = rec[4];
-                                descript = cellnum2 + "," + cellType2.ToString();
+                                descript = cellnum2 + "," + cellType2;
                                 break;
                             case "0E":
                                 category = 1;
                                 club = appLang.Incoming;
                                 cellnum2 = rec[3];
                                 cellType2 = rec[4];
-                                descript = cellnum2 + "," + cellType2.ToString();
+                                descript = cellnum2 + "," + cellType2;
                                 break;
                             case "0F":
                                 category = 1;
