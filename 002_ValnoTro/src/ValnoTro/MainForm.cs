@@ -1191,13 +1191,13 @@ namespace ValnoTro
             string club = null;
             string gEmployeeId = null;
             string gEmployeeName = null;
-            string errorEvent = null;
+            string schChkIds = null;
             string pointId = null;
             string pointName = null;
             // 记录每条记录的类型，0：检点，1：事件报告，2：监控员工，4：未注册的tag
             int tempCategory = 4;
             int tmpTagNewId = 1;
-            string lastErrorEvent = null;
+            string lastSchChkIds = null;
             int download_log_id = 0;
             // 记录tbl_temp_record表中记录的序号
             int tmpRecordId = 0;
@@ -1957,7 +1957,7 @@ namespace ValnoTro
                                     club = lineList[j][3];
                                 }
                                 int state = 1;//正常点检：1   晚到：0
-                                errorEvent = null;
+                                schChkIds = null;
                                 if (tempCategory == 2)
                                 {
                                     gEmployeeId = info;
@@ -1987,7 +1987,7 @@ namespace ValnoTro
                                                     {
                                                         if (Convert.ToDateTime(timestamp) >= Convert.ToDateTime(chkPoints[n][3]) && Convert.ToDateTime(timestamp) < Convert.ToDateTime(chkPoints[n][4]))
                                                         {
-                                                            errorEvent += chkPoints[n][0] + ",";
+                                                            schChkIds += chkPoints[n][0] + ",";
                                                             lineTwoState = new string[2];
                                                             lineTwoState[0] = chkPoints[n][1];
                                                             lineTwoState[1] = chkPoints[n][2];
@@ -1998,7 +1998,7 @@ namespace ValnoTro
                                                     }
                                                 }
                                             }
-                                            if (errorEvent == null)//上面遍历完，没有找到需要的检点
+                                            if (schChkIds == null)//上面遍历完，没有找到需要的检点
                                             {
                                                 if (lineTagHash.Contains(info + lineTasksId[m]))
                                                 {
@@ -2009,7 +2009,7 @@ namespace ValnoTro
                                                         {
                                                             if (Convert.ToDateTime(timestamp) >= Convert.ToDateTime(lineTapePoints[n][1]) && Convert.ToDateTime(timestamp) < Convert.ToDateTime(lineTapePoints[n][2]))
                                                             {
-                                                                errorEvent += lineTapePoints[n][0] + ",";
+                                                                schChkIds += lineTapePoints[n][0] + ",";
                                                                 lineTwoState = new string[2];
                                                                 lineTwoState[0] = lineTapePoints[n][3];
                                                                 lineTwoState[1] = "False";
@@ -2023,20 +2023,20 @@ namespace ValnoTro
                                             }
                                             pointId = lineList[j][4];
                                             pointName = lineList[j][5];
-                                            lastErrorEvent = errorEvent;
+                                            lastSchChkIds = schChkIds;
                                         }
                                     }
                                 }
-                                string tmpLine = null;
+                                string recordSchChkIds = null;
                                 if (tempCategory == 1)
                                 {
                                     // An event row is attached to the schedule runs of the last
                                     // checkpoint matched before it.
-                                    tmpLine = lastErrorEvent;
+                                    recordSchChkIds = lastSchChkIds;
                                 }
                                 else
                                 {
-                                    tmpLine = errorEvent;
+                                    recordSchChkIds = schChkIds;
                                 }
                                 sb.Append("INSERT INTO tbl_record(scanner_id, button_id, employee_id, employee_time, group_id, scan_time, ");
                                 sb.Append("category, category_name, tag_name, sch_chk_id, site_id, site_name, dl_log_id,descript) VALUES(");
@@ -2063,13 +2063,13 @@ namespace ValnoTro
                                 sb.Append(",").Append(tempCategory);
                                 sb.Append(",'").Append(categoryName).Append("'");
                                 sb.Append(",'").Append(club.Replace("'", "''")).Append("'");
-                                if (tmpLine == null)
+                                if (recordSchChkIds == null)
                                 {
                                     sb.Append(",NULL");
                                 }
                                 else
                                 {
-                                    sb.Append(",'").Append(tmpLine).Append("'");
+                                    sb.Append(",'").Append(recordSchChkIds).Append("'");
                                 }
                                 if (pointId == null)
                                 {
@@ -2094,7 +2094,7 @@ namespace ValnoTro
 
                                 if (tempCategory == 0)
                                 {
-                                    if (errorEvent != null)
+                                    if (schChkIds != null)
                                     {
                                         if (lineTwoState != null)
                                         {
@@ -2121,7 +2121,7 @@ namespace ValnoTro
                                                 {
                                                     sb.Append(", overtime = 1 ");
                                                 }
-                                                sb.Append("WHERE sch_chk_id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
+                                                sb.Append("WHERE sch_chk_id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
                                                 sqlList.Add(sb.ToString()); // 保存该sql
                                                 sb.Remove(0, sb.Length);
 
@@ -2136,7 +2136,7 @@ namespace ValnoTro
                                                 {
                                                     sb.Append(", overtime_count = overtime_count + 1 ");
                                                 }
-                                                sb.Append("WHERE id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append("); ");
+                                                sb.Append("WHERE id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append("); ");
                                                 sqlList.Add(sb.ToString()); // 保存该sql
                                                 sb.Remove(0, sb.Length);
                                             }
@@ -2154,7 +2154,7 @@ namespace ValnoTro
                                                     sb.Append(", omited=0, scan_time='").Append(SqlText(timestamp)).Append("'");
                                                     sb.Append(", record_id=").Append(lineList[j][6]);
                                                     sb.Append(", overtime = 0 ");
-                                                    sb.Append("WHERE sch_chk_id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
+                                                    sb.Append("WHERE sch_chk_id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
                                                     sqlList.Add(sb.ToString()); // 保存该sql
                                                     sb.Remove(0, sb.Length);
                                                 }
@@ -2170,7 +2170,7 @@ namespace ValnoTro
                                                 {
                                                     sb.Append(",overtime_count = overtime_count -1 ");
                                                 }
-                                                sb.Append("WHERE id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append("); ");
+                                                sb.Append("WHERE id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append("); ");
                                                 sqlList.Add(sb.ToString()); // 保存该sql
                                                 sb.Remove(0, sb.Length);
                                             }
@@ -2179,8 +2179,8 @@ namespace ValnoTro
                                             // last scan in the run. Example: 08:00 to 09:30 gives
                                             // 90.
                                             sb.Append("UPDATE tbl_sch_chk SET elapsed_time = (select round (( julianday(max(scan_time)) - julianday(min(scan_time)))*1440) AS mdiff ");
-                                            sb.Append("FROM tbl_sch_chk_chkp WHERE sch_chk_id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1));
-                                            sb.Append(")) WHERE id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append("); ");
+                                            sb.Append("FROM tbl_sch_chk_chkp WHERE sch_chk_id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1));
+                                            sb.Append(")) WHERE id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append("); ");
                                             sqlList.Add(sb.ToString()); // 保存该sql
                                             sb.Remove(0, sb.Length);
                                         }
@@ -2189,17 +2189,17 @@ namespace ValnoTro
                                 else if (tempCategory == 1)
                                 {
                                     sb.Append("UPDATE tbl_sch_chk SET event_count = event_count + 1 WHERE id in (");
-                                    if (errorEvent != null)
+                                    if (schChkIds != null)
                                     {
-                                        sb.Append(errorEvent.Substring(0, errorEvent.Length - 1)).Append("); ");
+                                        sb.Append(schChkIds.Substring(0, schChkIds.Length - 1)).Append("); ");
                                     }
-                                    else if (lastErrorEvent != null)
+                                    else if (lastSchChkIds != null)
                                     {
-                                        sb.Append(lastErrorEvent.Substring(0, lastErrorEvent.Length - 1)).Append("); ");
+                                        sb.Append(lastSchChkIds.Substring(0, lastSchChkIds.Length - 1)).Append("); ");
                                     }
                                     else
                                     {
-                                        sb.Append(lastErrorEvent).Append("); ");
+                                        sb.Append(lastSchChkIds).Append("); ");
                                     }
                                     sqlList.Add(sb.ToString());
                                     sb.Remove(0, sb.Length);
