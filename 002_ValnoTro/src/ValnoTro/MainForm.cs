@@ -1164,7 +1164,7 @@ namespace ValnoTro
             // 解析线程在工作时，一次只计划一个计划表
             this.analysis = true;
             StringBuilder sb = new StringBuilder();
-            string client_db = "";//公司数据库
+            string client_name = "";//公司名
             Hashtable eventHash = new Hashtable();
             Hashtable lineTagHash = new Hashtable();
             List<string[]> cntlist = new List<string[]>();
@@ -1221,13 +1221,13 @@ namespace ValnoTro
                     // The client is the file name up to its first underscore. An unknown client
                     // falls back to VSOGP.db, which is created from the empty template if it does
                     // not exist.
-                    client_db = tmpDbName.Split('_')[0];
-                    client_db = client_db.Replace("'", "''");
+                    client_name = tmpDbName.Split('_')[0];
+                    client_name = client_name.Replace("'", "''");
                     // 第一行记录扫描器型号
                     scanner_model = fileNamepath[0].Split('=')[1];
                     connMain.Open();
                     sb.Append("SELECT a.id, b.db_name FROM tbl_company a, tbl_user b WHERE a.name ='")
-                               .Append(client_db).Append("' AND a.id = b.company_id limit 0,1 ");
+                               .Append(client_name).Append("' AND a.id = b.company_id limit 0,1 ");
                     SQLiteCommand cc = new SQLiteCommand();
                     cc.Connection = connMain;
                     cc.CommandText = sb.ToString();
@@ -1357,7 +1357,7 @@ namespace ValnoTro
                     // table itself and returns the header values by ref.
                     if (scanner_model == "V9" || scanner_model == "V9WiFi")
                     {
-                        V9RecordToOtherVersion(client_db, fileNamepath, fileName, ref conn, ref cntlist, ref scanner_id, ref temp_recordCount, ref temp_DT, ref scanner_deadline, ref download_log_id, ref abbreviation);
+                        V9RecordToOtherVersion(client_name, fileNamepath, fileName, ref conn, ref cntlist, ref scanner_id, ref temp_recordCount, ref temp_DT, ref scanner_deadline, ref download_log_id, ref abbreviation);
                         scanner_lock = "0";
                     }
                     else
@@ -1386,7 +1386,7 @@ namespace ValnoTro
                         }
                         //更新tbl_tagTotleCount表
                         connMain.Open();
-                        sb.Append("SELECT id FROM tbl_tagTotleCount WHERE companyName = '").Append(client_db).Append("' ");
+                        sb.Append("SELECT id FROM tbl_tagTotleCount WHERE companyName = '").Append(client_name).Append("' ");
                         cm.Connection = connMain;
                         cm.CommandText = sb.ToString();
                         sb.Remove(0, sb.Length);
@@ -1399,7 +1399,7 @@ namespace ValnoTro
                         countRd.Close();
                         if (countId == 0)
                         {
-                            sb.Append("INSERT INTO tbl_tagTotleCount(companyName, tagCnt) VALUES('").Append(client_db);
+                            sb.Append("INSERT INTO tbl_tagTotleCount(companyName, tagCnt) VALUES('").Append(client_name);
                             sb.Append("', ").Append(temp_recordCount).Append("); ");
                         }
                         else
