@@ -1215,7 +1215,7 @@ namespace ValnoTro
                 {
                     List<string> sqlList = new List<string>();
 
-                    string[] fileNamepath = File.ReadAllLines(fileName);//记录数据保存在数组中
+                    string[] fileLines = File.ReadAllLines(fileName);//记录数据保存在数组中
                     string[] fileArray = fileName.Split('\\', '/');
                     string tmpDbName = fileArray[fileArray.Length - 1];
                     // The client is the file name up to its first underscore. An unknown client
@@ -1224,7 +1224,7 @@ namespace ValnoTro
                     client_name = tmpDbName.Split('_')[0];
                     client_name = client_name.Replace("'", "''");
                     // 第一行记录扫描器型号
-                    scanner_model = fileNamepath[0].Split('=')[1];
+                    scanner_model = fileLines[0].Split('=')[1];
                     connMain.Open();
                     sb.Append("SELECT a.id, b.db_name FROM tbl_company a, tbl_user b WHERE a.name ='")
                                .Append(client_name).Append("' AND a.id = b.company_id limit 0,1 ");
@@ -1357,28 +1357,28 @@ namespace ValnoTro
                     // table itself and returns the header values by ref.
                     if (scanner_model == "V9" || scanner_model == "V9WiFi")
                     {
-                        V9RecordToOtherVersion(client_name, fileNamepath, fileName, ref conn, ref cntlist, ref scanner_id, ref temp_recordCount, ref temp_DT, ref scanner_deadline, ref download_log_id, ref abbreviation);
+                        V9RecordToOtherVersion(client_name, fileLines, fileName, ref conn, ref cntlist, ref scanner_id, ref temp_recordCount, ref temp_DT, ref scanner_deadline, ref download_log_id, ref abbreviation);
                         scanner_lock = "0";
                     }
                     else
                     {
                         // 第二行记录扫描器编号
-                        scanner_id = fileNamepath[1].Split('=')[1];
+                        scanner_id = fileLines[1].Split('=')[1];
                         abbreviation = GetMark(scanner_model.Trim());
                         // 第三行记录扫描器有效期
-                        scanner_deadline = fileNamepath[2].Split('=')[1];
+                        scanner_deadline = fileLines[2].Split('=')[1];
                         // 第四行记录检点编号的长度
-                        tagLength = Convert.ToInt32(fileNamepath[3].Split('=')[1]);
+                        tagLength = Convert.ToInt32(fileLines[3].Split('=')[1]);
                         // 第五、六行记录下载器编号及型号
-                        ipdownloader_id = fileNamepath[4].Split('=')[1];
-                        ipdownloader_model = fileNamepath[5].Split('=')[1];
+                        ipdownloader_id = fileLines[4].Split('=')[1];
+                        ipdownloader_model = fileLines[5].Split('=')[1];
                         ipdownloader_abbreviation = GetMark(ipdownloader_model.Trim());
                         //第八行记录记录数条数
-                        temp_recordCount = Convert.ToInt32(fileNamepath[7].Split('=')[1]);
+                        temp_recordCount = Convert.ToInt32(fileLines[7].Split('=')[1]);
                         // 第九行记录扫描器最近数下载数据时间
-                        temp_DT = fileNamepath[8].Split('=')[1];
+                        temp_DT = fileLines[8].Split('=')[1];
                         // 第十行记录扫描器的锁停状态
-                        scanner_lock = fileNamepath[9].Split('=')[1];
+                        scanner_lock = fileLines[9].Split('=')[1];
                         if (scanner_model.Trim() == "IP_RECORD")
                         {
                             abbreviation = ipdownloader_abbreviation;
@@ -1423,13 +1423,13 @@ namespace ValnoTro
                         int dayCount = 0;
                         string temp_date = null;
                         // 从第11行开始是扫描数据
-                        for (int i = 10; i < fileNamepath.Length; i++)
+                        for (int i = 10; i < fileLines.Length; i++)
                         {
                             // A line no longer than a tag, such as a download marker's Lockstate=0, holds no time.
-                            if (!string.IsNullOrEmpty(fileNamepath[i]) && fileNamepath[i].Length > tagLength)
+                            if (!string.IsNullOrEmpty(fileLines[i]) && fileLines[i].Length > tagLength)
                             {
-                                info = fileNamepath[i].Substring(0, tagLength);
-                                timestamp = fileNamepath[i].Substring(tagLength + 1, fileNamepath[i].Length - tagLength - 1);
+                                info = fileLines[i].Substring(0, tagLength);
+                                timestamp = fileLines[i].Substring(tagLength + 1, fileLines[i].Length - tagLength - 1);
                                 if (Information.IsDate(timestamp))
                                 {
                                     // cntlist records how many consecutive lines share each
@@ -1480,7 +1480,7 @@ namespace ValnoTro
                             cntlist.Add(dateC);
                         }
 
-                        fileNamepath = null;
+                        fileLines = null;
                         sb.Append("UPDATE tbl_temp_record SET ");
                         // Category comes from tbl_ibutton, or 4 (unregistered) when absent.
                         // site_id is "id," only when the tag belongs to exactly one site;
