@@ -1165,7 +1165,7 @@ namespace ValnoTro
             this.analysis = true;
             StringBuilder sb = new StringBuilder();
             string client_name = "";//公司名
-            Hashtable eventHash = new Hashtable();
+            Hashtable pendingChkpHash = new Hashtable();
             Hashtable lineTagHash = new Hashtable();
             List<string[]> cntlist = new List<string[]>();
             // 用于存储扫描器型号
@@ -1778,7 +1778,7 @@ namespace ValnoTro
                             // cntlist counts.
                             if (cnt > 1000) { limitnum = 1000; }
                             else { limitnum = cnt; }
-                            eventHash = new Hashtable();
+                            pendingChkpHash = new Hashtable();
                             lineTagHash = new Hashtable();
                             System.Windows.Forms.Application.DoEvents();
                             sb.Append("SELECT a.button_id, a.scan_time, a.category, a.tag_name, a.site_id, a.site_name, a.record_id, a.guard_id, ");
@@ -1863,7 +1863,7 @@ namespace ValnoTro
                                 {
                                     if (key != 0)
                                     {
-                                        eventHash.Add(pointKey, linePoints);
+                                        pendingChkpHash.Add(pointKey, linePoints);
                                         linePoints = new List<string[]>();
                                     }
                                     pointKey = sqlrdd3.GetString(1) + sqlrdd3.GetInt32(6).ToString();
@@ -1882,7 +1882,7 @@ namespace ValnoTro
                             sqlrdd3.Close();
                             if (pointKey != null)
                             {
-                                eventHash.Add(pointKey, linePoints);
+                                pendingChkpHash.Add(pointKey, linePoints);
                             }
                             linePoints = null;
                             sb.Append("SELECT sch_chk_id, checkpoint_id, begin_time, end_time, omited, site_id FROM view_sch_chk ");
@@ -1978,9 +1978,9 @@ namespace ValnoTro
                                             // cleared so a second scan cannot claim it. Only when
                                             // none matches does it try any planned window, marking
                                             // the scan late (state 0).
-                                            if (eventHash.Contains(info + lineTasksId[m]))
+                                            if (pendingChkpHash.Contains(info + lineTasksId[m]))
                                             {
-                                                List<string[]> chkPoints = (List<string[]>)eventHash[info + lineTasksId[m]];
+                                                List<string[]> chkPoints = (List<string[]>)pendingChkpHash[info + lineTasksId[m]];
                                                 for (int n = 0; n < chkPoints.Count; n++)
                                                 {
                                                     if (chkPoints[n][1] == "True" || chkPoints[n][2] == "True")
