@@ -878,7 +878,6 @@ namespace ValnoTro
                         cmm.CommandText = sb1.ToString();
                         sb1.Remove(0, sb1.Length);
                         SQLiteDataReader sqlrdd = cmm.ExecuteReader();
-                        DateTime nowTime = DateTime.Now;
                         int vacuumPeriod = 0;
                         string latestBackDate = null;
                         int backCycle = -1;
@@ -923,9 +922,9 @@ namespace ValnoTro
                         }
                         else
                         {
-                            DateTime dateT = Convert.ToDateTime(latestBackDate);
-                            DateTime dateTT = dateT.AddDays(backCycle);
-                            if (dateTT <= DateTime.Now)
+                            DateTime lastBackup = Convert.ToDateTime(latestBackDate);
+                            DateTime nextBackup = lastBackup.AddDays(backCycle);
+                            if (nextBackup <= DateTime.Now)
                             {
                                 string path = connList[j];
                                 string coName = companyList[j];
@@ -3140,7 +3139,7 @@ namespace ValnoTro
                 cm.CommandText = sb.ToString();
                 sb.Remove(0, sb.Length);
                 cm.ExecuteNonQuery();
-                int tmp_mark = 0;
+                int association = 0;
                 string temp_date = null;
                 int dayCount = 0;
                 // 默认为未注册的tag
@@ -3330,18 +3329,18 @@ namespace ValnoTro
                             }
                             if (rec.Length > 7)
                             {
-                                if (int.TryParse(rec[7], out tmp_mark))
+                                if (int.TryParse(rec[7], out association))
                                 {
-                                    tmp_mark = int.Parse(rec[7]);
+                                    association = int.Parse(rec[7]);
                                 }
                                 else
                                 {
-                                    tmp_mark = 0;
+                                    association = 0;
                                 }
                             }
                             else
                             {
-                                tmp_mark = 0;
+                                association = 0;
                             }
 
                             sb.Append("INSERT INTO tbl_temp_record(button_id,descript, scan_time, record_id, category,association,tag_name) VALUES(");
@@ -3357,7 +3356,7 @@ namespace ValnoTro
                             sb.Append(", '").Append(SqlText(timestamp)).Append("'");
                             sb.Append(", ").Append(tableRecordSeq += 1).Append(" ");
                             sb.Append(",").Append(category.ToString()).Append(" ");
-                            sb.Append(",").Append(tmp_mark.ToString()).Append(" ");
+                            sb.Append(",").Append(association.ToString()).Append(" ");
                             if (club == "null")
                             {
                                 sb.Append(", ").Append(club).Append(");");
