@@ -50,7 +50,7 @@ namespace ValnoTro
         #region private void MainForm_Load(object sender, EventArgs e)
         private void MainForm_Load(object sender, EventArgs e)
         {
-            this.Text = "WELLAREN Analyzer(Stand) " + Application.ProductVersion.ToString();
+            this.Text = "WELLAREN Analyzer(Stand) " + Application.ProductVersion;
             // Mono raises Load again whenever ShowInTaskbar re-creates the window; Windows raises it once.
             this.Load -= new System.EventHandler(this.MainForm_Load);
             this.nicon.Click += new EventHandler(nicon_Click);
@@ -61,7 +61,7 @@ namespace ValnoTro
             string mainfiles = mydir.Parent.FullName + "\\nginx-1.2.4\\yii\\vgt\\protected\\config\\main.php";
             if (File.Exists(mainfiles))
             {
-                FileStream fileStream = new FileStream(mainfiles.ToString(), FileMode.Open, FileAccess.ReadWrite);
+                FileStream fileStream = new FileStream(mainfiles, FileMode.Open, FileAccess.ReadWrite);
                 byte[] sourcecode = new byte[fileStream.Length];
                 fileStream.Read(sourcecode, 0, (int)fileStream.Length);
                 BinaryWriter fileWriter = null;
@@ -102,7 +102,7 @@ namespace ValnoTro
             else
             {
 
-                dateTmMS = DateTime.Now;
+                serviceStartTime = DateTime.Now;
                 DirectoryInfo mydir = new DirectoryInfo(System.Windows.Forms.Application.StartupPath);
                 string connStr = mydir.Parent.FullName;
                 connStr += "\\nginx-1.2.4\\yii\\DB\\VSOGP_Main.db";
@@ -115,15 +115,14 @@ namespace ValnoTro
                 tbPath.Enabled = false;
                 btnSel.Enabled = false;
                 connMain = new SQLiteConnection("Data Source=" + connStr);
-                string exePath = Application.StartupPath;
                 StringBuilder temp = new StringBuilder(200);
-                int i = GetPrivateProfileString("Options ", "AutoPlan", "", temp, 200, exePath + "\\VsSrv.ini");
+                GetPrivateProfileString("Options ", "AutoPlan", "", temp, 200, exePath + "\\VsSrv.ini");
                 // AutoPlan must be "H:M". A missing or malformed value throws here.
                 hour = Convert.ToInt32(temp.ToString().Split(':')[0]);
                 minute = Convert.ToInt32(temp.ToString().Split(':')[1]);
                 dtp.Value = DateTime.Parse(temp.ToString());
                 temp.Remove(0, temp.Length);
-                i = GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 200, exePath + "\\VsSrv.ini");
+                GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 200, exePath + "\\VsSrv.ini");
                 tbPath.Text = temp.ToString();
                 // Starting runs a backup and a full plan at once, before the timers are set.
                 BackUpDB();
@@ -140,7 +139,7 @@ namespace ValnoTro
             }
         }
         #endregion
-        DateTime dateTmMS;
+        DateTime serviceStartTime;
         // 画计划表触发器
         #region private void timer_Table_Tick(object sender, EventArgs e)
         private void timer_Table_Tick(object sender, EventArgs e)
@@ -183,8 +182,8 @@ namespace ValnoTro
                 {
                     string[] tempName = name.Split('\\', '/');
                     string tmpname = tempName[tempName.Length - 1];
-                    string dbname = tmpname.Split('_')[0];
-                    sb.Append(" AND company_id = (SELECT id FROM tbl_company WHERE name='").Append(dbname.Replace("'", "''")).Append("') ");
+                    string companyName = tmpname.Split('_')[0];
+                    sb.Append(" AND company_id = (SELECT id FROM tbl_company WHERE name='").Append(companyName.Replace("'", "''")).Append("') ");
                 }
                 sb.Append(" ORDER BY db_name ");
                 sqlcm.CommandText = sb.ToString();
@@ -259,8 +258,8 @@ namespace ValnoTro
                             string[] sch = new string[23];
                             sch[0] = table_sqlrd.GetInt32(0).ToString();
                             sch[1] = table_sqlrd.GetInt32(1).ToString();
-                            sch[2] = table_sqlrd.IsDBNull(2) ? null : table_sqlrd.GetString(2).ToString();
-                            sch[3] = table_sqlrd.IsDBNull(3) ? null : table_sqlrd.GetString(3).ToString();
+                            sch[2] = table_sqlrd.IsDBNull(2) ? null : table_sqlrd.GetString(2);
+                            sch[3] = table_sqlrd.IsDBNull(3) ? null : table_sqlrd.GetString(3);
                             sch[4] = table_sqlrd.GetInt32(4).ToString();
                             sch[5] = table_sqlrd.GetBoolean(5).ToString();
                             sch[6] = table_sqlrd.GetBoolean(6).ToString();
@@ -273,11 +272,11 @@ namespace ValnoTro
                             sch[13] = table_sqlrd.GetBoolean(13).ToString();
                             sch[14] = table_sqlrd.GetInt32(14).ToString();
                             sch[15] = table_sqlrd.IsDBNull(15) ? null : table_sqlrd.GetInt32(15).ToString();
-                            sch[16] = table_sqlrd.IsDBNull(16) ? null : table_sqlrd.GetString(16).ToString();
+                            sch[16] = table_sqlrd.IsDBNull(16) ? null : table_sqlrd.GetString(16);
                             // A NULL type is treated as type "0", the weekday-flag schedule.
                             sch[17] = table_sqlrd.IsDBNull(17) ? "0" : table_sqlrd.GetInt32(17).ToString();
-                            sch[18] = table_sqlrd.GetString(18).ToString();
-                            sch[19] = table_sqlrd.IsDBNull(19) ? null : table_sqlrd.GetString(19).ToString();
+                            sch[18] = table_sqlrd.GetString(18);
+                            sch[19] = table_sqlrd.IsDBNull(19) ? null : table_sqlrd.GetString(19);
                             sch[20] = table_sqlrd.IsDBNull(20) ? null : table_sqlrd.GetInt32(20).ToString();
                             sch[21] = table_sqlrd.IsDBNull(21) ? null : table_sqlrd.GetInt32(21).ToString();
                             sch[22] = table_sqlrd.IsDBNull(22) ? null : table_sqlrd.GetInt32(22).ToString();
@@ -285,10 +284,10 @@ namespace ValnoTro
                             schs.Add(sch);
                         }
                         string[] linePoint = new string[4];
-                        linePoint[0] = table_sqlrd.IsDBNull(23) ? null : table_sqlrd.GetString(23).ToString();
-                        linePoint[1] = table_sqlrd.IsDBNull(24) ? null : table_sqlrd.GetString(24).ToString();
-                        linePoint[2] = table_sqlrd.GetString(25).ToString();
-                        linePoint[3] = table_sqlrd.GetString(26).ToString();
+                        linePoint[0] = table_sqlrd.IsDBNull(23) ? null : table_sqlrd.GetString(23);
+                        linePoint[1] = table_sqlrd.IsDBNull(24) ? null : table_sqlrd.GetString(24);
+                        linePoint[2] = table_sqlrd.GetString(25);
+                        linePoint[3] = table_sqlrd.GetString(26);
                         points.Add(linePoint);
                         detailCount++;
                     }
@@ -434,10 +433,10 @@ namespace ValnoTro
                                 int dateday = 0;
                                 if (schs[k][20] == "29")
                                 {
-                                    DateTime dddd = date1.AddDays(1 - date1.Day);
-                                    dddd = dddd.AddMonths(1);
-                                    dddd = dddd.AddDays(-1);
-                                    dateday = dddd.Day;
+                                    DateTime monthEnd = date1.AddDays(1 - date1.Day);
+                                    monthEnd = monthEnd.AddMonths(1);
+                                    monthEnd = monthEnd.AddDays(-1);
+                                    dateday = monthEnd.Day;
                                 }
                                 else
                                 {
@@ -454,8 +453,8 @@ namespace ValnoTro
                             }
                             else if (schs[k][17] == "3")
                             {
-                                DateTime dddd = Convert.ToDateTime(runLDate);
-                                if (dddd.Date == date1.Date)
+                                DateTime latestDate = Convert.ToDateTime(runLDate);
+                                if (latestDate.Date == date1.Date)
                                 {
                                     outDate = "True";
                                 }
@@ -472,17 +471,16 @@ namespace ValnoTro
                                 // Type 0 window: the start time on the planned date up to the end
                                 // time. When the start time is later than the end time, the end
                                 // falls on the next day. Example: 22:00–06:00 planned on the 5th
-                                // runs from the 5th 22:00 to the 6th 06:00. prtEnd holds the start
-                                // column and prtStart holds the end column.
+                                // runs from the 5th 22:00 to the 6th 06:00.
                                 if (schs[k][17] == "0")
                                 {
                                     outStartTime = Convert.ToDateTime(date1.ToString("yyyy-MM-dd") + " " + schs[k][2]);
-                                    DateTime prtEnd = Convert.ToDateTime(schs[k][2]);
-                                    DateTime prtStart = Convert.ToDateTime(schs[k][3]);
-                                    if (prtEnd > prtStart)
+                                    DateTime schStart = Convert.ToDateTime(schs[k][2]);
+                                    DateTime schEnd = Convert.ToDateTime(schs[k][3]);
+                                    if (schStart > schEnd)
                                     {
-                                        DateTime dddd = date1.AddDays(1);
-                                        outEndTime = Convert.ToDateTime(dddd.ToString("yyyy-MM-dd") + " " + schs[k][3]);
+                                        DateTime nextDay = date1.AddDays(1);
+                                        outEndTime = Convert.ToDateTime(nextDay.ToString("yyyy-MM-dd") + " " + schs[k][3]);
                                     }
                                     else
                                     {
@@ -497,8 +495,8 @@ namespace ValnoTro
                                     // of weekday wmEnd, wrapping past Saturday by adding 7.
                                     // Example: wmStart 5 and wmEnd 1 give 1 - 5 = -4, then +7 = 3
                                     // days, so Friday 00:00 to Monday 23:59:59.
-                                    int pddateened = Convert.ToInt32(schs[k][21]);
-                                    int dayadd = pddateened - Convert.ToInt32(schs[k][20]);
+                                    int wmEnd = Convert.ToInt32(schs[k][21]);
+                                    int dayadd = wmEnd - Convert.ToInt32(schs[k][20]);
                                     if (dayadd < 0)
                                     {
                                         dayadd = 7 + dayadd;
@@ -514,29 +512,29 @@ namespace ValnoTro
                                 {
                                     //日程计划表的开始时间
                                     outStartTime = Convert.ToDateTime(date1.ToString("yyyy-MM-dd") + " 00:00:00");
-                                    int w = 0;
+                                    int endDay = 0;
                                     if (schs[k][21] == "29")
                                     {
-                                        DateTime dddd = date1.AddDays(1 - date1.Day);
-                                        dddd = dddd.AddMonths(1);
-                                        dddd = dddd.AddDays(-1);
-                                        w = dddd.Day;
+                                        DateTime monthEnd = date1.AddDays(1 - date1.Day);
+                                        monthEnd = monthEnd.AddMonths(1);
+                                        monthEnd = monthEnd.AddDays(-1);
+                                        endDay = monthEnd.Day;
                                     }
                                     else
                                     {
-                                        w = Convert.ToInt32(schs[k][21]);
+                                        endDay = Convert.ToInt32(schs[k][21]);
                                     }
                                     // Type 2 window end: day wmEnd of the same month, or of the
                                     // next month when wmEnd is before the start day. Example:
                                     // start Jan 25 with wmEnd 5 gives Feb 25, minus 25 days = Jan
                                     // 31, plus 6 days = Feb 6 00:00, minus 1 s = Feb 5 23:59:59.
-                                    int dayadd = w - (date1.Day);
+                                    int dayadd = endDay - (date1.Day);
                                     if (dayadd < 0)
                                     {
-                                        DateTime dddd = outStartTime.AddMonths(1);
-                                        DateTime ddd = dddd.AddDays(-outStartTime.Day);
+                                        DateTime nextMonth = outStartTime.AddMonths(1);
+                                        DateTime monthEnd = nextMonth.AddDays(-outStartTime.Day);
 
-                                        outEndTime = ddd.AddDays(w + 1);
+                                        outEndTime = monthEnd.AddDays(endDay + 1);
                                         outEndTime = outEndTime.AddSeconds(-1);
                                     }
                                     else
@@ -555,12 +553,12 @@ namespace ValnoTro
                                     // 23:59:59 of the last counted day, and the next flagged day
                                     // after it becomes latest_date. At least one weekday flag must
                                     // be True, or these loops do not end.
-                                    DateTime ddd = outStartTime;
-                                    int pddateened1 = 0;
+                                    DateTime day = outStartTime;
+                                    int flaggedDays = 0;
                                     while (true)
                                     {
                                         string outDatepd = "False";//排程表不属于今天输出false
-                                        string dateWeek1 = ddd.DayOfWeek.ToString();
+                                        string dateWeek1 = day.DayOfWeek.ToString();
                                         switch (dateWeek1)
                                         {
                                             case "Monday":
@@ -587,17 +585,17 @@ namespace ValnoTro
                                         }
                                         if (outDatepd == "True")
                                         {
-                                            pddateened1++;
+                                            flaggedDays++;
                                         }
-                                        ddd = ddd.AddDays(1);
+                                        day = day.AddDays(1);
 
-                                        if (pddateened1 >= Convert.ToInt32(schs[k][22]))
+                                        if (flaggedDays >= Convert.ToInt32(schs[k][22]))
                                         {
-                                            outEndTime = ddd.AddSeconds(-1);
+                                            outEndTime = day.AddSeconds(-1);
                                             while (true)
                                             {
                                                 string outDatepd1 = "False";//排程表不属于今天输出false
-                                                string dateWeek2 = ddd.DayOfWeek.ToString();
+                                                string dateWeek2 = day.DayOfWeek.ToString();
                                                 switch (dateWeek2)
                                                 {
                                                     case "Monday":
@@ -626,9 +624,9 @@ namespace ValnoTro
                                                 {
                                                     break;
                                                 }
-                                                ddd = ddd.AddDays(1);
+                                                day = day.AddDays(1);
                                             }
-                                            runLDate = ddd.ToString("yyyy-MM-dd");
+                                            runLDate = day.ToString("yyyy-MM-dd");
                                             break;
                                         }
                                     }
@@ -807,8 +805,8 @@ namespace ValnoTro
                     FileInfo myfile = new FileInfo(fileName);
                     // The size is cut to whole megabytes, so the log is recreated only once it
                     // reaches 6 MB. Example: 5.9 MB gives 5, and the file is kept.
-                    int flsemb = (int)(myfile.Length / 1024 / 1024);
-                    if (flsemb > 5)
+                    int sizeMB = (int)(myfile.Length / 1024 / 1024);
+                    if (sizeMB > 5)
                     {
                         File.Create(fileName).Close();
                     }
@@ -852,7 +850,7 @@ namespace ValnoTro
                 connMain.Close();
                 string iniPath = exePath + "\\VsSrv.ini";
                 StringBuilder temp = new StringBuilder(500);
-                int i = GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 500, iniPath);
+                GetPrivateProfileString("Options ", "WELLARENBackup", "", temp, 500, iniPath);
                 string backPath = temp.ToString();
                 if (backPath == "")
                 {
@@ -880,32 +878,29 @@ namespace ValnoTro
                         cmm.CommandText = sb1.ToString();
                         sb1.Remove(0, sb1.Length);
                         SQLiteDataReader sqlrdd = cmm.ExecuteReader();
-                        DateTime nowTime = DateTime.Now;
-                        int backCycle = 0;
-                        string dbBackPath = null;
-                        int vacuumPeriod = -1;
+                        int vacuumPeriod = 0;
+                        string latestBackDate = null;
+                        int backCycle = -1;
                         while (sqlrdd.Read())
                         {
-                            // Column 0 (vacuum_period) is read into backCycle, column 1
-                            // (latest_back_date) into dbBackPath, and column 2 (backCycle) into
-                            // vacuumPeriod. The months used for pruning and the days between
-                            // backups come from these variables.
-                            backCycle = sqlrdd.IsDBNull(0) ? 0 : sqlrdd.GetInt32(0);
-                            dbBackPath = sqlrdd.IsDBNull(1) ? null : sqlrdd.GetDateTime(1).ToString();
-                            vacuumPeriod = sqlrdd.IsDBNull(2) ? 0 : sqlrdd.GetInt32(2);
+                            // vacuum_period is the months kept when pruning, and backCycle the
+                            // days between backups.
+                            vacuumPeriod = sqlrdd.IsDBNull(0) ? 0 : sqlrdd.GetInt32(0);
+                            latestBackDate = sqlrdd.IsDBNull(1) ? null : sqlrdd.GetDateTime(1).ToString();
+                            backCycle = sqlrdd.IsDBNull(2) ? 0 : sqlrdd.GetInt32(2);
                         }
                         sqlrdd.Close();
                         // Zero defaults are written to the table. This run still uses a zero
                         // backup interval, but prunes by the default 3 months.
-                        if (backCycle == 0)
+                        if (vacuumPeriod == 0)
                         {
-                            backCycle = 3;
+                            vacuumPeriod = 3;
                             sb1.Append("UPDATE tbl_config SET vacuum_period = 3;");
                             cmm.CommandText = sb1.ToString();
                             sb1.Remove(0, sb1.Length);
                             cmm.ExecuteNonQuery();
                         }
-                        if (vacuumPeriod == 0)
+                        if (backCycle == 0)
                         {
                             sb1.Append("UPDATE tbl_config SET backCycle = 30;");
                             cmm.CommandText = sb1.ToString();
@@ -915,7 +910,7 @@ namespace ValnoTro
                         conn.Close();
                         // The first time, only the date is stamped; no copy is made until the
                         // interval has elapsed.
-                        if (dbBackPath == null)
+                        if (latestBackDate == null)
                         {
                             sb1.Append("UPDATE tbl_config SET latest_back_date = '").Append(DateTime.Now.ToString("yyyy-MM-dd")).Append("';");
                             conn.Open();
@@ -927,28 +922,28 @@ namespace ValnoTro
                         }
                         else
                         {
-                            DateTime dateT = Convert.ToDateTime(dbBackPath);
-                            DateTime dateTT = dateT.AddDays(vacuumPeriod);
-                            if (dateTT <= DateTime.Now)
+                            DateTime lastBackup = Convert.ToDateTime(latestBackDate);
+                            DateTime nextBackup = lastBackup.AddDays(backCycle);
+                            if (nextBackup <= DateTime.Now)
                             {
                                 string path = connList[j];
                                 string coName = companyList[j];
                                 // The timestamp runs down to 100 ns, so two backups of the same
                                 // client get different file names.
-                                string fileType = "_VSOGP_" + DateTime.Now.ToString("yyyyMMddHHmmfffffff") + ".db";
+                                string fileSuffix = "_VSOGP_" + DateTime.Now.ToString("yyyyMMddHHmmfffffff") + ".db";
                                 if (!Directory.Exists(backPath))
                                 {
                                     Directory.CreateDirectory(backPath);
                                 }
-                                if (File.Exists(backPath + "\\" + coName + fileType))
+                                if (File.Exists(backPath + "\\" + coName + fileSuffix))
                                 {
-                                    File.Delete(backPath + "\\" + coName + fileType);
+                                    File.Delete(backPath + "\\" + coName + fileSuffix);
                                 }
-                                File.Copy(path, backPath + "\\" + coName + fileType);
-                                // The cutoff is backCycle months before today. Example: 2024-05-10
-                                // with backCycle 3 gives 2024-02-10.
+                                File.Copy(path, backPath + "\\" + coName + fileSuffix);
+                                // The cutoff is vacuumPeriod months before today. Example:
+                                // 2024-05-10 with vacuumPeriod 3 gives 2024-02-10.
                                 DateTime time1 = Convert.ToDateTime(currentDate);
-                                time1 = time1.AddMonths(-backCycle);
+                                time1 = time1.AddMonths(-vacuumPeriod);
                                 string time2 = time1.ToString("yyyy-MM-dd");
                                 // Child rows are deleted before their parent rows, because the
                                 // child deletes select through the parent tables.
@@ -1049,8 +1044,8 @@ namespace ValnoTro
                 else
                 {
                     FileInfo myfile = new FileInfo(fileName);
-                    int flsemb = (int)(myfile.Length / 1024 / 1024);
-                    if (flsemb > 5)
+                    int sizeMB = (int)(myfile.Length / 1024 / 1024);
+                    if (sizeMB > 5)
                     {
                         File.Create(fileName).Close();
                     }
@@ -1136,7 +1131,7 @@ namespace ValnoTro
                 {
                     lock (listName)
                     {
-                        listName.Add(chiildPath.FullName.ToString());//加入到列表中
+                        listName.Add(chiildPath.FullName);//加入到列表中
                     }
                 }
             }
@@ -1168,8 +1163,8 @@ namespace ValnoTro
             // 解析线程在工作时，一次只计划一个计划表
             this.analysis = true;
             StringBuilder sb = new StringBuilder();
-            string client_db = "";//公司数据库
-            Hashtable eventHash = new Hashtable();
+            string client_name = "";//公司名
+            Hashtable pendingChkpHash = new Hashtable();
             Hashtable lineTagHash = new Hashtable();
             List<string[]> cntlist = new List<string[]>();
             // 用于存储扫描器型号
@@ -1195,13 +1190,13 @@ namespace ValnoTro
             string club = null;
             string gEmployeeId = null;
             string gEmployeeName = null;
-            string errorEvent = null;
+            string schChkIds = null;
             string pointId = null;
             string pointName = null;
             // 记录每条记录的类型，0：检点，1：事件报告，2：监控员工，4：未注册的tag
             int tempCategory = 4;
             int tmpTagNewId = 1;
-            string lastErrorEvent = null;
+            string lastSchChkIds = null;
             int download_log_id = 0;
             // 记录tbl_temp_record表中记录的序号
             int tmpRecordId = 0;
@@ -1219,19 +1214,19 @@ namespace ValnoTro
                 {
                     List<string> sqlList = new List<string>();
 
-                    string[] fileNamepath = File.ReadAllLines(fileName);//记录数据保存在数组中
+                    string[] fileLines = File.ReadAllLines(fileName);//记录数据保存在数组中
                     string[] fileArray = fileName.Split('\\', '/');
                     string tmpDbName = fileArray[fileArray.Length - 1];
                     // The client is the file name up to its first underscore. An unknown client
                     // falls back to VSOGP.db, which is created from the empty template if it does
                     // not exist.
-                    client_db = tmpDbName.Split('_')[0];
-                    client_db = client_db.Replace("'", "''");
+                    client_name = tmpDbName.Split('_')[0];
+                    client_name = client_name.Replace("'", "''");
                     // 第一行记录扫描器型号
-                    scanner_model = fileNamepath[0].Split('=')[1];
+                    scanner_model = fileLines[0].Split('=')[1];
                     connMain.Open();
                     sb.Append("SELECT a.id, b.db_name FROM tbl_company a, tbl_user b WHERE a.name ='")
-                               .Append(client_db).Append("' AND a.id = b.company_id limit 0,1 ");
+                               .Append(client_name).Append("' AND a.id = b.company_id limit 0,1 ");
                     SQLiteCommand cc = new SQLiteCommand();
                     cc.Connection = connMain;
                     cc.CommandText = sb.ToString();
@@ -1361,28 +1356,28 @@ namespace ValnoTro
                     // table itself and returns the header values by ref.
                     if (scanner_model == "V9" || scanner_model == "V9WiFi")
                     {
-                        V9RecordToOtherVersion(client_db, fileNamepath, fileName, ref conn, ref cntlist, ref scanner_id, ref temp_recordCount, ref temp_DT, ref scanner_deadline, ref download_log_id, ref abbreviation);
+                        V9RecordToOtherVersion(client_name, fileLines, fileName, ref conn, ref cntlist, ref scanner_id, ref temp_recordCount, ref temp_DT, ref scanner_deadline, ref download_log_id, ref abbreviation);
                         scanner_lock = "0";
                     }
                     else
                     {
                         // 第二行记录扫描器编号
-                        scanner_id = fileNamepath[1].Split('=')[1];
+                        scanner_id = fileLines[1].Split('=')[1];
                         abbreviation = GetMark(scanner_model.Trim());
                         // 第三行记录扫描器有效期
-                        scanner_deadline = fileNamepath[2].Split('=')[1];
+                        scanner_deadline = fileLines[2].Split('=')[1];
                         // 第四行记录检点编号的长度
-                        tagLength = Convert.ToInt32(fileNamepath[3].Split('=')[1]);
+                        tagLength = Convert.ToInt32(fileLines[3].Split('=')[1]);
                         // 第五、六行记录下载器编号及型号
-                        ipdownloader_id = fileNamepath[4].Split('=')[1];
-                        ipdownloader_model = fileNamepath[5].Split('=')[1];
+                        ipdownloader_id = fileLines[4].Split('=')[1];
+                        ipdownloader_model = fileLines[5].Split('=')[1];
                         ipdownloader_abbreviation = GetMark(ipdownloader_model.Trim());
                         //第八行记录记录数条数
-                        temp_recordCount = Convert.ToInt32(fileNamepath[7].Split('=')[1]);
+                        temp_recordCount = Convert.ToInt32(fileLines[7].Split('=')[1]);
                         // 第九行记录扫描器最近数下载数据时间
-                        temp_DT = fileNamepath[8].Split('=')[1];
+                        temp_DT = fileLines[8].Split('=')[1];
                         // 第十行记录扫描器的锁停状态
-                        scanner_lock = fileNamepath[9].Split('=')[1];
+                        scanner_lock = fileLines[9].Split('=')[1];
                         if (scanner_model.Trim() == "IP_RECORD")
                         {
                             abbreviation = ipdownloader_abbreviation;
@@ -1390,7 +1385,7 @@ namespace ValnoTro
                         }
                         //更新tbl_tagTotleCount表
                         connMain.Open();
-                        sb.Append("SELECT id FROM tbl_tagTotleCount WHERE companyName = '").Append(client_db).Append("' ");
+                        sb.Append("SELECT id FROM tbl_tagTotleCount WHERE companyName = '").Append(client_name).Append("' ");
                         cm.Connection = connMain;
                         cm.CommandText = sb.ToString();
                         sb.Remove(0, sb.Length);
@@ -1403,7 +1398,7 @@ namespace ValnoTro
                         countRd.Close();
                         if (countId == 0)
                         {
-                            sb.Append("INSERT INTO tbl_tagTotleCount(companyName, tagCnt) VALUES('").Append(client_db);
+                            sb.Append("INSERT INTO tbl_tagTotleCount(companyName, tagCnt) VALUES('").Append(client_name);
                             sb.Append("', ").Append(temp_recordCount).Append("); ");
                         }
                         else
@@ -1427,13 +1422,13 @@ namespace ValnoTro
                         int dayCount = 0;
                         string temp_date = null;
                         // 从第11行开始是扫描数据
-                        for (int i = 10; i < fileNamepath.Length; i++)
+                        for (int i = 10; i < fileLines.Length; i++)
                         {
                             // A line no longer than a tag, such as a download marker's Lockstate=0, holds no time.
-                            if (!string.IsNullOrEmpty(fileNamepath[i]) && fileNamepath[i].Length > tagLength)
+                            if (!string.IsNullOrEmpty(fileLines[i]) && fileLines[i].Length > tagLength)
                             {
-                                info = fileNamepath[i].Substring(0, tagLength);
-                                timestamp = fileNamepath[i].Substring(tagLength + 1, fileNamepath[i].Length - tagLength - 1);
+                                info = fileLines[i].Substring(0, tagLength);
+                                timestamp = fileLines[i].Substring(tagLength + 1, fileLines[i].Length - tagLength - 1);
                                 if (Information.IsDate(timestamp))
                                 {
                                     // cntlist records how many consecutive lines share each
@@ -1451,10 +1446,10 @@ namespace ValnoTro
                                         //记录非最初的年月
                                         if (temp_date != timestamp.Substring(0, 7))
                                         {
-                                            string[] aaa = new string[2];
-                                            aaa[0] = temp_date;
-                                            aaa[1] = dayCount.ToString();
-                                            cntlist.Add(aaa);
+                                            string[] dateC = new string[2];
+                                            dateC[0] = temp_date;
+                                            dateC[1] = dayCount.ToString();
+                                            cntlist.Add(dateC);
                                             dayCount = 1;
                                             temp_date = timestamp.Substring(0, 7);
                                         }
@@ -1478,13 +1473,13 @@ namespace ValnoTro
                         } // end for
                         if (temp_date != null)
                         {
-                            string[] aaa = new string[2];
-                            aaa[0] = temp_date;
-                            aaa[1] = dayCount.ToString();
-                            cntlist.Add(aaa);
+                            string[] dateC = new string[2];
+                            dateC[0] = temp_date;
+                            dateC[1] = dayCount.ToString();
+                            cntlist.Add(dateC);
                         }
 
-                        fileNamepath = null;
+                        fileLines = null;
                         sb.Append("UPDATE tbl_temp_record SET ");
                         // Category comes from tbl_ibutton, or 4 (unregistered) when absent.
                         // site_id is "id," only when the tag belongs to exactly one site;
@@ -1550,7 +1545,7 @@ namespace ValnoTro
                     SQLiteDataReader sqlrdd11 = cm.ExecuteReader();
                     List<string[]> list = new List<string[]>();
                     guardRecordId = 0;
-                    string[] tt = new string[2];
+                    string[] guardGroup = new string[2];
                     // 监控员工上班打卡的时间
                     DateTime employeeTime = DateTime.Now;
                     // 记录点检点的时间
@@ -1566,8 +1561,8 @@ namespace ValnoTro
                         if (guardRecordId == 0)
                         {
                             guardRecordId = tmpRecordId;
-                            tt[0] = tmpRecordId.ToString();
-                            tt[1] = sqlrdd11.GetString(1) + ",";
+                            guardGroup[0] = tmpRecordId.ToString();
+                            guardGroup[1] = sqlrdd11.GetString(1) + ",";
                             employeeTime = sqlrdd11.GetDateTime(2);
                             scanTempTime = employeeTime;
                         }
@@ -1577,23 +1572,23 @@ namespace ValnoTro
                             if (guardRecordId == tmpRecordId - 1 && scanTempTime < employeeTime.AddMinutes(2))
                             {
                                 guardRecordId = tmpRecordId;
-                                tt[1] = tt[1] + sqlrdd11.GetString(1) + ",";
+                                guardGroup[1] = guardGroup[1] + sqlrdd11.GetString(1) + ",";
                                 employeeTime = scanTempTime;
                             }
                             else
                             {
-                                list.Add(tt);
-                                tt = new string[2];
-                                tt[0] = tmpRecordId.ToString();
-                                tt[1] = sqlrdd11.GetString(1) + ",";
+                                list.Add(guardGroup);
+                                guardGroup = new string[2];
+                                guardGroup[0] = tmpRecordId.ToString();
+                                guardGroup[1] = sqlrdd11.GetString(1) + ",";
                                 guardRecordId = tmpRecordId;
                                 employeeTime = scanTempTime;
                             }
                         }
                     }
-                    if (tt[0] != null)
+                    if (guardGroup[0] != null)
                     {
-                        list.Add(tt);
+                        list.Add(guardGroup);
                     }
                     sqlrdd11.Close();
                     conn.Close();
@@ -1687,12 +1682,12 @@ namespace ValnoTro
                     List<string[]> lineTagList = new List<string[]>();
                     while (sqlrd1.Read())
                     {
-                        string[] cat = new string[4];
-                        cat[0] = sqlrd1.GetInt32(0).ToString();
-                        cat[1] = sqlrd1.GetString(1);
-                        cat[2] = sqlrd1.GetString(2);
-                        cat[3] = sqlrd1.GetDateTime(3).ToString("yyyy-MM-dd HH:mm:ss");
-                        lineTagList.Add(cat);
+                        string[] lineTag = new string[4];
+                        lineTag[0] = sqlrd1.GetInt32(0).ToString();
+                        lineTag[1] = sqlrd1.GetString(1);
+                        lineTag[2] = sqlrd1.GetString(2);
+                        lineTag[3] = sqlrd1.GetDateTime(3).ToString("yyyy-MM-dd HH:mm:ss");
+                        lineTagList.Add(lineTag);
                     }
                     sqlrd1.Close();
                     conn.Close();
@@ -1782,7 +1777,7 @@ namespace ValnoTro
                             // cntlist counts.
                             if (cnt > 1000) { limitnum = 1000; }
                             else { limitnum = cnt; }
-                            eventHash = new Hashtable();
+                            pendingChkpHash = new Hashtable();
                             lineTagHash = new Hashtable();
                             System.Windows.Forms.Application.DoEvents();
                             sb.Append("SELECT a.button_id, a.scan_time, a.category, a.tag_name, a.site_id, a.site_name, a.record_id, a.guard_id, ");
@@ -1867,7 +1862,7 @@ namespace ValnoTro
                                 {
                                     if (key != 0)
                                     {
-                                        eventHash.Add(pointKey, linePoints);
+                                        pendingChkpHash.Add(pointKey, linePoints);
                                         linePoints = new List<string[]>();
                                     }
                                     pointKey = sqlrdd3.GetString(1) + sqlrdd3.GetInt32(6).ToString();
@@ -1886,7 +1881,7 @@ namespace ValnoTro
                             sqlrdd3.Close();
                             if (pointKey != null)
                             {
-                                eventHash.Add(pointKey, linePoints);
+                                pendingChkpHash.Add(pointKey, linePoints);
                             }
                             linePoints = null;
                             sb.Append("SELECT sch_chk_id, checkpoint_id, begin_time, end_time, omited, site_id FROM view_sch_chk ");
@@ -1961,7 +1956,7 @@ namespace ValnoTro
                                     club = lineList[j][3];
                                 }
                                 int state = 1;//正常点检：1   晚到：0
-                                errorEvent = null;
+                                schChkIds = null;
                                 if (tempCategory == 2)
                                 {
                                     gEmployeeId = info;
@@ -1982,16 +1977,16 @@ namespace ValnoTro
                                             // cleared so a second scan cannot claim it. Only when
                                             // none matches does it try any planned window, marking
                                             // the scan late (state 0).
-                                            if (eventHash.Contains(info + lineTasksId[m]))
+                                            if (pendingChkpHash.Contains(info + lineTasksId[m]))
                                             {
-                                                List<string[]> chkPoints = (List<string[]>)eventHash[info + lineTasksId[m]];
+                                                List<string[]> chkPoints = (List<string[]>)pendingChkpHash[info + lineTasksId[m]];
                                                 for (int n = 0; n < chkPoints.Count; n++)
                                                 {
                                                     if (chkPoints[n][1] == "True" || chkPoints[n][2] == "True")
                                                     {
                                                         if (Convert.ToDateTime(timestamp) >= Convert.ToDateTime(chkPoints[n][3]) && Convert.ToDateTime(timestamp) < Convert.ToDateTime(chkPoints[n][4]))
                                                         {
-                                                            errorEvent += chkPoints[n][0] + ",";
+                                                            schChkIds += chkPoints[n][0] + ",";
                                                             lineTwoState = new string[2];
                                                             lineTwoState[0] = chkPoints[n][1];
                                                             lineTwoState[1] = chkPoints[n][2];
@@ -2002,7 +1997,7 @@ namespace ValnoTro
                                                     }
                                                 }
                                             }
-                                            if (errorEvent == null)//上面遍历完，没有找到需要的检点
+                                            if (schChkIds == null)//上面遍历完，没有找到需要的检点
                                             {
                                                 if (lineTagHash.Contains(info + lineTasksId[m]))
                                                 {
@@ -2013,7 +2008,7 @@ namespace ValnoTro
                                                         {
                                                             if (Convert.ToDateTime(timestamp) >= Convert.ToDateTime(lineTapePoints[n][1]) && Convert.ToDateTime(timestamp) < Convert.ToDateTime(lineTapePoints[n][2]))
                                                             {
-                                                                errorEvent += lineTapePoints[n][0] + ",";
+                                                                schChkIds += lineTapePoints[n][0] + ",";
                                                                 lineTwoState = new string[2];
                                                                 lineTwoState[0] = lineTapePoints[n][3];
                                                                 lineTwoState[1] = "False";
@@ -2027,20 +2022,20 @@ namespace ValnoTro
                                             }
                                             pointId = lineList[j][4];
                                             pointName = lineList[j][5];
-                                            lastErrorEvent = errorEvent;
+                                            lastSchChkIds = schChkIds;
                                         }
                                     }
                                 }
-                                string tmpLine = null;
+                                string recordSchChkIds = null;
                                 if (tempCategory == 1)
                                 {
                                     // An event row is attached to the schedule runs of the last
                                     // checkpoint matched before it.
-                                    tmpLine = lastErrorEvent;
+                                    recordSchChkIds = lastSchChkIds;
                                 }
                                 else
                                 {
-                                    tmpLine = errorEvent;
+                                    recordSchChkIds = schChkIds;
                                 }
                                 sb.Append("INSERT INTO tbl_record(scanner_id, button_id, employee_id, employee_time, group_id, scan_time, ");
                                 sb.Append("category, category_name, tag_name, sch_chk_id, site_id, site_name, dl_log_id,descript) VALUES(");
@@ -2067,13 +2062,13 @@ namespace ValnoTro
                                 sb.Append(",").Append(tempCategory);
                                 sb.Append(",'").Append(categoryName).Append("'");
                                 sb.Append(",'").Append(club.Replace("'", "''")).Append("'");
-                                if (tmpLine == null)
+                                if (recordSchChkIds == null)
                                 {
                                     sb.Append(",NULL");
                                 }
                                 else
                                 {
-                                    sb.Append(",'").Append(tmpLine).Append("'");
+                                    sb.Append(",'").Append(recordSchChkIds).Append("'");
                                 }
                                 if (pointId == null)
                                 {
@@ -2098,7 +2093,7 @@ namespace ValnoTro
 
                                 if (tempCategory == 0)
                                 {
-                                    if (errorEvent != null)
+                                    if (schChkIds != null)
                                     {
                                         if (lineTwoState != null)
                                         {
@@ -2111,8 +2106,7 @@ namespace ValnoTro
                                                 sb.Append("UPDATE tbl_sch_chk_chkp SET scaner_id = '").Append(SqlText(scanner_id)).Append("'");
                                                 if (lineList[j][7] != null)
                                                 {
-                                                    string tmpGuard = lineList[j][7];
-                                                    string grpGuardId = tmpGuard.Split(',')[0];
+                                                    string grpGuardId = lineList[j][7].Split(',')[0];
                                                     sb.Append(", group_id = (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("')");
                                                 }
                                                 sb.Append(", guard_id = '").Append(SqlText(lineList[j][7])).Append("'");
@@ -2126,7 +2120,7 @@ namespace ValnoTro
                                                 {
                                                     sb.Append(", overtime = 1 ");
                                                 }
-                                                sb.Append("WHERE sch_chk_id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
+                                                sb.Append("WHERE sch_chk_id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
                                                 sqlList.Add(sb.ToString()); // 保存该sql
                                                 sb.Remove(0, sb.Length);
 
@@ -2134,15 +2128,14 @@ namespace ValnoTro
                                                 sb.Append("' ELSE guard_id END, omision_count = case when omision_count == 0 then 0 else omision_count -1 end ");
                                                 if (lineList[j][7] != null)
                                                 {
-                                                    string tmpGuard = lineList[j][7];
-                                                    string grpGuardId = tmpGuard.Split(',')[0];
+                                                    string grpGuardId = lineList[j][7].Split(',')[0];
                                                     sb.Append(", group_id = CASE WHEN group_id IS NULL THEN (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("') ELSE group_id END ");
                                                 }
                                                 if (state == 0)
                                                 {
                                                     sb.Append(", overtime_count = overtime_count + 1 ");
                                                 }
-                                                sb.Append("WHERE id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append("); ");
+                                                sb.Append("WHERE id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append("); ");
                                                 sqlList.Add(sb.ToString()); // 保存该sql
                                                 sb.Remove(0, sb.Length);
                                             }
@@ -2153,15 +2146,14 @@ namespace ValnoTro
                                                     sb.Append("UPDATE tbl_sch_chk_chkp SET scaner_id = '").Append(SqlText(scanner_id)).Append("'");
                                                     if (lineList[j][7] != null)
                                                     {
-                                                        string tmpGuard = lineList[j][7];
-                                                        string grpGuardId = tmpGuard.Split(',')[0];
+                                                        string grpGuardId = lineList[j][7].Split(',')[0];
                                                         sb.Append(", group_id = (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("')");
                                                     }
                                                     sb.Append(", guard_id = '").Append(SqlText(lineList[j][7])).Append("'");
                                                     sb.Append(", omited=0, scan_time='").Append(SqlText(timestamp)).Append("'");
                                                     sb.Append(", record_id=").Append(lineList[j][6]);
                                                     sb.Append(", overtime = 0 ");
-                                                    sb.Append("WHERE sch_chk_id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
+                                                    sb.Append("WHERE sch_chk_id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append(") AND checkpoint_id='").Append(SqlText(info)).Append("'; ");
                                                     sqlList.Add(sb.ToString()); // 保存该sql
                                                     sb.Remove(0, sb.Length);
                                                 }
@@ -2170,15 +2162,14 @@ namespace ValnoTro
                                                 sb.Append("' ELSE guard_id END ");
                                                 if (lineList[j][7] != null)
                                                 {
-                                                    string tmpGuard = lineList[j][7];
-                                                    string grpGuardId = tmpGuard.Split(',')[0];
+                                                    string grpGuardId = lineList[j][7].Split(',')[0];
                                                     sb.Append(", group_id = CASE WHEN group_id IS NULL THEN (SELECT group_id FROM tbl_patrolman WHERE button_id = '").Append(SqlText(grpGuardId)).Append("') ELSE group_id END ");
                                                 }
                                                 if (lineTwoState[1] == "True" && state == 1)
                                                 {
                                                     sb.Append(",overtime_count = overtime_count -1 ");
                                                 }
-                                                sb.Append("WHERE id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append("); ");
+                                                sb.Append("WHERE id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append("); ");
                                                 sqlList.Add(sb.ToString()); // 保存该sql
                                                 sb.Remove(0, sb.Length);
                                             }
@@ -2187,8 +2178,8 @@ namespace ValnoTro
                                             // last scan in the run. Example: 08:00 to 09:30 gives
                                             // 90.
                                             sb.Append("UPDATE tbl_sch_chk SET elapsed_time = (select round (( julianday(max(scan_time)) - julianday(min(scan_time)))*1440) AS mdiff ");
-                                            sb.Append("FROM tbl_sch_chk_chkp WHERE sch_chk_id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1));
-                                            sb.Append(")) WHERE id in (").Append(errorEvent.Remove(errorEvent.Length - 1, 1)).Append("); ");
+                                            sb.Append("FROM tbl_sch_chk_chkp WHERE sch_chk_id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1));
+                                            sb.Append(")) WHERE id in (").Append(schChkIds.Remove(schChkIds.Length - 1, 1)).Append("); ");
                                             sqlList.Add(sb.ToString()); // 保存该sql
                                             sb.Remove(0, sb.Length);
                                         }
@@ -2197,17 +2188,17 @@ namespace ValnoTro
                                 else if (tempCategory == 1)
                                 {
                                     sb.Append("UPDATE tbl_sch_chk SET event_count = event_count + 1 WHERE id in (");
-                                    if (errorEvent != null)
+                                    if (schChkIds != null)
                                     {
-                                        sb.Append(errorEvent.Substring(0, errorEvent.Length - 1)).Append("); ");
+                                        sb.Append(schChkIds.Substring(0, schChkIds.Length - 1)).Append("); ");
                                     }
-                                    else if (lastErrorEvent != null)
+                                    else if (lastSchChkIds != null)
                                     {
-                                        sb.Append(lastErrorEvent.Substring(0, lastErrorEvent.Length - 1)).Append("); ");
+                                        sb.Append(lastSchChkIds.Substring(0, lastSchChkIds.Length - 1)).Append("); ");
                                     }
                                     else
                                     {
-                                        sb.Append(lastErrorEvent).Append("); ");
+                                        sb.Append(lastSchChkIds).Append("); ");
                                     }
                                     sqlList.Add(sb.ToString());
                                     sb.Remove(0, sb.Length);
@@ -2629,8 +2620,8 @@ namespace ValnoTro
                     }
                 }
             }
-            string[] arragementnameBBB = fileName.Split('\\', '/');
-            string namearragementnameBBB = arragementnameBBB[arragementnameBBB.Length - 1];
+            string[] nameParts = fileName.Split('\\', '/');
+            string shortName = nameParts[nameParts.Length - 1];
             //数据插入数据库后，将其移动到数据库备份文件件中，并删除解析文件夹中的数据
             if (!Directory.Exists(exePath + "\\RecBack"))
             {
@@ -2640,7 +2631,7 @@ namespace ValnoTro
             // TextRec.
             if (File.Exists(fileName))
             {
-                File.Copy(fileName, exePath + "\\RecBack\\" + namearragementnameBBB, true);
+                File.Copy(fileName, exePath + "\\RecBack\\" + shortName, true);
                 File.Delete(fileName);
             }
             conn.Close();
@@ -2773,8 +2764,8 @@ namespace ValnoTro
             var hour = s.Split(':')[0];
             var minute = s.Split(':')[1];
             // Also stamps the chosen backup path into every client's tbl_config.
-            bool flag = WritePrivateProfileString("Options", "AutoPlan", hour + ":" + minute, Application.StartupPath + "\\VsSrv.ini");
-            flag = WritePrivateProfileString("Options", "WELLARENBackup", tbPath.Text.Trim(), Application.StartupPath + "\\VsSrv.ini");
+            WritePrivateProfileString("Options", "AutoPlan", hour + ":" + minute, Application.StartupPath + "\\VsSrv.ini");
+            WritePrivateProfileString("Options", "WELLARENBackup", tbPath.Text.Trim(), Application.StartupPath + "\\VsSrv.ini");
             connMain.Open();
             SQLiteCommand sqlcm = new SQLiteCommand();
             sqlcm.Connection = connMain;
@@ -2788,7 +2779,6 @@ namespace ValnoTro
             dbFilePath += "\\nginx-1.2.4\\yii\\vgt\\protected\\data\\";
             while (sqlrd.Read())
             {
-                string companyName = sqlrd.GetString(1);
                 if (File.Exists(dbFilePath + sqlrd.GetString(1) + ".db"))
                 {
                     connList.Add(dbFilePath + sqlrd.GetString(1) + ".db");
@@ -2831,7 +2821,6 @@ namespace ValnoTro
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(xmlPath);
-                XmlNamespaceManager xsmrg = new XmlNamespaceManager(doc.NameTable);
                 XmlNodeList nodeList1 = doc.SelectNodes("Parameter");
                 foreach (XmlNode node1 in nodeList1)
                 {
@@ -3072,9 +3061,9 @@ namespace ValnoTro
         private void V9RecordToOtherVersion(string client_name, string[] record, string fileName, ref SQLiteConnection conn, ref List<string[]> listCnt, ref string scanner_id, ref int recordCount, ref string scanner_time, ref string deadline, ref int download_log_id, ref string abbreviation)
         {
             StringBuilder sb = new StringBuilder();
-            string scanner_bone = record[0].Split('=')[1];
+            string scanner_model = record[0].Split('=')[1];
             scanner_id = record[1].Split('=')[1];
-            abbreviation = GetMark(scanner_bone.Trim());
+            abbreviation = GetMark(scanner_model.Trim());
             string ip = record[2].Split('=')[1];
             string ssid = record[3].Split('=')[1];
             string p_deadline = record[4].Split('=')[1];
@@ -3150,7 +3139,7 @@ namespace ValnoTro
                 cm.CommandText = sb.ToString();
                 sb.Remove(0, sb.Length);
                 cm.ExecuteNonQuery();
-                int tmp_mark = 0;
+                int association = 0;
                 string temp_date = null;
                 int dayCount = 0;
                 // 默认为未注册的tag
@@ -3227,14 +3216,14 @@ namespace ValnoTro
                                 club = appLang.Outgoing;
                                 cellnum2 = rec[3];
                                 cellType2 = rec[4];
-                                descript = cellnum2 + "," + cellType2.ToString();
+                                descript = cellnum2 + "," + cellType2;
                                 break;
                             case "0E":
                                 category = 1;
                                 club = appLang.Incoming;
                                 cellnum2 = rec[3];
                                 cellType2 = rec[4];
-                                descript = cellnum2 + "," + cellType2.ToString();
+                                descript = cellnum2 + "," + cellType2;
                                 break;
                             case "0F":
                                 category = 1;
@@ -3340,18 +3329,18 @@ namespace ValnoTro
                             }
                             if (rec.Length > 7)
                             {
-                                if (int.TryParse(rec[7], out tmp_mark))
+                                if (int.TryParse(rec[7], out association))
                                 {
-                                    tmp_mark = int.Parse(rec[7]);
+                                    association = int.Parse(rec[7]);
                                 }
                                 else
                                 {
-                                    tmp_mark = 0;
+                                    association = 0;
                                 }
                             }
                             else
                             {
-                                tmp_mark = 0;
+                                association = 0;
                             }
 
                             sb.Append("INSERT INTO tbl_temp_record(button_id,descript, scan_time, record_id, category,association,tag_name) VALUES(");
@@ -3367,7 +3356,7 @@ namespace ValnoTro
                             sb.Append(", '").Append(SqlText(timestamp)).Append("'");
                             sb.Append(", ").Append(tableRecordSeq += 1).Append(" ");
                             sb.Append(",").Append(category.ToString()).Append(" ");
-                            sb.Append(",").Append(tmp_mark.ToString()).Append(" ");
+                            sb.Append(",").Append(association.ToString()).Append(" ");
                             if (club == "null")
                             {
                                 sb.Append(", ").Append(club).Append(");");
