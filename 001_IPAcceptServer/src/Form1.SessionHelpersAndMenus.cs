@@ -59,19 +59,19 @@ namespace IP_AcceptServer
                     if (File.Exists(clientConn.FileName))
                     {
                         //更改文件头
-                        byte[] testEncdata = new byte[48];
+                        byte[] nameField = new byte[48];
                         int i = 0;
                         for (i = 0; i < 48; i++)
                         {
-                            testEncdata[i] = 0x20;
+                            nameField[i] = 0x20;
                         }
-                        byte[] unicd = Encoding.UTF8.GetBytes(clientConn.ClientName);
+                        byte[] nameBytes = Encoding.UTF8.GetBytes(clientConn.ClientName);
                         int n = 0;
-                        foreach (byte bMsg in unicd)
+                        foreach (byte bMsg in nameBytes)
                         {
                             if (n < 48)
                             {
-                                testEncdata[n] = bMsg;
+                                nameField[n] = bMsg;
                             }
                             n++;
                         }
@@ -88,9 +88,9 @@ namespace IP_AcceptServer
                             // spaces and offset 32 starts "AB" followed by spaces. Only a name
                             // longer than 32 bytes puts name bytes at offsets 0..15. Both writes
                             // cover the 12 resume-pointer bytes at offset 0.
-                            brBin.Write(testEncdata, 32, 16); //更改编码
+                            brBin.Write(nameField, 32, 16); //更改编码
                             brBin.Seek(32, SeekOrigin.Begin);
-                            brBin.Write(testEncdata, 0, 32);  //写入住院号
+                            brBin.Write(nameField, 0, 32);  //写入住院号
                             brBin.Close();
                             fsBin.Close();
                             brBin = null;
@@ -417,14 +417,14 @@ namespace IP_AcceptServer
                         sBuffer = ("0x" + clientConn.DownloaderId.Substring(j * 2, 2));
                         dataHead[24 + j] = (byte)Convert.ToInt32(sBuffer, 16); //写入探头号
                     }
-                    byte[] aa = Encoding.UTF8.GetBytes(clientConn.ClientName);  //将探头号转换成字节流
-                    int i2 = 0;
+                    byte[] nameBytes = Encoding.UTF8.GetBytes(clientConn.ClientName);  //将探头号转换成字节流
+                    int nameLen = 0;
                     // The name is capped at 32 bytes so it stays inside the 64-byte header.
-                    if (aa.Length > 32)
-                        i2 = 32;
+                    if (nameBytes.Length > 32)
+                        nameLen = 32;
                     else
-                        i2 = aa.Length;
-                    Array.Copy(aa, 0, dataHead, 32, i2); //写入字节流探头号
+                        nameLen = nameBytes.Length;
+                    Array.Copy(nameBytes, 0, dataHead, 32, nameLen); //写入字节流探头号
                     WriteReceiveDataFile(clientConn, dataHead, 0);//把文件头写入要传的数据文件中
                     #endregion
                     fs = null;
@@ -723,16 +723,16 @@ namespace IP_AcceptServer
                 AddListItem BackGroundLogControl = BackGroundLog;
                 this.Invoke(BackGroundLogControl, new object[] { td.BackSerStop, "", "" });
             }
-            System.Text.StringBuilder a = new System.Text.StringBuilder();
+            System.Text.StringBuilder logText = new System.Text.StringBuilder();
             // Each log row is its columns separated by commas, with a trailing comma, and ends in
             // CRLF.
             for (int i = 0; i < listView1.Items.Count; i++)//遍历给StringBuilder赋值
             {
                 for (int j = 0; j < listView1.Columns.Count; j++)
                 {
-                    a.Append(listView1.Items[i].SubItems[j].Text).Append(",");
+                    logText.Append(listView1.Items[i].SubItems[j].Text).Append(",");
                 }
-                a.Append("\r\n");
+                logText.Append("\r\n");
             }
 
             //停止监听定时器
@@ -742,11 +742,11 @@ namespace IP_AcceptServer
             }
             // Appends to the day's log file in GB2312 encoding, so every stop in one day adds to
             // the same file.
-            StreamWriter sw3 = new StreamWriter(logPath + "\\Log_" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt", true, Encoding.GetEncoding("gb2312"));
-            sw3.Write(a.ToString());
-            a.Remove(0, a.Length);  //clear                                       
-            sw3.Close();
-            sw3 = null;
+            StreamWriter logWriter = new StreamWriter(logPath + "\\Log_" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".txt", true, Encoding.GetEncoding("gb2312"));
+            logWriter.Write(logText.ToString());
+            logText.Remove(0, logText.Length);  //clear                                       
+            logWriter.Close();
+            logWriter = null;
             listView1.Items.Clear();   //清空ListView
 
         }
@@ -859,13 +859,13 @@ namespace IP_AcceptServer
             // The device serial is the hex of DeviceInfo[4..5], a dash, and DeviceInfo[6..7] read
             // as big-endian and zero-padded to 5 digits. For example, 01 02 00 2A gives
             // "0102-00042".
-            int tempint00 = (int)((ushort)(client.DeviceInfo[6] * 256 + client.DeviceInfo[7])); //6、7内部设备自编号
-            int templength = tempint00.ToString().Length;
+            int deviceNumber = (int)((ushort)(client.DeviceInfo[6] * 256 + client.DeviceInfo[7])); //6、7内部设备自编号
+            int templength = deviceNumber.ToString().Length;
             for (int i = 5; i > templength; i--) //di是设备号的长度5  ,长度是2
             {
                 SDeviceFlag.Append(0);
             }
-            SDeviceFlag.Append(tempint00);
+            SDeviceFlag.Append(deviceNumber);
 
             //扫描定位器类型分析		
             string path = xmlPath + "\\firmware";   //读取外延包

@@ -139,10 +139,10 @@ namespace IP_AcceptServer
                             File.Copy(MergerPath + "\\" + selFile, HTTP_Data + "\\" + selFile, true);
                             BINFile bf = new BINFile();
                             bf.binFile = HTTP_Data + "\\" + selFile;
-                            Thread tt = new Thread(AnalysisFilePath_HTTP);
-                            tt.Name = "AnalysisFile_HTTP";
-                            tt.IsBackground = true;
-                            tt.Start(bf);
+                            Thread threadBin = new Thread(AnalysisFilePath_HTTP);
+                            threadBin.Name = "AnalysisFile_HTTP";
+                            threadBin.IsBackground = true;
+                            threadBin.Start(bf);
                             break;
                         default:
                             File.Copy(MergerPath + "\\" + selFile, HttpErrFiles + "\\" + selFile, true);
@@ -485,18 +485,18 @@ namespace IP_AcceptServer
             clientConn.ModelType = clientConn.ReceiveBuffer[29];
             clientConn.UType = clientConn.ReceiveBuffer[30];
             int clientLength = clientConn.ReceiveBuffer[2] * 256 + clientConn.ReceiveBuffer[3];
-            int cslliiaa = 0;
+            int areaInfoLen = 0;
             if (clientLength == 80)
             {
-                cslliiaa = 48;
+                areaInfoLen = 48;
             }
             else
             {
-                cslliiaa = 32;
+                areaInfoLen = 32;
             }
-            byte[] sAreaInfo = new byte[cslliiaa];
-            Array.Copy(clientConn.ReceiveBuffer, 37, sAreaInfo, 0, cslliiaa);
-            for (int i = 0; i < cslliiaa; i++)
+            byte[] sAreaInfo = new byte[areaInfoLen];
+            Array.Copy(clientConn.ReceiveBuffer, 37, sAreaInfo, 0, areaInfoLen);
+            for (int i = 0; i < areaInfoLen; i++)
             {
                 if (sAreaInfo[i] < 0x20 || sAreaInfo[i] == '\\' || sAreaInfo[i] == '/' || sAreaInfo[i] == ':' || sAreaInfo[i] == '*' || sAreaInfo[i] == '?' || sAreaInfo[i] == '"' || sAreaInfo[i] == '<' || sAreaInfo[i] == '>' || sAreaInfo[i] == '|' || sAreaInfo[i] == '_' || sAreaInfo[i] == 0xff)
                     sAreaInfo[i] = 0x20;
