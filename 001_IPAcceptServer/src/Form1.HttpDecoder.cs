@@ -22,11 +22,11 @@ namespace IP_AcceptServer
         /// </summary>
         private void AnalysisFilePath_HTTP(object objbinFile)
         {
-            BINFile x = (BINFile)objbinFile;
-            string binFile = x.binFile;
+            BINFile file = (BINFile)objbinFile;
+            string binFile = file.binFile;
             string recName; // 新文件名
             string allFilePath;
-            bool b = false;
+            bool hasPendingRecords = false;
             string iPAddr = "";
             string reader_ID = "";
             StringBuilder outText = new StringBuilder();
@@ -98,9 +98,9 @@ namespace IP_AcceptServer
             versionInfo.Firmware = byUpRecord[33];
             versionInfo.UserType = byUpRecord[34];
             versionInfo.Display = byUpRecord[35];
-            byte[] sampToken = new byte[8];
-            Array.Copy(byUpRecord, 40, sampToken, 0, 8);
-            versionInfo.DeviceName = Encoding.ASCII.GetString(sampToken).Trim('\0');
+            byte[] sampDeviceName = new byte[8];
+            Array.Copy(byUpRecord, 40, sampDeviceName, 0, 8);
+            versionInfo.DeviceName = Encoding.ASCII.GetString(sampDeviceName).Trim('\0');
 
             // Big-endian 16-bit values. Bytes 0x01 0x02 give 1*256+2 = 258.
             versionInfo.FrameNum = (byUpRecord[80] * 256) + byUpRecord[81];
@@ -226,7 +226,7 @@ namespace IP_AcceptServer
             byte dlBase = 0x00;
             byte bLen = 12;                             //对应标签ID长度
             byte bAntennaSum = 0x00;
-            string sDeadLtine = null;
+            string sDeadline = null;
             string sReaderID = null;
             byte bAreaNum = 0xff;
             StringBuilder serialnum = new StringBuilder();
@@ -257,11 +257,11 @@ namespace IP_AcceptServer
                     bAreaNum = byUpRecord[i * 8 + 144 + 5];
                     if (byUpRecord[i * 8 + 144 + 6] == 0x01)
                     {
-                        sDeadLtine = DateTime.Today.Year + "-" + DateTime.Today.Month + "-" + DateTime.Today.Day;
+                        sDeadline = DateTime.Today.Year + "-" + DateTime.Today.Month + "-" + DateTime.Today.Day;
                     }
                     else
                     {
-                        sDeadLtine = "20FF-FF-FF";
+                        sDeadline = "20FF-FF-FF";
                     }
                     //记录标签类型
                     switch (dlBase)
@@ -627,7 +627,7 @@ namespace IP_AcceptServer
                     // A new marker closes the previous section. If that section produced any
                     // record, its file is written first. Writing it after the header is rebuilt
                     // would put the new header on the old records.
-                    if (b)
+                    if (hasPendingRecords)
                     {
                         Thread.Sleep(10);
                         if (b_IPET)
@@ -649,7 +649,7 @@ namespace IP_AcceptServer
                         fileStream.Close();
                         outText_header.Remove(0, outText_header.Length);
                         outText.Remove(0, outText.Length);
-                        b = false;
+                        hasPendingRecords = false;
                         b_Lock = false;
                         if (b_Company)
                         {
@@ -663,7 +663,7 @@ namespace IP_AcceptServer
                     outText_header.Remove(0, outText_header.Length);
                     outText_header.AppendLine("Type=" + devStandard);     //设备类型
                     outText_header.AppendLine("ReaderID=" + sReaderID);     //配置的标签列表
-                    outText_header.AppendLine("Deadline=" + sDeadLtine);    //配置标签的截止日期
+                    outText_header.AppendLine("Deadline=" + sDeadline);    //配置标签的截止日期
                     outText_header.AppendLine("TagIDLen=" + bLen.ToString());   //标签ID长度
                     // IPDL_ID and IPDL_MODEL are filled only for the IPDL device names. Every
                     // other device writes them empty.
@@ -1011,9 +1011,9 @@ namespace IP_AcceptServer
                         else
                             continue;
                     }
-                    // b marks that this section has content, so the writer at the next marker or
-                    // at the end produces a file.
-                    b = true;
+                    // hasPendingRecords marks that this section has content, so the writer at
+                    // the next marker or at the end produces a file.
+                    hasPendingRecords = true;
                     switch (basemode)
                     {
                         case (0x09):
@@ -1077,7 +1077,7 @@ namespace IP_AcceptServer
             // Forces collection after holding the whole upload and all its text in memory.
             GC.Collect();
             // Writes the last section, which no later marker will close.
-            if (b)
+            if (hasPendingRecords)
             {
                 Thread.Sleep(10);
                 if (b_IPET)
@@ -1095,7 +1095,7 @@ namespace IP_AcceptServer
                 fileStream.Close();
                 outText_header.Remove(0, outText_header.Length);
                 outText.Remove(0, outText.Length);
-                b = false;
+                hasPendingRecords = false;
                 b_Lock = false;
                 if (b_Company)
                 {

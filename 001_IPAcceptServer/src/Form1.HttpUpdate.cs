@@ -466,17 +466,17 @@ namespace IP_AcceptServer
 
 		public bool ValidString(string str)
 		{
-			bool tt = true;
-			char [] controlChars = System.IO.Path.GetInvalidFileNameChars();
-			foreach (char vv in controlChars )
+			bool valid = true;
+			char [] invalidChars = System.IO.Path.GetInvalidFileNameChars();
+			foreach (char c in invalidChars )
 			{
-				if(str.IndexOf(vv)!=-1)
+				if(str.IndexOf(c)!=-1)
 				{
-					tt=false;
+					valid=false;
 					break;
 				}
 			}
-			return tt;
+			return valid;
 		}
 	}
 }

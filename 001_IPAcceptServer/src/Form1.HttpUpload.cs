@@ -249,27 +249,27 @@ namespace IP_AcceptServer
 
                 FileSavePath = HttpRecieving + @"\" + device.DeviceName + "_" + device.IMEI + "_" + device.FrameNum.ToString("000") + "_" + device.FrameSum.ToString("000") + ".Tmp";
 
-                FileStream Recevier_file = null;
-                Recevier_file = new FileStream(FileSavePath, FileMode.Create, FileAccess.Write);
-                BinaryWriter Recevier_Receiver_writer = new BinaryWriter(Recevier_file);
+                FileStream pieceFile = null;
+                pieceFile = new FileStream(FileSavePath, FileMode.Create, FileAccess.Write);
+                BinaryWriter pieceWriter = new BinaryWriter(pieceFile);
                 if (device.FrameNum == 1)
                 {
-                    Recevier_Receiver_writer.Seek(0, SeekOrigin.Begin);
+                    pieceWriter.Seek(0, SeekOrigin.Begin);
                     String[] strIPPort1 = remote.Split(':');
                     byte[] outputIP = Encoding.ASCII.GetBytes(strIPPort1[0]);
-                    Recevier_Receiver_writer.Write(outputIP, 0, outputIP.Length);
-                    Recevier_Receiver_writer.Seek(16, SeekOrigin.Begin);
-                    Recevier_Receiver_writer.Write(buffer, 0, buffer.Length);
+                    pieceWriter.Write(outputIP, 0, outputIP.Length);
+                    pieceWriter.Seek(16, SeekOrigin.Begin);
+                    pieceWriter.Write(buffer, 0, buffer.Length);
                 }
                 else
                 {
-                    Recevier_Receiver_writer.Seek(0, SeekOrigin.Begin);
-                    Recevier_Receiver_writer.Write(buffer, 0, buffer.Length);
+                    pieceWriter.Seek(0, SeekOrigin.Begin);
+                    pieceWriter.Write(buffer, 0, buffer.Length);
                 }
-                Recevier_Receiver_writer.Close();
-                Recevier_file.Close();
-                Recevier_Receiver_writer = null;
-                Recevier_file = null;
+                pieceWriter.Close();
+                pieceFile.Close();
+                pieceWriter = null;
+                pieceFile = null;
                 buffer = null;
 
                 byte newHardware = 0x00, newFirmware = 0x00, newUserType = 0x00;
