@@ -202,7 +202,7 @@ namespace IP_AcceptServer
         /// Every other type gets a 14-byte frame that carries client.NowPoint after the fixed
         /// address.
         /// </summary>
-        public byte[] writeERM(Client client)
+        public byte[] writeEEPROM(Client client)
         {
             byte total = 0;
             byte[] mData;
@@ -358,7 +358,7 @@ namespace IP_AcceptServer
             return mData;
         }
 
-        public byte[] ErrorAns(Client client, byte mse)
+        public byte[] ErrorAns(Client client, byte status)
         {
             byte[] mData = new byte[7];
 
@@ -368,7 +368,7 @@ namespace IP_AcceptServer
             mData[3] = 1;
             mData[4] = (byte)client.FrameNum;
 
-            mData[5] = mse;
+            mData[5] = status;
 
             byte total = mData[0];
 
@@ -408,7 +408,7 @@ namespace IP_AcceptServer
         /// Uses the fixed command 0xD2 and frame number 0 and does not depend on any client, so it
         /// can be sent before a client's state is known.
         /// </summary>
-        public byte[] BasySend(byte msg)
+        public byte[] BusySend(byte msg)
         {
             byte[] mData = new byte[7];
 

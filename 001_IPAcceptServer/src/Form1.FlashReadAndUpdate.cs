@@ -677,7 +677,7 @@ namespace IP_AcceptServer
             clientConn.Command = 225;
             Command cmd = new Command();
 
-            data = cmd.writeERM(clientConn);
+            data = cmd.writeEEPROM(clientConn);
 
             try
             {

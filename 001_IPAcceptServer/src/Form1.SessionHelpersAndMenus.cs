@@ -557,7 +557,7 @@ namespace IP_AcceptServer
             string MyIpAndPort = tc.Client.RemoteEndPoint.ToString();
             NetworkStream nks = null;
             Command cmd = new Command();
-            byte[] cmdbuf = cmd.BasySend(63);
+            byte[] cmdbuf = cmd.BusySend(63);
             byte[] cmdbuf1 = null;
             bool sent = false;
             try
