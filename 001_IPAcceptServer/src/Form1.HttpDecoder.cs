@@ -38,7 +38,7 @@ namespace IP_AcceptServer
             int recnums = 0;
             // The file may already have been taken by another worker, so a missing path just
             // returns.
-            if (!File.Exists(binFile.ToString()))
+            if (!File.Exists(binFile))
             {
                 return;
             }
@@ -47,7 +47,7 @@ namespace IP_AcceptServer
             // Only the part before the first dot is kept. For "a.b.bin" this gives "a".
             string[] p_name = filename[filename.Length - 1].ToString().Split('.');
             orgrec = p_name[0].ToString();
-            FileStream fileUpdate = new FileStream(binFile.ToString(), FileMode.Open, FileAccess.Read);
+            FileStream fileUpdate = new FileStream(binFile, FileMode.Open, FileAccess.Read);
             byte[] byUpRecord = new byte[fileUpdate.Length];
             fileUpdate.Read(byUpRecord, 0, (int)fileUpdate.Length);
             fileUpdate.Close();

@@ -655,7 +655,7 @@ namespace IP_AcceptServer
             clientConn.FrameNum = 0;
             clientConn.Check = 0;
             clientConn.Login = flag;
-            clientConn.Type = (byte)0x00;
+            clientConn.Type = 0x00;
             clientConn.ReceiveBuffer = null;
             clientConn.Buffer = new List<byte[]>();
             clientConn.BufferLen = 0;
@@ -859,7 +859,7 @@ namespace IP_AcceptServer
             // The device serial is the hex of DeviceInfo[4..5], a dash, and DeviceInfo[6..7] read
             // as big-endian and zero-padded to 5 digits. For example, 01 02 00 2A gives
             // "0102-00042".
-            int deviceNumber = (int)((ushort)(client.DeviceInfo[6] * 256 + client.DeviceInfo[7])); //6、7内部设备自编号
+            int deviceNumber = client.DeviceInfo[6] * 256 + client.DeviceInfo[7]; //6、7内部设备自编号
             int templength = deviceNumber.ToString().Length;
             for (int i = 5; i > templength; i--) //di是设备号的长度5  ,长度是2
             {

@@ -38,13 +38,13 @@ namespace IP_AcceptServer
             bool isIpdl = false;
             bool hadInvalidChars = false;
             int recordCount = 0;
-            if (File.Exists(binFile.ToString()))
+            if (File.Exists(binFile))
             {
                 string baseName = "";
                 string[] pathParts = binFile.Split(new char[] { '\\', '/' });
                 string[] nameParts = pathParts[pathParts.Length - 1].ToString().Split(new char[] { '.' });
                 baseName = nameParts[0].ToString();
-                FileStream inStream = new FileStream(binFile.ToString(), FileMode.Open, FileAccess.Read);
+                FileStream inStream = new FileStream(binFile, FileMode.Open, FileAccess.Read);
                 byte[] buffer = new byte[inStream.Length];
                 inStream.Read(buffer, 0, (int) inStream.Length);
                 inStream.Close();

@@ -560,7 +560,7 @@ namespace IP_AcceptServer
             StringBuilder sb = new StringBuilder();
             sb.Append(BitConverter.ToString(devId).Replace("-", ""));
             sb.Append("-");
-            int d = (int)(clientConn.DeviceInfo[6] * 256 + clientConn.DeviceInfo[7]);
+            int d = clientConn.DeviceInfo[6] * 256 + clientConn.DeviceInfo[7];
             int dLen = d.ToString().Length;
             for (int d1 = 5; d1 > dLen; d1--)
             {

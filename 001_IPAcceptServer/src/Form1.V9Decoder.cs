@@ -24,7 +24,7 @@ namespace IP_AcceptServer
             string binFile = objBINFile.binFile;
             #region 檢查檔案存在, 如果沒有檔案就直接回傳
 
-            if (!File.Exists(binFile.ToString()))
+            if (!File.Exists(binFile))
             { return; } //沒檔案需要解析就回傳
 
             #endregion
@@ -46,7 +46,7 @@ namespace IP_AcceptServer
             int Records_Total = 0;
             #region 讀取BIN檔案資訊，並整理所有基本資訊
 
-            FileStream fs = new FileStream(binFile.ToString(), FileMode.Open, FileAccess.Read);	//用話右讀檔案
+            FileStream fs = new FileStream(binFile, FileMode.Open, FileAccess.Read);	//用話右讀檔案
             byte[] FileData = new byte[fs.Length];
             fs.Read(FileData, 0, (int)fs.Length); //二進位讀取
             fs.Close();
