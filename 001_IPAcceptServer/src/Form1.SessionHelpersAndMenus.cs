@@ -105,9 +105,7 @@ namespace IP_AcceptServer
                         // that goes to analysis.
                         File.Copy(clientConn.FileName, BackbinFile, true); //备份文件
 
-                        int result2;
                         string value ;
-                        bool bRtn2;
                         // With analyseBIN at 0, an external consumer picks the file up through the
                         // NewBIN flag in VsSrv.ini. Otherwise a background thread analyses the
                         // copy directly.
@@ -117,7 +115,7 @@ namespace IP_AcceptServer
                             Thread.Sleep(100);
                             //修改VsSrv.ini
                             StringBuilder temp2 = new StringBuilder(500);
-                            result2 = GetPrivateProfileString("Options", "NewBIN", "", temp2, 500, VsSrv);
+                            GetPrivateProfileString("Options", "NewBIN", "", temp2, 500, VsSrv);
                             value = temp2.ToString();
                             // The flag is raised only when it currently reads "0". A missing key
                             // reads as the empty default and is left unset.
@@ -125,7 +123,7 @@ namespace IP_AcceptServer
                             {
                                 try
                                 {
-                                   bRtn2 = WritePrivateProfileString("Options", "NewBIN", "1", VsSrv);
+                                   WritePrivateProfileString("Options", "NewBIN", "1", VsSrv);
                                 }
                                 catch
                                 {

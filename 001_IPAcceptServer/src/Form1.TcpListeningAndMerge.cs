@@ -228,11 +228,11 @@ namespace IP_AcceptServer
                     Thread.Sleep(50);
                     string iniCfg = xmlPath + "\\VsSrv.ini";
                     StringBuilder SB = new StringBuilder(500);
-                    int len = GetPrivateProfileString("Options", "NewBIN", "", SB, 500, iniCfg);
+                    GetPrivateProfileString("Options", "NewBIN", "", SB, 500, iniCfg);
                     string nowBIN = SB.ToString();
                     if (nowBIN == "0")
                     {
-                        bool bWri = WritePrivateProfileString("Options", "NewBIN", "1", iniCfg);
+                        WritePrivateProfileString("Options", "NewBIN", "1", iniCfg);
                     }
                     File.Delete(MergerPath + "\\" + realFile);
                 }

@@ -352,7 +352,7 @@ namespace IP_AcceptServer
             // HttpPort2 goes to the INI file before validation runs, so it is saved even when
             // check() fails and the form stays open. An empty box falls back to 50002, the same
             // default the Load handler shows.
-            bool flag = WritePrivateProfileString("Options", "HttpPort2", httpPort, fullFileName);
+            WritePrivateProfileString("Options", "HttpPort2", httpPort, fullFileName);
 
             string path = xmlPath + "\\parameter.xml";
 
@@ -365,7 +365,6 @@ namespace IP_AcceptServer
                 if (check())
                 {
                     xmlDoc.Load(path);
-                    XmlNamespaceManager nsgr = new XmlNamespaceManager(xmlDoc.NameTable);
                     // Only the root element named Parameter is walked. Each child is cast to
                     // XmlElement, so non-element children such as comments do not fit this loop.
                     XmlNodeList nodelist = xmlDoc.SelectNodes("Parameter");
@@ -410,7 +409,6 @@ namespace IP_AcceptServer
                         }
 
                     }
-                    string[] temp1 = tbPort.Text.Split('\n');
 
                     XmlNode xmlNode2 = xmlDoc.SelectSingleNode("Parameter");
                     // All existing ServerPort elements are removed and then rebuilt from the list
@@ -659,7 +657,6 @@ namespace IP_AcceptServer
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.Load(path);
-                XmlNamespaceManager nsgr = new XmlNamespaceManager(xmlDoc.NameTable);
                 XmlNodeList nodelist = xmlDoc.SelectNodes("Parameter");
                 foreach (XmlNode xmlNode in nodelist)
                 {
