@@ -185,8 +185,8 @@ namespace IP_AcceptServer
                     // Each listenIP entry has the form "ip:port" and only the part after the colon
                     // is used here. An entry without a colon, or with a non-numeric port, throws
                     // out of this method.
-                    string[] tmpIPByte = listenIP[port].Split(':');
-                    NetFwAddPorts("IP_AcceptServer_WELLAREN_" + port, Int32.Parse(tmpIPByte[1]), "TCP");
+                    string[] ipAndPort = listenIP[port].Split(':');
+                    NetFwAddPorts("IP_AcceptServer_WELLAREN_" + port, Int32.Parse(ipAndPort[1]), "TCP");
                 }
 
 
@@ -199,11 +199,11 @@ namespace IP_AcceptServer
 
 
                 // Get Bin MAX UPLOAD FILE NUMBER
-                string tmpBinFolder;
-                tmpBinFolder = XMLClass.Read(xmlPath + "\\parameter.xml", "Parameter", "FileNumber");
+                string fileNumber;
+                fileNumber = XMLClass.Read(xmlPath + "\\parameter.xml", "Parameter", "FileNumber");
                 // FileNumber in parameter.xml must be an integer, otherwise Int32.Parse throws
                 // before the server state is switched on.
-                BinFileNumber = Int32.Parse(tmpBinFolder);
+                BinFileNumber = Int32.Parse(fileNumber);
 
                 // The menu state is switched before the listeners start, so Start and Exit cannot
                 // be clicked again during startup.
@@ -366,25 +366,25 @@ namespace IP_AcceptServer
                 for (int number = 0; number < listenIP.Length; number++)
                 {
                     string[] tmpIP = listenIP[number].Split(':');
-                    IpAndPort tmp1 = new IpAndPort();
-                    tmp1.Ip = tmpIP[0];
-                    tmp1.Port = Int32.Parse(tmpIP[1].ToString());
-                    tmp1.index = number;
+                    IpAndPort hostIPAndLocalPort = new IpAndPort();
+                    hostIPAndLocalPort.Ip = tmpIP[0];
+                    hostIPAndLocalPort.Port = Int32.Parse(tmpIP[1]);
+                    hostIPAndLocalPort.index = number;
                     trListener = new Thread(new ParameterizedThreadStart(Listening));
                     trListener.Name = "TCPListener " + number.ToString();
                     trListener.IsBackground = true;
-                    trListener.Start(tmp1);
+                    trListener.Start(hostIPAndLocalPort);
                 }
 
 
 
                 string[] tmpIP1 = listenIP[0].Split(':');
-                string tmpUri = "http://" + tmpIP1[0].ToString() + ":" + tmpMsgHTTP2 + "/";
+                string tmpUri = "http://" + tmpIP1[0] + ":" + tmpMsgHTTP2 + "/";
 
                 trHttpListener = new Thread(new ParameterizedThreadStart(HttpUploadListening));
                 trHttpListener.Name = "HttpListener upload  ";
                 trHttpListener.IsBackground = true;
-                trHttpListener.Start("http://" + tmpIP1[0].ToString() + ":" + tmpMsgHTTP + "/UPLOAD/");
+                trHttpListener.Start("http://" + tmpIP1[0] + ":" + tmpMsgHTTP + "/UPLOAD/");
 
                 trHttpListener = new Thread(new ParameterizedThreadStart(HttpUpdateListening));
                 trHttpListener.Name = "HttpListener update ";
