@@ -139,10 +139,10 @@ namespace IP_AcceptServer
                             File.Copy(MergerPath + "\\" + selFile, HTTP_Data + "\\" + selFile, true);
                             BINFile bf = new BINFile();
                             bf.binFile = HTTP_Data + "\\" + selFile;
-                            Thread tt = new Thread(AnalysisFilePath_HTTP);
-                            tt.Name = "AnalysisFile_HTTP";
-                            tt.IsBackground = true;
-                            tt.Start(bf);
+                            Thread threadBin = new Thread(AnalysisFilePath_HTTP);
+                            threadBin.Name = "AnalysisFile_HTTP";
+                            threadBin.IsBackground = true;
+                            threadBin.Start(bf);
                             break;
                         default:
                             File.Copy(MergerPath + "\\" + selFile, HttpErrFiles + "\\" + selFile, true);
@@ -228,11 +228,11 @@ namespace IP_AcceptServer
                     Thread.Sleep(50);
                     string iniCfg = xmlPath + "\\VsSrv.ini";
                     StringBuilder SB = new StringBuilder(500);
-                    int len = GetPrivateProfileString("Options", "NewBIN", "", SB, 500, iniCfg);
+                    GetPrivateProfileString("Options", "NewBIN", "", SB, 500, iniCfg);
                     string nowBIN = SB.ToString();
                     if (nowBIN == "0")
                     {
-                        bool bWri = WritePrivateProfileString("Options", "NewBIN", "1", iniCfg);
+                        WritePrivateProfileString("Options", "NewBIN", "1", iniCfg);
                     }
                     File.Delete(MergerPath + "\\" + realFile);
                 }
@@ -485,18 +485,18 @@ namespace IP_AcceptServer
             clientConn.ModelType = clientConn.ReceiveBuffer[29];
             clientConn.UType = clientConn.ReceiveBuffer[30];
             int clientLength = clientConn.ReceiveBuffer[2] * 256 + clientConn.ReceiveBuffer[3];
-            int cslliiaa = 0;
+            int areaInfoLen = 0;
             if (clientLength == 80)
             {
-                cslliiaa = 48;
+                areaInfoLen = 48;
             }
             else
             {
-                cslliiaa = 32;
+                areaInfoLen = 32;
             }
-            byte[] sAreaInfo = new byte[cslliiaa];
-            Array.Copy(clientConn.ReceiveBuffer, 37, sAreaInfo, 0, cslliiaa);
-            for (int i = 0; i < cslliiaa; i++)
+            byte[] sAreaInfo = new byte[areaInfoLen];
+            Array.Copy(clientConn.ReceiveBuffer, 37, sAreaInfo, 0, areaInfoLen);
+            for (int i = 0; i < areaInfoLen; i++)
             {
                 if (sAreaInfo[i] < 0x20 || sAreaInfo[i] == '\\' || sAreaInfo[i] == '/' || sAreaInfo[i] == ':' || sAreaInfo[i] == '*' || sAreaInfo[i] == '?' || sAreaInfo[i] == '"' || sAreaInfo[i] == '<' || sAreaInfo[i] == '>' || sAreaInfo[i] == '|' || sAreaInfo[i] == '_' || sAreaInfo[i] == 0xff)
                     sAreaInfo[i] = 0x20;
@@ -560,7 +560,7 @@ namespace IP_AcceptServer
             StringBuilder sb = new StringBuilder();
             sb.Append(BitConverter.ToString(devId).Replace("-", ""));
             sb.Append("-");
-            int d = (int)(clientConn.DeviceInfo[6] * 256 + clientConn.DeviceInfo[7]);
+            int d = clientConn.DeviceInfo[6] * 256 + clientConn.DeviceInfo[7];
             int dLen = d.ToString().Length;
             for (int d1 = 5; d1 > dLen; d1--)
             {
