@@ -18,8 +18,8 @@ namespace IP_AcceptServer
         /// Decodes one uploaded reader file, given as a BINFile, into one or more text .Rec files.
         /// The file is read whole into memory. It is deleted once decoded, or moved to the error
         /// folder when it is too short or its decoding fails. Each FF FF FB header found in the
-        /// body starts a new group of records. Each group is written to its own .Rec file when the next header arrives, and
-        /// the last group is written after the loop.
+        /// body starts a new group of records. Each group is written to its own .Rec file when the
+        /// next header arrives, and the last group is written after the loop.
         /// </summary>
         private void AnalysisFilePath(object objbinFile)
         {
