@@ -81,9 +81,7 @@ namespace ProgramTests
         [Fact]
         public void StartListensOnEveryPortAndCreatesTheFolders()
         {
-            Programs.WriteParameter(dir, ServerPort, fileNumber: 7);
-            File.WriteAllText(Path.Combine(dir, "VsSrv.ini"), "[Options]\r\nHttpPort=" + UploadPort + "\r\nHttpPort2=" + HttpPort + "\r\n");
-            StartServer();
+            StartConfigured();
             Programs.WaitFor(() => Listening(ServerPort) && Listening(UploadPort) && Listening(HttpPort), 30, "the listeners");
             Assert.StartsWith("####,ERROR_CODE=1,", Programs.Get("http://127.0.0.1:" + UploadPort + "/UPLOAD/"));
             Assert.StartsWith("$$$$,ERROR_CODE=1", Programs.Get("http://127.0.0.1:" + HttpPort + "/UPDATE/"));
